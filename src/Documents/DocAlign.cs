@@ -1,0 +1,10 @@
+using ClosedXML.Excel;
+using QRCoder;
+
+namespace BOMInventoryClient.Documents;
+
+
+/// <summary>
+/// Horizontal alignment choices with three values: Left, Center and Right.
+/// </summary>
+public enum DocAlign { Left, Center, Right }

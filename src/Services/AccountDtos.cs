@@ -1,0 +1,10 @@
+namespace BOMInventoryClient.Services;
+
+public sealed record ChangePasswordRequest(string OldPassword, string NewPassword);
+
+public sealed record RenameOrgRequest(string Name);
+
+/// <summary>
+/// Total is carried as its own field and is not computed from the Cleared counts here.
+/// </summary>
+public sealed record ClearDataResultDto(Dictionary<string, int> Cleared, int Total);

@@ -1,0 +1,14 @@
+using System.Text.Json.Serialization;
+
+namespace BOMInventoryClient.Services;
+
+/// <summary>Paginated feedback list response.</summary>
+public sealed record FeedbackListResponse(
+    [property: JsonPropertyName("items")] FeedbackDto[] Items,
+    [property: JsonPropertyName("total")] int Total,
+    [property: JsonPropertyName("page")] int Page,
+    [property: JsonPropertyName("pageSize")] int PageSize);
+
+/// <summary>Distinct-values list response.</summary>
+public sealed record DistinctListResponse(
+    [property: JsonPropertyName("items")] string[] Items);
