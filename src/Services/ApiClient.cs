@@ -35,7 +35,7 @@ public sealed class ApiClient
     {
         // The whole file is read into memory before sending, so very large files cost their full
         // size in RAM.
-        await using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
         using var ms = new MemoryStream();
         await fs.CopyToAsync(ms);
         var bytes = ms.ToArray();
@@ -113,7 +113,7 @@ public sealed class ApiClient
         {
             using var resp = await _http.PostAsync("/api/v1/m/session", null);
             if (!resp.IsSuccessStatusCode) return null;
-            await using var stream = await resp.Content.ReadAsStreamAsync();
+            using var stream = await resp.Content.ReadAsStreamAsync();
             using var doc = await JsonDocument.ParseAsync(stream);
             if (doc.RootElement.TryGetProperty("data", out var d) &&
                 d.TryGetProperty("c", out var c))

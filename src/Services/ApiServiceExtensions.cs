@@ -14,8 +14,8 @@ public static class ApiServiceExtensions
         while (true)
         {
             var r = await api.ListPartsAsync(
-                keyword: null, category: null, hadSales: null,
-                page: page, pageSize: pageSize);
+                keyword: null, category_id: null, manufacturer: null,
+                page: page, page_size: pageSize);
             // Any error or empty page ends the scan and returns what was collected so far. The
             // empty-page check also ends the loop if Total overstates the real row count.
             if (r.Code != 0 || r.Data is null || r.Data.Items.Length == 0)

@@ -31,8 +31,6 @@ public sealed record RegisterResponse(
     string Role,
     string UserToken);
 
-public sealed record ChangePasswordRequest(string CurrentPassword, string NewPassword);
-
 public sealed record DatabaseFileDownload(byte[] Content, string FileName);
 
 public sealed record OrgDatabaseListResponse(OrgDatabaseDto[] Items);

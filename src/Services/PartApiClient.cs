@@ -2,40 +2,9 @@ namespace BOMInventoryClient.Services;
 
 using Refit;
 using System.Threading.Tasks;
+using PartImportResultDto = ImportResultDto;
 
 #region Dtos
-public sealed record PartListResponse(PartDto[] Items);
-
-/// <summary>
-/// ManufacturerId is nullable here, though it is an int in the inventory records. Dates are
-/// strings.
-/// </summary>
-public sealed record PartDto(
-    int Id,
-    string PartNumber,
-    string? DisplayPartNumber,
-    string? PartDescription,
-    int Quantity,
-    string Category,
-    string? CreatedAt,
-    string? UpdatedAt,
-    string? PartRemark,
-    int SafetyStockQty,
-    int? ManufacturerId,
-    string? ManufacturerName,
-    string? ManufacturerDisplayName,
-    string? ManufacturerKeyPartNumber,
-    string? ManufacturerKeyPartDescription,
-    string CanonicalItemUid,
-    int FifoTotalQty,
-    int BomMatchedQty,
-    int BomReferencedQty,
-    int InventoryTotalQty,
-    int VariancePickFifo,
-    int VarianceFifoBom,
-    int VariancePickBom,
-    bool IsShortageWarning);
-
 public sealed record PartManufacturerDto(
     int Id,
     string Name);
@@ -58,6 +27,8 @@ public sealed record PartMatchingDto(
     string CanonicalItemUid,
     string? Mpn,
     PartCodeDto[] Codes);
+
+public sealed record PartDescriptionUpdateRequest(string? PartDescription);
 #endregion
 
 [Headers("Authorization: Bearer")]

@@ -1,0 +1,88 @@
+// Stand-in for the web service's sign-in: accounts, tokens and the current organisation.
+using BOMInventoryClient.Services;
+
+namespace StubServer;
+
+public static class AuthEndpoints
+{
+    private sealed record RefreshBody(string? RefreshToken);
+    private sealed record SwitchOrgBody(int OrgId);
+
+    public static void Map(RouteGroupBuilder api, RouteGroupBuilder authed)
+    {
+        api.MapPost("/auth/register", (RegisterRequest req, Store store) =>
+        {
+            var email = req.Email?.Trim() ?? "";
+            if (!email.Contains('@')) return Api.Fail("邮箱格式不正确");
+            if (string.IsNullOrEmpty(req.Password) || req.Password.Length < 6) return Api.Fail("密码至少 6 位");
+            lock (store.Gate)
+            {
+                if (store.Users.Any(u => u.Email.Equals(email, StringComparison.OrdinalIgnoreCase)))
+                    return Api.Fail("该邮箱已注册", 409);
+                var name = string.IsNullOrWhiteSpace(req.FullName) ? email.Split('@')[0] : req.FullName.Trim();
+                var user = new User { Id = store.NextId(), Email = email, Username = email, DisplayName = name, PasswordHash = Store.Hash(req.Password) };
+                var org = new Org { Id = (int)store.NextId(), Name = name + " 的组织" };
+                store.Users.Add(user);
+                store.Orgs.Add(org);
+                store.Members.Add(new Membership { Id = (int)store.NextId(), OrgId = org.Id, UserId = user.Id, Role = "owner" });
+                user.DefaultOrgId = org.Id;
+                return SignIn(store, user);
+            }
+        });
+
+        api.MapPost("/auth/login", (LoginRequest req, Store store) =>
+        {
+            lock (store.Gate)
+            {
+                var user = store.Users.FirstOrDefault(u =>
+                    u.Email.Equals(req.Email?.Trim(), StringComparison.OrdinalIgnoreCase) ||
+                    u.Username.Equals(req.Email?.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (user == null || user.PasswordHash != Store.Hash(req.Password ?? ""))
+                    return Api.Fail("账号或密码错误");
+                user.LastLoginAt = DateTimeOffset.Now;
+                return SignIn(store, user);
+            }
+        });
+
+        api.MapPost("/auth/refresh", (RefreshBody req, Store store) =>
+        {
+            lock (store.Gate)
+            {
+                if (store.TakeRefreshToken(req.RefreshToken) is not { } entry || store.Users.All(u => u.Id != entry.UserId))
+                    return Api.Fail("refresh token 无效或已过期", 401);
+                var orgId = store.MembershipOf(entry.UserId, entry.OrgId) != null ? entry.OrgId : (int?)null;
+                var (access, refresh) = store.IssueTokens(entry.UserId, orgId);
+                return Api.Ok(new { access_token = access, refresh_token = refresh, token_type = "bearer", expires_in = store.AccessTokenSeconds });
+            }
+        });
+
+        api.MapPost("/auth/logout", (RefreshBody req, Store store) =>
+        {
+            lock (store.Gate) store.TakeRefreshToken(req.RefreshToken);
+            return Api.Ok(null);
+        });
+
+        authed.MapPost("/auth/switch-org", (SwitchOrgBody req, HttpContext http, Store store) =>
+        {
+            var c = http.Caller();
+            lock (store.Gate)
+            {
+                var member = store.MembershipOf(c.User.Id, req.OrgId);
+                if (member == null) return Api.Fail("您不是该组织的成员", 403);
+                var (access, refresh) = store.IssueTokens(c.User.Id, req.OrgId);
+                return Api.Ok(new { access_token = access, refresh_token = refresh, org_id = req.OrgId, role = member.Role, expires_in = store.AccessTokenSeconds });
+            }
+        });
+
+        authed.MapGet("/auth/me", (HttpContext http, Store store) =>
+        {
+            lock (store.Gate) return Api.Ok(store.ToUserDto(http.Caller().User));
+        });
+    }
+
+    private static IResult SignIn(Store store, User user)
+    {
+        var (access, refresh) = store.IssueTokens(user.Id, store.StartOrg(user));
+        return Api.Ok(new TokenDto(access, refresh, "bearer", store.AccessTokenSeconds, store.ToUserDto(user)));
+    }
+}
