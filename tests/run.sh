@@ -8,7 +8,8 @@ dotnet build stubs/StubServer/StubServer.csproj -nologo -v q
 dotnet build tests/BOMInventoryClient.Tests/BOMInventoryClient.Tests.csproj -nologo -v q
 
 out=tests/BOMInventoryClient.Tests/bin/Debug/net48
-url=$(python3 -c 'import json,sys; print(json.load(open(sys.argv[1]))["ApiClient"]["BaseUrl"])' "$out/appsettings.json")
+# ApiClient__BaseUrl in the environment overrides the address for the tests and the server.
+url=${ApiClient__BaseUrl:-$(python3 -c 'import json,sys; print(json.load(open(sys.argv[1]))["ApiClient"]["BaseUrl"])' "$out/appsettings.json")}
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 
 # A clean per-user profile (%LocalAppData% under Mono) for the session, cache and settings files.

@@ -19,6 +19,7 @@ public static class TestClient
     public static readonly IConfiguration Config = new ConfigurationBuilder()
         .SetBasePath(AppContext.BaseDirectory)
         .AddJsonFile("appsettings.json", optional: false)
+        .AddEnvironmentVariables()
         .Build();
 
     public static string ApiBaseUrl => ApiBase.Resolve(Config["ApiClient:BaseUrl"]);
