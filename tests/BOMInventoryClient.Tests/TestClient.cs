@@ -1,4 +1,5 @@
 using BOMInventoryClient.Cache;
+using BOMInventoryClient.Forms;
 using BOMInventoryClient.Http;
 using BOMInventoryClient.Services;
 using BOMInventoryClient.Session;
@@ -48,6 +49,8 @@ public static class TestClient
         services.AddSingleton<ApiClient>(sp => new ApiClient(
             sp.GetRequiredService<IApiService>(),
             sp.GetRequiredService<IHttpClientFactory>().CreateClient("api")));
+        services.AddSingleton<LoginForm>();
+        services.AddSingleton<RegisterForm>();
         return services.BuildServiceProvider();
     }
 
