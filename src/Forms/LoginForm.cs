@@ -25,14 +25,8 @@ public sealed class LoginForm : Form
         _session = session;
         _registerForm = registerForm;
 
-        Text = "登录 - BOM 库存管理系统";
-        ClientSize = new Size(820, 500);
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
+        StyleDialog(this, "登录 - BOM 库存管理系统", new Size(820, 500));
         StartPosition = FormStartPosition.CenterScreen;
-        BackColor = UiTheme.BgCard;
-        Font = UiTheme.FontDefault;
 
         var brand = new Panel { Dock = DockStyle.Left, Width = 340, BackColor = UiTheme.BgSidebar };
         brand.Paint += AppIcons.DrawBrandLogoLarge;
@@ -111,25 +105,31 @@ public sealed class LoginForm : Form
             _errorLabel.Text = "请输入邮箱和密码";
             return;
         }
-        _loginBtn.Enabled = false;
-        _errorLabel.Text = "";
+        await SignInAsync(this, _loginBtn, _errorLabel, _session, () => _api.LoginAsync(new LoginRequest(email, _passwordBox.Text)));
+    }
+
+    /// <summary>调用登录 / 注册接口并据结果开始会话：成功时窗体返回 OK，否则在错误标签显示原因。</summary>
+    internal static async Task SignInAsync(Form form, Button button, Label error, UserSession session, Func<Task<ApiResponse<TokenDto>>> call)
+    {
+        button.Enabled = false;
+        error.Text = "";
         try
         {
-            var r = await _api.LoginAsync(new LoginRequest(email, _passwordBox.Text));
+            var r = await call();
             if (r.Code != 0 || r.Data is null)
-                _errorLabel.Text = r.Msg ?? "登录失败";
-            else if (StartSession(_session, r.Data) is { } error)
-                _errorLabel.Text = error;
+                error.Text = r.Msg ?? "请求失败";
+            else if (StartSession(session, r.Data) is { } message)
+                error.Text = message;
             else
-                DialogResult = DialogResult.OK;
+                form.DialogResult = DialogResult.OK;
         }
         catch (Exception ex)
         {
-            _errorLabel.Text = ApiErrors.Friendly(ex);
+            error.Text = ApiErrors.Friendly(ex);
         }
         finally
         {
-            _loginBtn.Enabled = true;
+            button.Enabled = true;
         }
     }
 
@@ -151,6 +151,17 @@ public sealed class LoginForm : Form
         session.SetCurrentOrg(org.Id, org.Role, org.Name);
         session.PersistToDisk();
         return null;
+    }
+
+    internal static void StyleDialog(Form form, string title, Size clientSize)
+    {
+        form.Text = title;
+        form.ClientSize = clientSize;
+        form.FormBorderStyle = FormBorderStyle.FixedDialog;
+        form.MaximizeBox = form.MinimizeBox = false;
+        form.StartPosition = FormStartPosition.CenterParent;
+        form.BackColor = UiTheme.BgCard;
+        form.Font = UiTheme.FontDefault;
     }
 
     internal static void AddHeading(Control parent, string title, string subtitle)

@@ -25,14 +25,7 @@ public sealed class RegisterForm : Form
         _api = api;
         _session = session;
 
-        Text = "注册账号";
-        ClientSize = new Size(520, 560);
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
-        StartPosition = FormStartPosition.CenterParent;
-        BackColor = UiTheme.BgCard;
-        Font = UiTheme.FontDefault;
+        LoginForm.StyleDialog(this, "注册账号", new Size(520, 560));
 
         var body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(56, 36, 56, 24), BackColor = UiTheme.BgCard };
         LoginForm.AddHeading(body, "注册账号", "注册后将自动创建您的组织并登录");
@@ -75,25 +68,6 @@ public sealed class RegisterForm : Form
             _errorLabel.Text = "两次输入的密码不一致";
             return;
         }
-        _registerBtn.Enabled = false;
-        _errorLabel.Text = "";
-        try
-        {
-            var r = await _api.RegisterAsync(new RegisterRequest(email, _passwordBox.Text, name));
-            if (r.Code != 0 || r.Data is null)
-                _errorLabel.Text = r.Msg ?? "注册失败";
-            else if (LoginForm.StartSession(_session, r.Data) is { } error)
-                _errorLabel.Text = error;
-            else
-                DialogResult = DialogResult.OK;
-        }
-        catch (Exception ex)
-        {
-            _errorLabel.Text = ApiErrors.Friendly(ex);
-        }
-        finally
-        {
-            _registerBtn.Enabled = true;
-        }
+        await LoginForm.SignInAsync(this, _registerBtn, _errorLabel, _session, () => _api.RegisterAsync(new RegisterRequest(email, _passwordBox.Text, name)));
     }
 }
