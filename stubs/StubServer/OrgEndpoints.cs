@@ -7,8 +7,25 @@ public static class OrgEndpoints
 {
     public static readonly string[] AssignableRoles = { "admin", "purchaser", "warehouse", "engineer" };
 
+    /// <summary>Feature permissions a member can be given; the owner holds them all.</summary>
+    public static readonly Dictionary<string, string> PermissionLabels = new()
+    {
+        ["inventory.import"] = "库存导入",
+        ["inventory.export"] = "库存导出",
+    };
+
     public static void Map(RouteGroupBuilder org)
     {
+        org.MapGet("/organizations/members/me/permissions", (HttpContext http, Store store) =>
+        {
+            var c = http.Caller();
+            lock (store.Gate)
+            {
+                var keys = c.Role == "owner" ? PermissionLabels.Keys.ToArray() : store.MembershipOf(c.User.Id, c.Org!.Id)!.Permissions;
+                return Api.Ok(new MemberPermissionsResult(keys, PermissionLabels));
+            }
+        });
+
         org.MapPost("/organizations/members", (AddMemberRequest req, HttpContext http, Store store) =>
         {
             var c = http.Caller();

@@ -19,6 +19,8 @@ var org = api.MapGroup("").AddEndpointFilter(Api.RequireCaller(needOrg: true));
 
 AuthEndpoints.Map(api, authed);
 OrgEndpoints.Map(org);
+PartsEndpoints.Map(org);
+InventoryEndpoints.Map(org);
 
 app.Run();
 

@@ -1,0 +1,59 @@
+// Stand-in for the web service's warehouses and stock.
+using BOMInventoryClient.Services;
+
+namespace StubServer;
+
+public static class InventoryEndpoints
+{
+    private sealed record WarehouseBody(string? Code, string? Name, string? Location, bool? IsActive);
+
+    public static void Map(RouteGroupBuilder org)
+    {
+        org.MapGet("/inventory/warehouses", (string? keyword, HttpContext http, Store store) =>
+        {
+            var k = keyword?.Trim() ?? "";
+            lock (store.Gate)
+                return Api.Ok(http.Caller().Data.Warehouses
+                    .Where(w => k.Length == 0 || PartsEndpoints.Has(w.Code, k) || PartsEndpoints.Has(w.Name, k)).ToArray());
+        });
+
+        org.MapPost("/inventory/warehouses", (WarehouseBody req, HttpContext http, Store store) =>
+        {
+            var c = http.Caller();
+            if (string.IsNullOrWhiteSpace(req.Code) || string.IsNullOrWhiteSpace(req.Name)) return Api.Fail("编码和名称必填");
+            lock (store.Gate)
+            {
+                if (c.Data.Warehouses.Any(w => w.Code.Equals(req.Code.Trim(), StringComparison.OrdinalIgnoreCase)))
+                    return Api.Fail("仓库编码已存在：" + req.Code.Trim(), 409);
+                var wh = new WarehouseDto((int)store.NextId(), req.Code.Trim(), req.Name.Trim(), req.Location, req.IsActive ?? true);
+                c.Data.Warehouses.Add(wh);
+                store.Log(c, http, "warehouse.create", "warehouse", wh.Id, null, wh);
+                return Api.Ok(wh);
+            }
+        });
+
+        org.MapPut("/inventory/warehouses/{id:int}", (int id, WarehouseBody req, HttpContext http, Store store) =>
+        {
+            var c = http.Caller();
+            lock (store.Gate)
+            {
+                var i = c.Data.Warehouses.FindIndex(w => w.Id == id);
+                if (i < 0) return Api.Fail("仓库不存在", 404);
+                var before = c.Data.Warehouses[i];
+                var code = string.IsNullOrWhiteSpace(req.Code) ? before.Code : req.Code.Trim();
+                if (c.Data.Warehouses.Any(w => w.Id != id && w.Code.Equals(code, StringComparison.OrdinalIgnoreCase)))
+                    return Api.Fail("仓库编码已存在：" + code, 409);
+                var after = before with
+                {
+                    Code = code,
+                    Name = string.IsNullOrWhiteSpace(req.Name) ? before.Name : req.Name.Trim(),
+                    Location = req.Location,
+                    IsActive = req.IsActive ?? before.IsActive
+                };
+                c.Data.Warehouses[i] = after;
+                store.Log(c, http, "warehouse.update", "warehouse", id, before, after);
+                return Api.Ok(after);
+            }
+        });
+    }
+}
