@@ -46,6 +46,45 @@ public static class UiDriver
         }
     }
 
+    /// <summary>Hosts a page in a window the way MainForm's manage menu does, and drives it.</summary>
+    public static void ShowPage(UserControl page, Func<Task> script)
+    {
+        using var form = new Form { Text = page.GetType().Name, Width = 1100, Height = 720 };
+        page.Dock = DockStyle.Fill;
+        form.Controls.Add(page);
+        ShowDialog(form, script);
+    }
+
+    /// <summary>Clicks from a posted message, so a modal window the click opens does not block the script.</summary>
+    public static void Click(Button button) => button.BeginInvoke(new Action(button.PerformClick));
+
+    /// <summary>The visible button with that text (pages name their buttons by text only).</summary>
+    public static Button Button(Control root, string text) =>
+        All(root).OfType<Button>().First(b => b.Text == text && b.Visible);
+
+    public static IEnumerable<Control> All(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    /// <summary>Waits for a message box, answers it ("OK", "Yes", "No", "Cancel" under Mono) and returns its message.</summary>
+    public static async Task<string> AnswerMessageBox(string button = "OK")
+    {
+        Form? box = null;
+        await Until(() => (box = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible)) != null);
+        var text = (string?)box!.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(box) ?? "";
+        box.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
+        return text;
+    }
+
+    /// <summary>Waits for Mono's open / save file dialog, types the path and confirms it.</summary>
+    public static async Task AnswerFileDialog(string path)
+    {
+        Form? dlg = null;
+        await Until(() => (dlg = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "DialogForm" && f.Visible
+            && f.Controls.OfType<Button>().Any(b => b.Text is "Open" or "Save"))) != null);
+        dlg!.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+        dlg.Controls.OfType<Button>().First(b => b.Text is "Open" or "Save").PerformClick();
+    }
+
     public static T Find<T>(Control root, string name) where T : Control =>
         (T)root.Controls.Find(name, true).Single();
 
