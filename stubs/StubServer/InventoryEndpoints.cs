@@ -5,6 +5,21 @@ namespace StubServer;
 
 public static class InventoryEndpoints
 {
+    /// <summary>
+    /// Records a stock movement of the given type (IN, OUT, TRANSFER, STOCKTAKE) with its number,
+    /// the part's snapshot, the warehouses, the operator and the time.
+    /// </summary>
+    public static InventoryTransactionDto Record(Store store, Caller c, string type, PartDto part, string? batchNo,
+        double quantity, double? unitCost, WarehouseDto? from, WarehouseDto? to, string? remark)
+    {
+        var seq = c.Data.Transactions.Count(t => t.TxnType == type && t.CreatedAt.Date == DateTime.Today) + 1;
+        var txn = new InventoryTransactionDto(store.NextId(), $"{type}-{DateTime.Now:yyyyMMdd}-{seq:0000}", type,
+            part.Id, part.InternalCode, part.Description ?? "", part.ManufacturerPn ?? "", part.Unit, batchNo, unitCost,
+            from?.Id, from?.Name, to?.Id, to?.Name, quantity, c.User.Id, c.Name, remark, DateTimeOffset.Now);
+        c.Data.Transactions.Add(txn);
+        return txn;
+    }
+
     private sealed record WarehouseBody(string? Code, string? Name, string? Location, bool? IsActive);
 
     public static void Map(RouteGroupBuilder org)

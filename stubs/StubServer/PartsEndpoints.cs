@@ -42,6 +42,24 @@ public static class PartsEndpoints
         });
     }
 
+    /// <summary>
+    /// The part with that internal code, or a new one made from the given fields (imports create the
+    /// parts they name but do not know yet).
+    /// </summary>
+    public static PartDto GetOrCreate(Store store, Caller c, HttpContext http, string internalCode,
+        string? manufacturerPn, string? description, out bool created)
+    {
+        created = false;
+        var part = c.Data.Parts.FirstOrDefault(p => p.InternalCode.Equals(internalCode, StringComparison.OrdinalIgnoreCase));
+        if (part != null) return part;
+        part = new PartDto(store.NextId(), internalCode, manufacturerPn, null, null, null, description, "个", null, null, null,
+            Array.Empty<PartCodeDto>());
+        c.Data.Parts.Add(part);
+        store.Log(c, http, "part.create", "part", part.Id, null, part, "导入时自动创建");
+        created = true;
+        return part;
+    }
+
     public static bool Has(string? text, string keyword) =>
         text != null && text.Contains(keyword, StringComparison.OrdinalIgnoreCase);
 
