@@ -20,10 +20,44 @@ public static class InventoryEndpoints
         return txn;
     }
 
+    /// <summary>Adds the quantity to the part's batch in that warehouse, or creates the batch, and records an IN.</summary>
+    public static (BatchDto Batch, InventoryTransactionDto Txn) Inbound(Store store, Caller c, PartDto part, WarehouseDto wh,
+        string? batchNo, double quantity, double? unitCost, int? supplierId, string? locationCode, string? remark)
+    {
+        batchNo = string.IsNullOrWhiteSpace(batchNo) ? $"B{DateTime.Now:yyyyMMdd}-{store.NextId()}" : batchNo.Trim();
+        var i = c.Data.Batches.FindIndex(b => b.PartId == part.Id && b.WarehouseId == wh.Id && b.BatchNo == batchNo);
+        var batch = i < 0
+            ? new BatchDto(store.NextId(), part.Id, wh.Id, batchNo, locationCode?.Trim() ?? "", quantity, 0, unitCost, supplierId, DateTimeOffset.Now, 1)
+            : c.Data.Batches[i] with
+            {
+                QuantityOnHand = c.Data.Batches[i].QuantityOnHand + quantity,
+                LocationCode = string.IsNullOrWhiteSpace(locationCode) ? c.Data.Batches[i].LocationCode : locationCode.Trim(),
+                UnitCost = unitCost ?? c.Data.Batches[i].UnitCost,
+                Version = c.Data.Batches[i].Version + 1
+            };
+        if (i < 0) c.Data.Batches.Add(batch); else c.Data.Batches[i] = batch;
+        return (batch, Record(store, c, "IN", part, batchNo, quantity, unitCost, null, wh, remark));
+    }
+
     private sealed record WarehouseBody(string? Code, string? Name, string? Location, bool? IsActive);
 
     public static void Map(RouteGroupBuilder org)
     {
+        org.MapPost("/inventory/in", (InboundRequest req, HttpContext http, Store store) =>
+        {
+            var c = http.Caller();
+            lock (store.Gate)
+            {
+                var part = c.Data.Parts.FirstOrDefault(p => p.Id == req.PartId);
+                var wh = c.Data.Warehouses.FirstOrDefault(w => w.Id == req.WarehouseId);
+                if (part == null || wh == null) return Api.Fail("器件或仓库不存在", 404);
+                if (req.Quantity <= 0) return Api.Fail("入库数量必须大于 0");
+                var (batch, txn) = Inbound(store, c, part, wh, req.BatchNo, req.Quantity, req.UnitCost, req.SupplierId, req.LocationCode, req.Remark);
+                store.Log(c, http, "inventory.in", "batch", batch.Id, null, txn);
+                return Api.Ok(new { batch, transaction = txn });
+            }
+        });
+
         org.MapGet("/inventory/warehouses", (string? keyword, HttpContext http, Store store) =>
         {
             var k = keyword?.Trim() ?? "";
