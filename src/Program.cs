@@ -55,7 +55,8 @@ static class Program
         AppDomain.CurrentDomain.UnhandledException += OnDomainException;
         System.Threading.Tasks.TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
 
-        ApplicationConfiguration.Initialize();
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
 
         // 固定工作目录（%LocalAppData%）避免被父进程（如启动器 cmd）的 cwd 误导：
         // Environment.CurrentDirectory 会继承父进程，导致相对路径全部解析错位。我们把 cwd 强制

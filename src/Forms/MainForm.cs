@@ -940,8 +940,11 @@ public sealed class MainForm : Form
         }
     }
 
-    private void OnHeartbeatTick(object? sender, EventArgs e)
+    /// <summary>会话保活：access token 过期时经 TokenRefresher 刷新，刷新失败则触发 SessionExpired。</summary>
+    private async void OnHeartbeatTick(object? sender, EventArgs e)
     {
+        if (_session.IsAuthenticated && _session.IsTokenExpired && !await TokenRefresher.RefreshAsync(_session, _api.BaseUrl))
+            _session.NotifySessionExpired();
     }
 
     private static string GetAppVersion()

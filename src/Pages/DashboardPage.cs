@@ -115,10 +115,10 @@ public sealed class DashboardPage : UserControl
         try
         {
             // 并发请求，每个只拿 total
-            var partsTask = _api.Api.ListPartsAsync(keyword: null, category: null, lowStock: null, page: 1, size: 1);
-            var bomsTask = _api.Api.ListBomsAsync(parentPn: null, bomType: null, keyword: null, page: 1, size: 1);
-            var whTask = _api.Api.ListWarehousesAsync(kind: null);
-            var batchTask = _api.Api.ListBatchesAsync(partId: null, warehouseId: null, status: null, page: 1, size: 1);
+            var partsTask = _api.Api.ListPartsAsync(keyword: null, category_id: null, manufacturer: null, page: 1, page_size: 1);
+            var bomsTask = _api.Api.ListBomsAsync(keyword: null, category_code: null, status: null, page: 1, page_size: 1);
+            var whTask = _api.Api.ListWarehousesAsync(keyword: null);
+            var batchTask = _api.Api.ListBatchesAsync(partId: null, warehouseId: null, page: 1, pageSize: 1);
 
             // WhenAll rethrows the first faulted request, so the catch below swallows it and every
             // count read after that point stays 0.

@@ -191,6 +191,14 @@ public static class UpdateService
 
     private static void PromptAndLaunchUpdater(ReleaseInfo info)
     {
+        // 启动期检查在线程池上运行：提示框切回主窗口的 UI 线程显示。
+        var ui = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.IsHandleCreated);
+        if (ui is { InvokeRequired: true })
+        {
+            ui.Invoke(new Action(() => PromptAndLaunchUpdater(info)));
+            return;
+        }
+
         using var dlg = new UpdatePromptDialog(info.Version, info.ReleaseNotes, info.IsMandatory);
         dlg.ShowDialog();
 

@@ -78,6 +78,32 @@ public static class AuthEndpoints
         {
             lock (store.Gate) return Api.Ok(store.ToUserDto(http.Caller().User));
         });
+
+        authed.MapPatch("/auth/me", (UpdateProfileRequest req, HttpContext http, Store store) =>
+        {
+            var c = http.Caller();
+            if (string.IsNullOrWhiteSpace(req.DisplayName)) return Api.Fail("显示名称不能为空");
+            lock (store.Gate)
+            {
+                var before = c.User.DisplayName;
+                c.User.DisplayName = req.DisplayName.Trim();
+                store.Log(c, http, "user.update", "user", c.User.Id, new { display_name = before }, new { display_name = c.User.DisplayName });
+                return Api.Ok(store.ToUserDto(c.User));
+            }
+        });
+
+        authed.MapPost("/auth/change-password", (ChangePasswordRequest req, HttpContext http, Store store) =>
+        {
+            var c = http.Caller();
+            lock (store.Gate)
+            {
+                if (c.User.PasswordHash != Store.Hash(req.OldPassword ?? "")) return Api.Fail("原密码不正确");
+                if (string.IsNullOrEmpty(req.NewPassword) || req.NewPassword.Length < 6) return Api.Fail("新密码至少 6 位");
+                c.User.PasswordHash = Store.Hash(req.NewPassword);
+                store.Log(c, http, "user.change_password", "user", c.User.Id, null, null);
+                return Api.Ok(null);
+            }
+        });
     }
 
     private static IResult SignIn(Store store, User user)

@@ -21,6 +21,8 @@ AuthEndpoints.Map(api, authed);
 OrgEndpoints.Map(org);
 PartsEndpoints.Map(org);
 InventoryEndpoints.Map(org);
+FeedbackEndpoints.Map(authed);
+ReleaseEndpoints.Map(api, authed, app.Configuration);
 
 app.Run();
 

@@ -65,6 +65,7 @@ public sealed class Store
     public List<User> Users { get; } = new();
     public List<Org> Orgs { get; } = new();
     public List<Membership> Members { get; } = new();
+    public List<FeedbackDto> Feedback { get; } = new();
     private readonly Dictionary<string, (long UserId, int OrgId)> _refreshTokens = new();
     private readonly byte[] _key = RandomNumberGenerator.GetBytes(32);
     private long _lastId;
