@@ -24,4 +24,6 @@ for _ in $(seq 1 60); do
   sleep 0.5
 done
 
-xvfb-run -a mono "$runner" "$out/BOMInventoryClient.Tests.dll" -noshadow "$@"
+# HOME too: Mono keeps its file dialog's last folder in ~/.mono, and its thumbnail thread crashes
+# the process when a dialog closes over a folder of images.
+HOME="$profile" xvfb-run -a mono "$runner" "$out/BOMInventoryClient.Tests.dll" -noshadow "$@"

@@ -1,9 +1,53 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+
 namespace BOMInventoryClient.Tests;
 
-/// <summary>Shows a modal window and drives it from a script running inside its message loop.</summary>
+/// <summary>
+/// Shows a modal window and drives it from a script running inside its message loop. All windows
+/// run on one UI thread of the tests' own, started before any control exists: Mono posts every
+/// Windows Forms continuation to the thread that made the first control.
+/// </summary>
 public static class UiDriver
 {
-    public static DialogResult ShowDialog(Form form, Func<Task> script)
+    private static readonly Control Ui = StartUiThread();
+
+    [ModuleInitializer]
+    internal static void StartBeforeAnyControl() => _ = Ui;
+
+    private static Control StartUiThread()
+    {
+        Control? marshal = null;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            marshal = new Control();
+            _ = marshal.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true, Name = "UI" };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return marshal!;
+    }
+
+    /// <summary>Runs the work on the UI thread (e.g. to build a window that starts timers) and rethrows its failure here.</summary>
+    public static T OnUi<T>(Func<T> work)
+    {
+        if (!Ui.InvokeRequired) return work();
+        T result = default!;
+        ExceptionDispatchInfo? error = null;
+        Ui.Invoke(new Action(() =>
+        {
+            try { result = work(); }
+            catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); }
+        }));
+        error?.Throw();
+        return result;
+    }
+
+    public static DialogResult ShowDialog(Form form, Func<Task> script) => OnUi(() =>
     {
         Task? run = null;
         var start = new System.Windows.Forms.Timer { Interval = 50 };
@@ -23,7 +67,7 @@ public static class UiDriver
         }
         run?.GetAwaiter().GetResult();
         return result;
-    }
+    });
 
     private static async Task RunAsync(Form form, Func<Task> script)
     {
@@ -72,6 +116,7 @@ public static class UiDriver
         await Until(() => (box = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible)) != null);
         var text = (string?)box!.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(box) ?? "";
         box.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
+        await Settle(box);
         return text;
     }
 
@@ -83,6 +128,14 @@ public static class UiDriver
             && f.Controls.OfType<Button>().Any(b => b.Text is "Open" or "Save"))) != null);
         dlg!.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
         dlg.Controls.OfType<Button>().First(b => b.Text is "Open" or "Save").PerformClick();
+        await Settle(dlg);
+    }
+
+    /// <summary>Lets the code that showed the closed box run on (e.g. re-enable its button) before the script goes on.</summary>
+    private static async Task Settle(Form closed)
+    {
+        await Until(() => !closed.Visible);
+        await Task.Delay(100);
     }
 
     public static T Find<T>(Control root, string name) where T : Control =>
