@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using BOMInventoryClient.Documents;
-using BOMInventoryClient.Platform;
 using BOMInventoryClient.Services;
 using BOMInventoryClient.Session;
 using BOMInventoryClient.Ui;

@@ -25,7 +25,6 @@ public sealed class PartEditDialog : Form
     // 类型下拉的编码，与 _typeCombo 的项一一对应；第一项"（无）"为 null
     private readonly List<string?> _typeCodes = new() { null };
     private readonly PrimaryButton _saveBtn;
-    private readonly SecondaryButton _cancelBtn;
 
     public PartEditDialog(ApiClient api, PartDto? part)
     {
@@ -33,39 +32,10 @@ public sealed class PartEditDialog : Form
         _part = part;
         var isEdit = part != null;
 
-        Text = isEdit ? "编辑器件" : "新增器件";
-        Width = 720;
-        Height = 420;
-        StartPosition = FormStartPosition.CenterParent;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false; MinimizeBox = false;
-        BackColor = UiTheme.BgApp;
-        Font = UiTheme.FontDefault;
+        Forms.LoginForm.StyleDialog(this, isEdit ? "编辑器件" : "新增器件", new Size(720, 350));
 
-        // 三列：标题行，然后每两行一组（标签 / 输入），描述跨三列
-        var layout = new TableLayoutPanel
-        {
-            Dock = DockStyle.Fill, Padding = new Padding(24, 20, 24, 8),
-            ColumnCount = 3, RowCount = 10
-        };
-        for (int c = 0; c < 3; c++) layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.3F));
-        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
-        for (int r = 0; r < 4; r++)
-        {
-            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 20));
-            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 36));
-        }
-        layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-
-        var heading = new Label
-        {
-            Text = isEdit ? "编辑器件 · " + part!.InternalCode : "新增器件",
-            Font = UiTheme.FontHeading, ForeColor = UiTheme.TextPrimary,
-            Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft
-        };
-        layout.Controls.Add(heading, 0, 0);
-        layout.SetColumnSpan(heading, 3);
-
+        // 三列，描述跨三列
+        var layout = MakeLayout(isEdit ? "编辑器件 · " + part!.InternalCode : "新增器件", 3, 4);
         _codeBox = AddField(layout, 0, 2, "内部编码（必填）", UiTheme.MakeLineInput("例如 R0805-10K"));
         _pnBox = AddField(layout, 1, 2, "型号", UiTheme.MakeLineInput("制造商型号"));
         _mfrCombo = AddField(layout, 2, 2, "制造商", MakeCombo(true));
@@ -80,30 +50,8 @@ public sealed class PartEditDialog : Form
         _typeCombo.Items.Add("（无）");
         _typeCombo.SelectedIndex = 0;
 
-        var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = UiTheme.BgApp };
-        _cancelBtn = new SecondaryButton
-        {
-            Text = "取消", Size = new Size(100, 34),
-            Anchor = AnchorStyles.Right, DialogResult = DialogResult.Cancel
-        };
-        _saveBtn = new PrimaryButton
-        {
-            Text = isEdit ? "保存" : "创建", Size = new Size(100, 34),
-            Anchor = AnchorStyles.Right
-        };
-        btnPanel.Controls.Add(_saveBtn);
-        btnPanel.Controls.Add(_cancelBtn);
-        btnPanel.Resize += (_, _) =>
-        {
-            _saveBtn.Location = new Point(btnPanel.Width - 24 - _saveBtn.Width, 11);
-            _cancelBtn.Location = new Point(btnPanel.Width - 24 - _saveBtn.Width - 8 - _cancelBtn.Width, 11);
-        };
-
         Controls.Add(layout);
-        Controls.Add(btnPanel);
-        AcceptButton = _saveBtn;
-        CancelButton = _cancelBtn;
-
+        _saveBtn = AddButtons(this, isEdit ? "保存" : "创建");
         _saveBtn.Click += OnSave;
         Load += async (_, _) => await LoadOptionsAsync();
 
@@ -121,7 +69,35 @@ public sealed class PartEditDialog : Form
         }
     }
 
-    private static ComboBox MakeCombo(bool editable) => new()
+    /// <summary>
+    /// 表单布局：标题行，然后 fieldRows 组「标签 / 输入」行（输入在第 2、4… 行），最后一行填充。
+    /// </summary>
+    internal static TableLayoutPanel MakeLayout(string heading, int columns, int fieldRows)
+    {
+        var layout = new TableLayoutPanel
+        {
+            Dock = DockStyle.Fill, Padding = new Padding(24, 20, 24, 8),
+            ColumnCount = columns, RowCount = 2 + fieldRows * 2
+        };
+        for (int c = 0; c < columns; c++) layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F / columns));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
+        for (int r = 0; r < fieldRows; r++)
+        {
+            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 20));
+            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 36));
+        }
+        layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        var title = new Label
+        {
+            Text = heading, Font = UiTheme.FontHeading, ForeColor = UiTheme.TextPrimary,
+            Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft
+        };
+        layout.Controls.Add(title, 0, 0);
+        layout.SetColumnSpan(title, columns);
+        return layout;
+    }
+
+    internal static ComboBox MakeCombo(bool editable) => new()
     {
         Font = UiTheme.FontInput,
         FlatStyle = FlatStyle.Flat,
@@ -131,7 +107,7 @@ public sealed class PartEditDialog : Form
     };
 
     /// <summary>标签放在 row-1 行，输入放在 row 行的下划线面板里。</summary>
-    private static T AddField<T>(TableLayoutPanel layout, int col, int row, string label, T input) where T : Control
+    internal static T AddField<T>(TableLayoutPanel layout, int col, int row, string label, T input) where T : Control
     {
         var lbl = new Label
         {
@@ -152,6 +128,29 @@ public sealed class PartEditDialog : Form
         layout.Controls.Add(lbl, col, row - 1);
         layout.Controls.Add(wrap, col, row);
         return input;
+    }
+
+    /// <summary>底部「取消 / 保存」按钮栏，须在内容之后加入；Enter 保存，Esc 取消。</summary>
+    internal static PrimaryButton AddButtons(Form form, string saveText)
+    {
+        var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = UiTheme.BgApp };
+        var cancelBtn = new SecondaryButton
+        {
+            Text = "取消", Size = new Size(100, 34),
+            Anchor = AnchorStyles.Right, DialogResult = DialogResult.Cancel
+        };
+        var saveBtn = new PrimaryButton { Text = saveText, Size = new Size(100, 34), Anchor = AnchorStyles.Right };
+        btnPanel.Controls.Add(saveBtn);
+        btnPanel.Controls.Add(cancelBtn);
+        btnPanel.Resize += (_, _) =>
+        {
+            saveBtn.Location = new Point(btnPanel.Width - 24 - saveBtn.Width, 11);
+            cancelBtn.Location = new Point(btnPanel.Width - 24 - saveBtn.Width - 8 - cancelBtn.Width, 11);
+        };
+        form.Controls.Add(btnPanel);
+        form.AcceptButton = saveBtn;
+        form.CancelButton = cancelBtn;
+        return saveBtn;
     }
 
     /// <summary>

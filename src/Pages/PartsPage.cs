@@ -220,9 +220,9 @@ public sealed class PartsPage : UserControl
         try
         {
             var response = await _api.Api.ListPartsAsync(
-                keyword: _keyword,
+                keyword: _keyword, null, null,
                 page: _page,
-                pageSize: _pageSize);
+                page_size: _pageSize);
 
             // Only the most recent request may touch the grid, pager or buttons; an older response
             // returns here without rendering.
@@ -392,7 +392,7 @@ public sealed class PartsPage : UserControl
                 "/api/v1/parts/import",
                 ofd.FileName,
                 contentType,
-                extraFields: [("supplier", supplier)]);
+                formFields: [("supplier", supplier)]);
 
             // The upload result can be null, unlike the typed API calls, so the message falls back
             // to a fixed text.

@@ -21,6 +21,8 @@ AuthEndpoints.Map(api, authed);
 OrgEndpoints.Map(org);
 PartsEndpoints.Map(org);
 InventoryEndpoints.Map(org);
+DictEndpoints.Map(org);
+BomEndpoints.Map(org);
 
 app.Run();
 

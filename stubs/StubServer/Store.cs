@@ -47,6 +47,10 @@ public sealed class OrgData
     public List<StocktakingDto> Stocktakings { get; } = new();
     public List<InvitationDto> Invitations { get; } = new();
     public List<OperationLogDto> Logs { get; } = new();
+    /// <summary>BOM headers (their Items left empty); the lines are in BomItems.</summary>
+    public List<BomDetailDto> Boms { get; } = new();
+    public List<BomItemDto> BomItems { get; } = new();
+    public List<EditSessionDto> BomEditSessions { get; } = new();
 }
 
 /// <summary>Who sent the request and in which organisation.</summary>
