@@ -29,7 +29,7 @@ public class BomCreateDialog : Form
     {
         _api = api;
         var title = forImport ? "Excel 导入 BOM" : "新建 BOM";
-        Forms.LoginForm.StyleDialog(this, title, new Size(480, forImport ? 330 : 386));
+        Forms.LoginForm.StyleDialog(this, title, new Size(480, forImport ? 290 : 346));
         var layout = PartEditDialog.MakeLayout(title, 1, forImport ? 3 : 4);
         _nameBox = PartEditDialog.AddField(layout, 0, 2, "产品名称（必填）", UiTheme.MakeLineInput("例如 主控板"));
         _pnBox = PartEditDialog.AddField(layout, 0, 4, "产品型号", UiTheme.MakeLineInput("例如 MB-100"));

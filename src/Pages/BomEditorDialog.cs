@@ -197,6 +197,8 @@ public sealed class BomEditorDialog : Form
             if (_grid.Columns.Contains("内部编码")) _grid.Columns["内部编码"].Width = 150;
             if (_grid.Columns.Contains("描述")) _grid.Columns["描述"].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             if (_grid.Columns.Contains("位号")) _grid.Columns["位号"].Width = 160;
+            if (_grid.Columns.Contains("数量")) _grid.Columns["数量"].Width = 64;
+            if (_grid.Columns.Contains("贴装")) _grid.Columns["贴装"].Width = 64;
         });
         UpdateButtons();
     }
@@ -366,7 +368,7 @@ public sealed class BomEditorDialog : Form
             _bomId = bomId;
             _item = item;
             var title = item == null ? "添加物料" : "编辑物料";
-            Forms.LoginForm.StyleDialog(this, title, new Size(560, item == null ? 390 : 334));
+            Forms.LoginForm.StyleDialog(this, title, new Size(560, item == null ? 346 : 290));
             var layout = PartEditDialog.MakeLayout(item == null ? title : title + " · " + item.PartInternalCode, 2, item == null ? 4 : 3);
             _partCombo = PartEditDialog.AddField(layout, 0, 2, "器件（必选，可输入筛选）", PartEditDialog.MakeCombo(true));
             layout.SetColumnSpan(_partCombo.Parent!, 2);

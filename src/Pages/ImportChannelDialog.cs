@@ -16,7 +16,7 @@ public sealed class ImportChannelDialog : Form
 
     public ImportChannelDialog()
     {
-        Forms.LoginForm.StyleDialog(this, "导入采购清单", new Size(460, 250));
+        Forms.LoginForm.StyleDialog(this, "导入采购清单", new Size(460, 220));
         var layout = PartEditDialog.MakeLayout("选择导入渠道", 1, 1);
         _channelCombo = PartEditDialog.AddField(layout, 0, 2, "渠道（供应商，可输入其他）", PartEditDialog.MakeCombo(true));
         _channelCombo.Items.AddRange(Channels);

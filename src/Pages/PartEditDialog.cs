@@ -32,7 +32,7 @@ public sealed class PartEditDialog : Form
         _part = part;
         var isEdit = part != null;
 
-        Forms.LoginForm.StyleDialog(this, isEdit ? "编辑器件" : "新增器件", new Size(720, 350));
+        Forms.LoginForm.StyleDialog(this, isEdit ? "编辑器件" : "新增器件", new Size(720, 340));
 
         // 三列，描述跨三列
         var layout = MakeLayout(isEdit ? "编辑器件 · " + part!.InternalCode : "新增器件", 3, 4);

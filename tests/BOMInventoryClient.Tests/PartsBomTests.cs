@@ -424,10 +424,10 @@ public class PartsBomTests
             var grid = Grid(page);
             await UiDriver.Until(() => grid.Rows.Count == 1);
             UiDriver.Click(UiDriver.Button(page, "打印清单"));
-            await UiDriver.Until(() => Application.OpenForms.Cast<Form>().Any(f => f.Visible && (f is PrintPreviewDialog || f.GetType().Name == "MessageBoxForm")));
-            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f is PrintPreviewDialog).ToList()) f.Close();
-            if (Application.OpenForms.Cast<Form>().Any(f => f.Visible && f.GetType().Name == "MessageBoxForm"))
-                Assert.Contains("打印预览", await UiDriver.AnswerMessageBox());   // no printer here (Mono)
+            var preview = await Window("打印预览 - BOM 清单 - 主控板");
+            // Mono says "No printers are installed" over the preview (no CUPS printer here).
+            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f != preview && f.GetType().Name == "MessageBoxForm").ToList()) f.Close();
+            preview.Close();
 
             UiDriver.Click(UiDriver.Button(page, "导出清单"));
             await UiDriver.AnswerFileDialog(path);
