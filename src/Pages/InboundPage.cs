@@ -190,13 +190,13 @@ public sealed class InboundPage : UserControl
         Cursor = Cursors.WaitCursor;
         try
         {
-            var partsResp = await _api.Api.ListPartsAsync(limit: 200);
+            var partsResp = await _api.Api.ListPartsAsync(null, null, null, 1, 200);
             if (partsResp.Code == 0 && partsResp.Data is not null)
             {
                 _parts = partsResp.Data.Items.ToList();
             }
 
-            var warehouses = await _api.Api.ListWarehousesAsync();
+            var warehouses = await _api.Api.ListWarehousesAsync(null);
             if (warehouses.Code == 0 && warehouses.Data is not null)
             {
                 _whs = warehouses.Data.ToList();

@@ -245,7 +245,7 @@ public sealed class InventoryQueryPage : UserControl
         try
         {
             _parts = await _api.Api.ListAllPartsAsync();
-            var whRes = await _api.Api.ListWarehousesAsync();
+            var whRes = await _api.Api.ListWarehousesAsync(null);
             if (whRes.Code == 0 && whRes.Data != null) _whs = whRes.Data.ToList();
 
             _partCombo.Items.Clear();
@@ -466,7 +466,7 @@ public sealed class InventoryQueryPage : UserControl
             // The mode string comes from the dialog, and "overwrite" is labelled 覆盖设置 below. Any
             // other value is shown as 入库累加.
             var path = $"/api/v1/inventory/in/import?warehouse_id={whId}&mode={modeDlg.Mode}";
-            var res = await _api.UploadFileAsync<ImportResultDto>(
+            var res = await _api.UploadFileAsync(
                 path, ofd.FileName, contentType);
             if (res == null || res.Code != 0 || res.Data == null)
             {

@@ -64,7 +64,7 @@ public sealed class LocationsSummaryPage : UserControl
         Cursor = Cursors.WaitCursor;
         try
         {
-            var w = await _api.Api.ListWarehousesAsync();
+            var w = await _api.Api.ListWarehousesAsync(null);
             // A nonzero code or null data leaves only the "all warehouses" entry, so the page can
             // still show the summary across every warehouse.
             _whs = w.Code == 0 && w.Data != null ? w.Data.ToList() : new List<WarehouseDto>();

@@ -259,9 +259,9 @@ public sealed class OutboundPage : UserControl
 
     private async void OnSubmit(object? sender, EventArgs e)
     {
-        // A selected index is used directly; otherwise the typed text is matched the same way the
-        // stock refresh does, so a filtered or hand-typed part still resolves to a row of _parts.
-        var partIdx = _partCombo.SelectedIndex >= 0 ? _partCombo.SelectedIndex : FindPartIndex(_partCombo.Text);
+        // The part is resolved from the text, the same way the stock refresh does: the filter
+        // helper replaces the combo's items, so its index does not map onto _parts.
+        var partIdx = FindPartIndex(_partCombo.Text);
         if (partIdx < 0 || _whCombo.SelectedIndex < 0
             || !double.TryParse(_qtyBox.Text, out var qty) || qty <= 0)
         {
@@ -269,8 +269,6 @@ public sealed class OutboundPage : UserControl
                 "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
-        // Writing the index back makes the combo show the resolved part and fires a stock refresh.
-        _partCombo.SelectedIndex = partIdx;
 
         // The confirmation only appears when some stock was found; with zero or unknown stock (for
         // example after a failed batch load) the request goes straight to the server, which then

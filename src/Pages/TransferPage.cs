@@ -1,5 +1,4 @@
 using BOMInventoryClient.Documents;
-using BOMInventoryClient.Infrastructure;
 using BOMInventoryClient.Services;
 using BOMInventoryClient.Session;
 using BOMInventoryClient.Ui;
@@ -233,7 +232,7 @@ public sealed class TransferPage : UserControl
             if (p.Code == 0 && p.Data != null)
                 _parts = p.Data.Items.ToList();
 
-            var w = await _api.Api.ListWarehousesAsync();
+            var w = await _api.Api.ListWarehousesAsync(null);
             if (w.Code == 0 && w.Data != null)
                 _whs = w.Data.ToList();
 

@@ -1,0 +1,73 @@
+using BOMInventoryClient.Ui;
+
+namespace BOMInventoryClient.Dialogs;
+
+/// <summary>库存导入前确认文件与默认仓库，并选择入库方式。</summary>
+public sealed class StockImportModeDialog : Form
+{
+    private readonly RadioButton _overwriteRadio;
+
+    /// <summary>"add"：入库累加；"overwrite"：覆盖设置。</summary>
+    public string Mode => _overwriteRadio.Checked ? "overwrite" : "add";
+
+    public StockImportModeDialog(string filePath, string warehouseDisplayText)
+    {
+        Text = "导入库存";
+        Width = 480;
+        Height = 300;
+        StartPosition = FormStartPosition.CenterParent;
+        FormBorderStyle = FormBorderStyle.FixedDialog;
+        MaximizeBox = false; MinimizeBox = false;
+        BackColor = UiTheme.BgApp;
+        Font = UiTheme.FontDefault;
+
+        var layout = new TableLayoutPanel
+        {
+            Dock = DockStyle.Fill, Padding = new Padding(24, 20, 24, 8),
+            ColumnCount = 1, RowCount = 6
+        };
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 36));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 32));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 32));
+        layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+
+        Label Line(string text, Font font, Color color) => new()
+        {
+            Text = text, Font = font, ForeColor = color, Dock = DockStyle.Fill,
+            TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true
+        };
+        layout.Controls.Add(Line("导入库存", UiTheme.FontHeading, UiTheme.TextPrimary), 0, 0);
+        layout.Controls.Add(Line("文件：" + Path.GetFileName(filePath), UiTheme.FontBody, UiTheme.TextSecondary), 0, 1);
+        layout.Controls.Add(Line("默认仓库：" + warehouseDisplayText, UiTheme.FontBody, UiTheme.TextSecondary), 0, 2);
+        var addRadio = new RadioButton
+        {
+            Text = "入库累加（数量加到现有库存上）", Checked = true,
+            Font = UiTheme.FontBody, ForeColor = UiTheme.TextPrimary, Dock = DockStyle.Fill
+        };
+        _overwriteRadio = new RadioButton
+        {
+            Text = "覆盖设置（库存设为表中数量）",
+            Font = UiTheme.FontBody, ForeColor = UiTheme.TextPrimary, Dock = DockStyle.Fill
+        };
+        layout.Controls.Add(addRadio, 0, 3);
+        layout.Controls.Add(_overwriteRadio, 0, 4);
+
+        var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = UiTheme.BgApp };
+        var cancelBtn = new SecondaryButton { Text = "取消", Size = new Size(100, 34), DialogResult = DialogResult.Cancel };
+        var okBtn = new PrimaryButton { Text = "开始导入", Size = new Size(100, 34), DialogResult = DialogResult.OK };
+        btnPanel.Controls.Add(okBtn);
+        btnPanel.Controls.Add(cancelBtn);
+        btnPanel.Resize += (_, _) =>
+        {
+            okBtn.Location = new Point(btnPanel.Width - 24 - okBtn.Width, 11);
+            cancelBtn.Location = new Point(btnPanel.Width - 24 - okBtn.Width - 8 - cancelBtn.Width, 11);
+        };
+
+        Controls.Add(layout);
+        Controls.Add(btnPanel);
+        AcceptButton = okBtn;
+        CancelButton = cancelBtn;
+    }
+}
