@@ -141,7 +141,8 @@ public static class UiDriver
     public static T Find<T>(Control root, string name) where T : Control =>
         (T)root.Controls.Find(name, true).Single();
 
-    public static T? OpenForm<T>() where T : Form => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+    /// <summary>The topmost visible window of that type.</summary>
+    public static T? OpenForm<T>() where T : Form => Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible);
 
     public static void Screenshot(Form form, string path)
     {
