@@ -5,6 +5,7 @@ public static class UiDriver
 {
     public static DialogResult ShowDialog(Form form, Func<Task> script)
     {
+        ThreadContext.Install();
         Task? run = null;
         var start = new System.Windows.Forms.Timer { Interval = 50 };
         start.Tick += (_, _) =>
@@ -23,6 +24,30 @@ public static class UiDriver
         }
         run?.GetAwaiter().GetResult();
         return result;
+    }
+
+    /// <summary>
+    /// Mono's WindowsFormsSynchronizationContext posts every await to the thread that first made one, and
+    /// xunit may run a later test on another thread, where those awaits would never resume: awaits go
+    /// through a control of the test's own thread instead.
+    /// </summary>
+    private sealed class ThreadContext(Control invoker) : SynchronizationContext
+    {
+        [ThreadStatic] private static ThreadContext? _current;
+
+        public static void Install()
+        {
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            if (_current == null)
+            {
+                var invoker = new Control();
+                invoker.CreateControl();
+                _current = new ThreadContext(invoker);
+            }
+            SetSynchronizationContext(_current);
+        }
+
+        public override void Post(SendOrPostCallback d, object? state) => invoker.BeginInvoke(d, state);
     }
 
     private static async Task RunAsync(Form form, Func<Task> script)
