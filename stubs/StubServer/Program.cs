@@ -19,6 +19,7 @@ var org = api.MapGroup("").AddEndpointFilter(Api.RequireCaller(needOrg: true));
 
 AuthEndpoints.Map(api, authed);
 OrgEndpoints.Map(org);
+LogsEndpoints.Map(org);
 PartsEndpoints.Map(org);
 InventoryEndpoints.Map(org);
 

@@ -47,6 +47,28 @@ public sealed class OrgData
     public List<StocktakingDto> Stocktakings { get; } = new();
     public List<InvitationDto> Invitations { get; } = new();
     public List<OperationLogDto> Logs { get; } = new();
+
+    /// <summary>
+    /// The business lists clear-data empties, by kind. Members, invitations, logs and the dictionaries
+    /// (settings, not in the page's list of what is deleted) stay.
+    /// </summary>
+    private (string Kind, System.Collections.IList List)[] Business => new (string, System.Collections.IList)[]
+    {
+        ("parts", Parts), ("warehouses", Warehouses), ("batches", Batches), ("transactions", Transactions),
+        ("suppliers", Suppliers), ("supplier_codes", SupplierCodes), ("stocktakings", Stocktakings),
+    };
+
+    /// <summary>Empties the business data and returns how many records of each kind it removed.</summary>
+    public Dictionary<string, int> Clear()
+    {
+        var cleared = new Dictionary<string, int>();
+        foreach (var (kind, list) in Business)
+        {
+            cleared[kind] = list.Count;
+            list.Clear();
+        }
+        return cleared;
+    }
 }
 
 /// <summary>Who sent the request and in which organisation.</summary>
