@@ -51,6 +51,29 @@ public sealed class OrgData
     public List<BomDetailDto> Boms { get; } = new();
     public List<BomItemDto> BomItems { get; } = new();
     public List<EditSessionDto> BomEditSessions { get; } = new();
+
+    /// <summary>
+    /// The business lists clear-data empties, by kind. Members, invitations, logs and the dictionaries
+    /// (settings, not in the page's list of what is deleted) stay.
+    /// </summary>
+    private (string Kind, System.Collections.IList List)[] Business => new (string, System.Collections.IList)[]
+    {
+        ("parts", Parts), ("warehouses", Warehouses), ("batches", Batches), ("transactions", Transactions),
+        ("suppliers", Suppliers), ("supplier_codes", SupplierCodes), ("stocktakings", Stocktakings),
+        ("boms", Boms), ("bom_items", BomItems), ("bom_edit_sessions", BomEditSessions),
+    };
+
+    /// <summary>Empties the business data and returns how many records of each kind it removed.</summary>
+    public Dictionary<string, int> Clear()
+    {
+        var cleared = new Dictionary<string, int>();
+        foreach (var (kind, list) in Business)
+        {
+            cleared[kind] = list.Count;
+            list.Clear();
+        }
+        return cleared;
+    }
 }
 
 /// <summary>Who sent the request and in which organisation.</summary>
