@@ -15,8 +15,43 @@ public static class OrgEndpoints
         ["inventory.export"] = "库存导出",
     };
 
-    public static void Map(RouteGroupBuilder org)
+    public static void Map(RouteGroupBuilder org, RouteGroupBuilder authed)
     {
+        org.MapPatch("/organizations/me/name", (RenameOrgRequest req, HttpContext http, Store store) =>
+        {
+            var c = http.Caller();
+            if (string.IsNullOrWhiteSpace(req.Name)) return Api.Fail("组织名称不能为空");
+            lock (store.Gate)
+            {
+                if (!IsManager(c)) return Api.Fail("仅所有者或管理员可修改组织名称", 403);
+                var before = c.Org!.Name;
+                c.Org.Name = req.Name.Trim();
+                store.Log(c, http, "organization.rename", "organization", c.Org.Id, new { name = before }, new { name = c.Org.Name });
+                return Api.Ok(store.ToUserDto(c.User).Organizations.First(o => o.Id == c.Org.Id));
+            }
+        });
+
+        // Accepting needs no current organisation: the code names the one to join.
+        authed.MapPost("/organizations/invitations/accept", (InvitationAcceptRequest req, HttpContext http, Store store) =>
+        {
+            var c = http.Caller();
+            lock (store.Gate)
+            {
+                var org = store.Orgs.FirstOrDefault(o => o.Data.Invitations.Any(v => v.Token == req.Token?.Trim()));
+                var list = org?.Data.Invitations;
+                var i = list?.FindIndex(v => v.Token == req.Token?.Trim()) ?? -1;
+                if (org == null || list![i].Status != "pending" || list[i].ExpiresAt <= DateTimeOffset.Now)
+                    return Api.Fail("邀请码无效或已过期", 404);
+                if (store.MembershipOf(c.User.Id, org.Id) != null) return Api.Fail("您已是该组织成员", 409);
+                var m = new Membership { Id = (int)store.NextId(), OrgId = org.Id, UserId = c.User.Id, Role = list[i].Role };
+                store.Members.Add(m);
+                var before = list[i];
+                list[i] = before with { Status = "accepted", AcceptedAt = DateTimeOffset.Now };
+                store.Log(c with { Org = org, Role = m.Role }, http, "invitation.accept", "invitation", before.Id, before, list[i]);
+                return Api.Ok(new InvitationAcceptResult(org.Id, m.Role));
+            }
+        });
+
         org.MapGet("/organizations/members", (HttpContext http, Store store) =>
         {
             var c = http.Caller();

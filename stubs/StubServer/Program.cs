@@ -18,7 +18,7 @@ var authed = api.MapGroup("").AddEndpointFilter(Api.RequireCaller(needOrg: false
 var org = api.MapGroup("").AddEndpointFilter(Api.RequireCaller(needOrg: true));
 
 AuthEndpoints.Map(api, authed);
-OrgEndpoints.Map(org);
+OrgEndpoints.Map(org, authed);
 LogsEndpoints.Map(org);
 PartsEndpoints.Map(org);
 InventoryEndpoints.Map(org);
