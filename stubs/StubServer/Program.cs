@@ -21,6 +21,8 @@ AuthEndpoints.Map(api, authed);
 OrgEndpoints.Map(org);
 PartsEndpoints.Map(org);
 InventoryEndpoints.Map(org);
+SupplierEndpoints.Map(org);
+StocktakingEndpoints.Map(org);
 
 app.Run();
 

@@ -5,6 +5,27 @@ public static class UiDriver
 {
     public static DialogResult ShowDialog(Form form, Func<Task> script)
     {
+        // Mono's WindowsFormsSynchronizationContext posts to the thread that first used it, but xunit runs
+        // each test on some pool thread: awaits here resume through a control of this thread instead (kept
+        // undisposed, so a late continuation still has somewhere to go).
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        var marshal = new Control();
+        marshal.CreateControl();
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new ThreadContext(marshal));
+        try { return ShowDialogHere(form, script); }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+    }
+
+    private sealed class ThreadContext(Control marshal) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => marshal.BeginInvoke(d, state);
+        public override void Send(SendOrPostCallback d, object? state) => marshal.Invoke(d, state);
+        public override SynchronizationContext CreateCopy() => this;
+    }
+
+    private static DialogResult ShowDialogHere(Form form, Func<Task> script)
+    {
         Task? run = null;
         var start = new System.Windows.Forms.Timer { Interval = 50 };
         start.Tick += (_, _) =>
