@@ -24,6 +24,8 @@ PartsEndpoints.Map(org);
 InventoryEndpoints.Map(org);
 DictEndpoints.Map(org);
 BomEndpoints.Map(org);
+SupplierEndpoints.Map(org);
+StocktakingEndpoints.Map(org);
 FeedbackEndpoints.Map(authed);
 ReleaseEndpoints.Map(api, authed, app.Configuration);
 
