@@ -23,6 +23,7 @@ for _ in $(seq 1 60); do
   curl -s -o /dev/null "$url/" && break
   sleep 0.5
 done
+kill -0 $stub 2>/dev/null || { echo "the stub server did not start (is $url in use?)" >&2; exit 1; }
 
 # HOME too: Mono keeps its file dialog's last folder in ~/.mono, and its thumbnail thread crashes
 # the process when a dialog closes over a folder of images.
