@@ -6,6 +6,7 @@ cd "$(dirname "$0")/.."
 
 dotnet build stubs/StubServer/StubServer.csproj -nologo -v q
 dotnet build tests/BOMInventoryClient.Tests/BOMInventoryClient.Tests.csproj -nologo -v q
+dotnet build stubs/BOMUpdater/BOMUpdater.csproj -nologo -v q
 
 out=tests/BOMInventoryClient.Tests/bin/Debug/net48
 # ApiClient__BaseUrl in the environment overrides the address for the tests and the server.

@@ -1,11 +1,10 @@
 using BOMInventoryClient.Cache;
-using BOMInventoryClient.Forms;
 using BOMInventoryClient.Http;
 using BOMInventoryClient.Services;
 using BOMInventoryClient.Session;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Refit;
+using System.Reflection;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -28,29 +27,9 @@ public static class TestClient
     public static ServiceProvider Build()
     {
         var services = new ServiceCollection();
-        services.AddSingleton(Config);
-        services.AddSingleton<UserSession>();
-        services.AddSingleton<LocalCache>();
-        var refitSettings = new RefitSettings
-        {
-            ContentSerializer = new SystemTextJsonContentSerializer(new System.Text.Json.JsonSerializerOptions
-            {
-                PropertyNameCaseInsensitive = true,
-                PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.SnakeCaseLower,
-                DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
-            })
-        };
-        services.AddRefitClient<IApiService>(refitSettings)
-            .ConfigureHttpClient(c => c.BaseAddress = new Uri(ApiBaseUrl))
-            .AddHttpMessageHandler<AuthenticatedHttpClientHandler>();
-        services.AddTransient<AuthenticatedHttpClientHandler>();
-        services.AddHttpClient("api", c => c.BaseAddress = new Uri(ApiBaseUrl))
-            .AddHttpMessageHandler<AuthenticatedHttpClientHandler>();
-        services.AddSingleton<ApiClient>(sp => new ApiClient(
-            sp.GetRequiredService<IApiService>(),
-            sp.GetRequiredService<IHttpClientFactory>().CreateClient("api")));
-        services.AddSingleton<LoginForm>();
-        services.AddSingleton<RegisterForm>();
+        typeof(UiSettings).Assembly.GetType("BOMInventoryClient.Program")!
+            .GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object[] { services, Config });
         return services.BuildServiceProvider();
     }
 

@@ -18,18 +18,37 @@ public static class UiDriver
     private static Control StartUiThread()
     {
         Control? marshal = null;
+        Exception? failed = null;
         var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            marshal = new Control();
-            _ = marshal.Handle;
+            try
+            {
+                marshal = new Control();
+                _ = marshal.Handle;
+                Application.ThreadException += (_, e) => OnUiException(e.Exception);
+            }
+            catch (Exception ex) { failed = ex; }
             ready.Set();
-            Application.Run();
+            // A main window run inside (as the program runs it) ends with a quit message: pump on.
+            while (failed == null) Application.Run();
         }) { IsBackground = true, Name = "UI" };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         ready.Wait();
-        return marshal!;
+        return failed == null ? marshal! : throw new InvalidOperationException("no UI thread (is there a display?)", failed);
+    }
+
+    private static readonly List<Exception> UiErrors = new();
+
+    /// <summary>
+    /// An exception the UI thread did not handle fails the test that runs; Mono's own Windows Forms
+    /// sometimes throws inside a paint (no frame of this program): that is reported, not failed.
+    /// </summary>
+    private static void OnUiException(Exception ex)
+    {
+        if (ex.StackTrace?.Contains("BOMInventoryClient") == true) UiErrors.Add(ex);
+        else Console.Error.WriteLine("Mono Windows Forms: " + ex.Message);
     }
 
     /// <summary>Runs the work on the UI thread (e.g. to build a window that starts timers) and rethrows its failure here.</summary>
@@ -47,17 +66,23 @@ public static class UiDriver
         return result;
     }
 
-    public static DialogResult ShowDialog(Form form, Func<Task> script) => OnUi(() =>
+    public static DialogResult ShowDialog(Form form, Func<Task> script) => Run(form.ShowDialog, script);
+
+    /// <summary>
+    /// Runs the blocking UI work (a modal window, or the program's Main) on the UI thread with the
+    /// script started inside its message loop; when the script ends, every window still open closes.
+    /// </summary>
+    public static T Run<T>(Func<T> blocking, Func<Task> script) => OnUi(() =>
     {
         Task? run = null;
         var start = new System.Windows.Forms.Timer { Interval = 50 };
         start.Tick += (_, _) =>
         {
             start.Stop();
-            run = RunAsync(form, script);
+            run = RunAsync(script);
         };
         start.Start();
-        var result = form.ShowDialog();
+        var result = blocking();
         start.Dispose();
         // The script may still be awaiting when the window closes: let it finish here.
         while (run is { IsCompleted: false })
@@ -66,17 +91,22 @@ public static class UiDriver
             Thread.Sleep(10);
         }
         run?.GetAwaiter().GetResult();
+        if (UiErrors.Count > 0)
+        {
+            var error = UiErrors[0];
+            UiErrors.Clear();
+            ExceptionDispatchInfo.Capture(error).Throw();
+        }
         return result;
     });
 
-    private static async Task RunAsync(Form form, Func<Task> script)
+    private static async Task RunAsync(Func<Task> script)
     {
         try { await script(); }
         finally
         {
-            foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f != form).Reverse().ToList())
+            foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f.Visible).Reverse().ToList())
                 open.Close();
-            if (form.Visible) form.Close();
         }
     }
 
@@ -143,11 +173,4 @@ public static class UiDriver
 
     /// <summary>The topmost visible window of that type.</summary>
     public static T? OpenForm<T>() where T : Form => Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible);
-
-    public static void Screenshot(Form form, string path)
-    {
-        using var bmp = new System.Drawing.Bitmap(form.Width, form.Height);
-        form.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, form.Width, form.Height));
-        bmp.Save(path);
-    }
 }
