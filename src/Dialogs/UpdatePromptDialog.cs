@@ -17,6 +17,7 @@ public sealed class UpdatePromptDialog : Form
     public UpdatePromptDialog(string version, string? releaseNotes, bool isMandatory)
     {
         LoginForm.StyleDialog(this, "发现新版本", new Size(480, 360));
+        StartPosition = FormStartPosition.CenterScreen;
         ControlBox = !isMandatory;
         var body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(24, 20, 24, 16), BackColor = UiTheme.BgCard };
         LoginForm.AddHeading(body, $"发现新版本 v{version}", isMandatory ? "此版本为强制更新，更新后才能继续使用" : "建议立即更新以获得最新功能与修复");
@@ -47,6 +48,7 @@ public sealed class UpdatePromptDialog : Form
             CancelButton = later;
         }
         Controls.Add(body);
+        ActiveControl = update;
     }
 
     private void Close(UpdateChoice choice)

@@ -27,38 +27,38 @@ public sealed class AccountSettingsDialog : Form
     {
         _api = api;
         _session = session;
-        LoginForm.StyleDialog(this, "账户设置", new Size(560, 600));
+        LoginForm.StyleDialog(this, "账户设置", new Size(600, 560));
 
         var body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(32, 24, 32, 16), BackColor = UiTheme.BgCard };
         LoginForm.AddHeading(body, "账户设置", $"登录账号：{session.Username}");
 
         _nameBox = LoginForm.AddLineField(body, "显示名称", "其他成员看到的名字", 84);
         _nameBox.Text = session.DisplayName ?? "";
-        AddAction(body, "保存名称", 106, SaveNameAsync);
+        AddAction(body, "保存名称", 84, SaveNameAsync);
 
         _oldPwdBox = LoginForm.AddLineField(body, "原密码", "当前密码", 164);
         _newPwdBox = LoginForm.AddLineField(body, "新密码", "至少 6 位", 224);
         _confirmPwdBox = LoginForm.AddLineField(body, "确认新密码", "再次输入新密码", 284);
         foreach (var tb in new[] { _oldPwdBox, _newPwdBox, _confirmPwdBox }) tb.UseSystemPasswordChar = true;
-        AddAction(body, "修改密码", 306, ChangePasswordAsync);
+        AddAction(body, "修改密码", 284, ChangePasswordAsync);
 
         _orgBox = LoginForm.AddLineField(body, "当前组织名称", "组织名称", 364);
         _orgBox.Text = session.CurrentOrgName ?? "";
         // 与组织成员页一致：只有所有者和管理员可以改组织名称。
         var canRename = session.CurrentOrgRole is "owner" or "admin";
         _orgBox.ReadOnly = !canRename;
-        AddAction(body, "重命名组织", 386, RenameOrgAsync).Enabled = canRename;
+        AddAction(body, "重命名组织", 364, RenameOrgAsync).Enabled = canRename;
 
-        var close = new SecondaryButton { Text = "关闭", DialogResult = DialogResult.Cancel, Location = new Point(432, 540), Size = new Size(96, 34) };
+        var close = new SecondaryButton { Text = "关闭", DialogResult = DialogResult.Cancel, Location = new Point(472, 500), Size = new Size(96, 34) };
         body.Controls.Add(close);
         CancelButton = close;
         Controls.Add(body);
     }
 
-    /// <summary>字段右侧的操作按钮；执行期间禁用，避免重复提交。</summary>
+    /// <summary>字段右侧的操作按钮（与输入框同一行）；执行期间禁用，避免重复提交。</summary>
     private Button AddAction(Control body, string text, int y, Func<Task> action)
     {
-        var btn = new PrimaryButton { Text = text, Location = new Point(body.Padding.Left + 408 - 100, y - 30), Size = new Size(100, 28) };
+        var btn = new PrimaryButton { Text = text, Location = new Point(body.Padding.Left + 420, y + 22), Size = new Size(104, 32) };
         btn.Click += async (_, _) =>
         {
             btn.Enabled = false;
@@ -67,7 +67,6 @@ public sealed class AccountSettingsDialog : Form
             finally { btn.Enabled = true; }
         };
         body.Controls.Add(btn);
-        btn.BringToFront();
         return btn;
     }
 

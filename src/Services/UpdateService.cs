@@ -192,7 +192,7 @@ public static class UpdateService
     private static void PromptAndLaunchUpdater(ReleaseInfo info)
     {
         // 启动期检查在线程池上运行：提示框切回主窗口的 UI 线程显示。
-        var ui = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.IsHandleCreated);
+        var ui = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.IsHandleCreated && !f.IsDisposed);
         if (ui is { InvokeRequired: true })
         {
             ui.Invoke(new Action(() => PromptAndLaunchUpdater(info)));

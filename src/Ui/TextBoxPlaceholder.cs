@@ -19,10 +19,13 @@ public static class TextBoxPlaceholder
             {
                 if (!Hints.TryGetValue(box, out var hint))
                 {
-                    hint = new HintLabel { Dock = DockStyle.Fill, ForeColor = UiTheme.TextSecondary, Cursor = Cursors.IBeam };
+                    hint = new HintLabel { Box = box, ForeColor = UiTheme.TextSecondary, Cursor = Cursors.IBeam };
                     Hints.Add(box, hint);
                     void Sync()
                     {
+                        // Inside the border, which Mono counts as part of the client area.
+                        var inset = box.BorderStyle == BorderStyle.None ? 0 : 2;
+                        hint.SetBounds(inset, inset, box.ClientSize.Width - 2 * inset, box.ClientSize.Height - 2 * inset);
                         hint.Font = box.Font;
                         hint.BackColor = box.BackColor;
                         hint.Visible = box.TextLength == 0 && !box.Focused;
@@ -33,6 +36,7 @@ public static class TextBoxPlaceholder
                     box.LostFocus += (_, _) => Sync();
                     box.FontChanged += (_, _) => Sync();
                     box.BackColorChanged += (_, _) => Sync();
+                    box.Resize += (_, _) => Sync();
                     box.Controls.Add(hint);
                     Sync();
                 }
@@ -41,11 +45,17 @@ public static class TextBoxPlaceholder
         }
     }
 
-    /// <summary>Draws the hint on one line, vertically centred, even where the box is shorter than a line.</summary>
+    /// <summary>
+    /// Draws the hint where the box's text starts: one line, vertically centred, even where the box is
+    /// shorter than a line; at the top of a multiline box.
+    /// </summary>
     private sealed class HintLabel : Label
     {
+        public TextBox Box { get; init; } = null!;
+
         protected override void OnPaint(PaintEventArgs e) =>
             TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, ForeColor,
-                TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
+                (Box.Multiline ? TextFormatFlags.WordBreak : TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter)
+                | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
     }
 }

@@ -128,8 +128,7 @@ public class MainWindowTests
                 Post(main, Menu(main, text).PerformClick);
                 await UiDriver.Until(() => opened() != null);
                 var dlg = opened()!;
-                dlg.Close();
-                await UiDriver.Until(() => !dlg.Visible);
+                await UiDriver.Close(dlg);
             }
             Post(main, Menu(main, "检查更新").PerformClick);
             Assert.StartsWith("当前已是最新版本", await UiDriver.AnswerMessageBox());

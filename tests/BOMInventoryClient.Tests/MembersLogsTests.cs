@@ -11,14 +11,14 @@ namespace BOMInventoryClient.Tests;
 public class MembersLogsTests
 {
     /// <summary>A fresh owner of a fresh organisation.</summary>
-    private static (ServiceProvider Sp, TokenDto Owner) Owner()
+    private static (TestServices Sp, TokenDto Owner) Owner()
     {
         var sp = TestClient.Build();
         return (sp, Task.Run(() => TestClient.RegisterAndSignInAsync(sp)).GetAwaiter().GetResult());
     }
 
     /// <summary>A second registered user whose session is in the owner's organisation (added there with that role unless null).</summary>
-    private static (ServiceProvider Sp, TokenDto User) Joined(ServiceProvider owner, string? role)
+    private static (TestServices Sp, TokenDto User) Joined(TestServices owner, string? role)
     {
         var sp = TestClient.Build();
         var user = Task.Run(async () =>
@@ -32,9 +32,9 @@ public class MembersLogsTests
         return (sp, user);
     }
 
-    private static IApiService Api(ServiceProvider sp) => sp.GetRequiredService<IApiService>();
+    private static IApiService Api(TestServices sp) => sp.GetRequiredService<IApiService>();
 
-    private static OrganizationMembersPage MembersPage(ServiceProvider sp) =>
+    private static OrganizationMembersPage MembersPage(TestServices sp) =>
         new(sp.GetRequiredService<ApiClient>(), sp.GetRequiredService<UserSession>());
 
     private static DataGridView Grid(Control page, int index = 0) => UiDriver.All(page).OfType<DataGridView>().ElementAt(index);
@@ -129,7 +129,7 @@ public class MembersLogsTests
                 UiDriver.Find<TextBox>(add, "账号").Text = account;
                 UiDriver.Click((Button)add.AcceptButton);
                 Assert.Equal(error, await UiDriver.AnswerMessageBox());
-                if (add.Visible) add.Close();
+                if (add.Visible) await UiDriver.Close(add);
             }
         });
     }
@@ -239,17 +239,15 @@ public class MembersLogsTests
             Assert.Contains("有效期至：" + DateTime.Now.AddDays(7).ToString("yyyy-MM-dd"), info);
             Assert.Contains("邀请邮件未发送", info);
             UiDriver.Click(UiDriver.Button(created, "复制邀请码"));
+            // Reading Mono's X clipboard back from this process can block: the message is the check.
             Assert.Equal("邀请码已复制到剪贴板", await UiDriver.AnswerMessageBox());
-            Assert.Equal(token, Clipboard.GetText());
-            Clipboard.Clear();
             UiDriver.Button(created, "关闭").PerformClick();
 
             var grid = Grid(page, 1);
             await UiDriver.Until(() => Cell(grid, email, "状态") == "待接受");
             Select(grid, "邮箱", email);
             UiDriver.Click(UiDriver.Button(page, "复制邀请码"));
-            await UiDriver.AnswerMessageBox();
-            Assert.Equal(token, Clipboard.GetText());
+            Assert.Equal("邀请码已复制到剪贴板", await UiDriver.AnswerMessageBox());
             Assert.Equal("该邮箱已有待接受的邀请", await ThrowsStatus(409, () => Api(sp).CreateInvitationAsync(new InvitationCreateRequest(email, "engineer"))));
 
             UiDriver.Click(UiDriver.Button(page, "撤销邀请"));

@@ -10,7 +10,7 @@ namespace BOMInventoryClient.Tests;
 
 public class PartsBomTests
 {
-    private readonly ServiceProvider _sp = TestClient.Build();
+    private readonly TestServices _sp = TestClient.Build();
     private readonly ApiClient _api;
     private readonly UserSession _session;
 
@@ -240,8 +240,7 @@ public class PartsBomTests
             var editor = UiDriver.OpenForm<BomEditorDialog>()!;
             await UiDriver.Until(() => editor.Text.StartsWith("BOM · "));
             await script(editor, Grid(editor));
-            editor.Close();
-            await UiDriver.Until(() => !editor.Visible);
+            await UiDriver.Close(editor);
         });
     }
 
@@ -269,7 +268,7 @@ public class PartsBomTests
             await UiDriver.Until(() => items.Rows.Count == 1);
             await FillItem(editor, "添加物料", "添加物料", "C-100N", "1", "r2");
             Assert.Equal("添加失败：位号重复：R2", await UiDriver.AnswerMessageBox());
-            (await Window("添加物料")).Close();
+            await UiDriver.Close(await Window("添加物料"));
 
             Select(items, "内部编码", "R-10K");
             await FillItem(editor, "编辑物料", "编辑物料", "C-100N", "3", "C1,C2,C3");
@@ -425,9 +424,9 @@ public class PartsBomTests
             await UiDriver.Until(() => grid.Rows.Count == 1);
             UiDriver.Click(UiDriver.Button(page, "打印清单"));
             var preview = await Window("打印预览 - BOM 清单 - 主控板");
-            // Mono says "No printers are installed" over the preview (no CUPS printer here).
-            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f != preview && f.GetType().Name == "MessageBoxForm").ToList()) f.Close();
-            preview.Close();
+            // With no printer (no CUPS queue here) Mono says "No printers are installed" over the preview.
+            if (!new System.Drawing.Printing.PrinterSettings().IsValid) await UiDriver.AnswerMessageBox();
+            await UiDriver.Close(preview);
 
             UiDriver.Click(UiDriver.Button(page, "导出清单"));
             await UiDriver.AnswerFileDialog(path);

@@ -17,7 +17,7 @@ public class StartTests
         using var sp = TestClient.Build();
         var token = await TestClient.RegisterAndSignInAsync(sp);
         var session = sp.GetRequiredService<UserSession>();
-        using var dlg = new AccountSettingsDialog(sp.GetRequiredService<ApiClient>(), session);
+        var dlg = new AccountSettingsDialog(sp.GetRequiredService<ApiClient>(), session);
 
         UiDriver.ShowDialog(dlg, async () =>
         {
@@ -57,7 +57,7 @@ public class StartTests
         var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
         var file = Path.Combine(dir, "feedback-log.txt");
         File.WriteAllText(file, "log");
-        using var dlg = new FeedbackDialog(sp.GetRequiredService<ApiClient>());
+        var dlg = new FeedbackDialog(sp.GetRequiredService<ApiClient>());
 
         UiDriver.ShowDialog(dlg, async () =>
         {
@@ -83,7 +83,7 @@ public class StartTests
         using var sp = TestClient.Build();
         await TestClient.RegisterAndSignInAsync(sp);
         var api = sp.GetRequiredService<IApiService>();
-        using var dlg = new DictManageDialog(sp.GetRequiredService<ApiClient>());
+        var dlg = new DictManageDialog(sp.GetRequiredService<ApiClient>());
         var grid = UiDriver.All(dlg).OfType<DataGridView>().Single();
 
         async Task AddItem(string code, string name)
@@ -147,7 +147,7 @@ public class StartTests
         try
         {
             var newer = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["ApiClient:BaseUrl"] = url }).Build();
-            using var host = new Form();
+            var host = new Form();
             UiDriver.ShowDialog(host, async () =>
             {
                 await UpdateService.CheckAndUpdateAsync(TestClient.Config, "bom-inventory-client");

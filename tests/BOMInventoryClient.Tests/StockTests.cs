@@ -11,9 +11,9 @@ namespace BOMInventoryClient.Tests;
 /// <summary>The stock pages (inbound, outbound, transfer, inventory query, locations) against the stub server.</summary>
 public class StockTests
 {
-    private sealed class Ctx(ServiceProvider sp, WarehouseDto[] whs, PartDto[] parts) : IDisposable
+    private sealed class Ctx(TestServices sp, WarehouseDto[] whs, PartDto[] parts) : IDisposable
     {
-        public ServiceProvider Sp => sp;
+        public TestServices Sp => sp;
         public WarehouseDto[] Whs => whs;
         public PartDto[] Parts => parts;
         public IApiService Api => Sp.GetRequiredService<IApiService>();

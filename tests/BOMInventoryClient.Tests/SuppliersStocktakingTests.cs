@@ -10,7 +10,7 @@ namespace BOMInventoryClient.Tests;
 /// <summary>Warehouses, suppliers, supplier codes and stocktaking, each page hosted as the manage menu hosts it.</summary>
 public class SuppliersStocktakingTests
 {
-    private static ServiceProvider SignIn(out ApiClient api, out UserSession session)
+    private static TestServices SignIn(out ApiClient api, out UserSession session)
     {
         var sp = TestClient.Build();
         TestClient.RegisterAndSignInAsync(sp).GetAwaiter().GetResult();
@@ -206,7 +206,7 @@ public class SuppliersStocktakingTests
                 else
                 {
                     Assert.Contains(refused, await UiDriver.AnswerMessageBox());
-                    dlg.Close();
+                    await UiDriver.Close(dlg);
                 }
             }
             await Add(0, "", "C100", "请选择供应商和器件");

@@ -24,19 +24,19 @@ public static class TestClient
 
     public static string ApiBaseUrl => ApiBase.Resolve(Config["ApiClient:BaseUrl"]);
 
-    public static ServiceProvider Build()
+    public static TestServices Build()
     {
         var services = new ServiceCollection();
         typeof(UiSettings).Assembly.GetType("BOMInventoryClient.Program")!
             .GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, new object[] { services, Config });
-        return services.BuildServiceProvider();
+        return new TestServices(services.BuildServiceProvider());
     }
 
     public static string NewEmail() => $"u{Guid.NewGuid():N}@test.local";
 
     /// <summary>Registers a new account and fills the session with it, as the login window does.</summary>
-    public static async Task<TokenDto> RegisterAndSignInAsync(ServiceProvider sp, string? email = null, string password = "secret123")
+    public static async Task<TokenDto> RegisterAndSignInAsync(TestServices sp, string? email = null, string password = "secret123")
     {
         var api = sp.GetRequiredService<IApiService>();
         var r = await api.RegisterAsync(new RegisterRequest(email ?? NewEmail(), password, "测试用户"));
@@ -58,4 +58,15 @@ public static class TestClient
         var exp = DateTimeOffset.UtcNow.AddMinutes(-5).ToUnixTimeSeconds();
         return B64("{\"alg\":\"HS256\",\"typ\":\"JWT\"}") + "." + B64($"{{\"sub\":\"0\",\"org_id\":{orgId},\"exp\":{exp}}}") + ".x";
     }
+}
+
+/// <summary>
+/// The program's services, disposed on the UI thread: their windows hold timers and buffers that
+/// Mono's Windows Forms stops and frees on the disposing thread while the UI thread uses them.
+/// </summary>
+public sealed class TestServices(ServiceProvider inner) : IServiceProvider, IDisposable
+{
+    public object? GetService(Type serviceType) => inner.GetService(serviceType);
+
+    public void Dispose() => UiDriver.OnUi(() => { inner.Dispose(); return true; });
 }

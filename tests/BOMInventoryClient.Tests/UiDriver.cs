@@ -75,15 +75,13 @@ public static class UiDriver
     public static T Run<T>(Func<T> blocking, Func<Task> script) => OnUi(() =>
     {
         Task? run = null;
-        var start = new System.Windows.Forms.Timer { Interval = 50 };
-        start.Tick += (_, _) =>
-        {
-            start.Stop();
-            run = RunAsync(script);
-        };
-        start.Start();
+        // Ticks on after the script starts: a modal loop told to end under a nested one ends only
+        // at its next message, and under Xvfb an idle loop gets none.
+        var tick = new System.Windows.Forms.Timer { Interval = 50 };
+        tick.Tick += (_, _) => run ??= RunAsync(script);
+        tick.Start();
         var result = blocking();
-        start.Dispose();
+        tick.Dispose();
         // The script may still be awaiting when the window closes: let it finish here.
         while (run is { IsCompleted: false })
         {
@@ -105,9 +103,20 @@ public static class UiDriver
         try { await script(); }
         finally
         {
+            // Topmost first, each gone before the next: nested modal loops end from the inside out.
             foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f.Visible).Reverse().ToList())
+            {
                 open.Close();
+                for (var i = 0; i < 100 && open.Visible; i++) await Task.Delay(50);
+            }
         }
+    }
+
+    /// <summary>Closes a window and waits until it is gone, so the next look-up cannot find it again.</summary>
+    public static async Task Close(Form form)
+    {
+        form.Close();
+        await Until(() => !form.Visible);
     }
 
     public static async Task Until(Func<bool> condition, int timeoutMs = 15000)
@@ -121,13 +130,13 @@ public static class UiDriver
     }
 
     /// <summary>Hosts a page in a window the way MainForm's manage menu does, and drives it.</summary>
-    public static void ShowPage(UserControl page, Func<Task> script)
+    public static void ShowPage(UserControl page, Func<Task> script) => OnUi(() =>
     {
         using var form = new Form { Text = page.GetType().Name, Width = 1100, Height = 720 };
         page.Dock = DockStyle.Fill;
         form.Controls.Add(page);
-        ShowDialog(form, script);
-    }
+        return ShowDialog(form, script);
+    });
 
     /// <summary>Clicks from a posted message, so a modal window the click opens does not block the script.</summary>
     public static void Click(Button button) => button.BeginInvoke(new Action(button.PerformClick));
