@@ -80,8 +80,12 @@ public static class UiDriver
         var tick = new System.Windows.Forms.Timer { Interval = 50 };
         tick.Tick += (_, _) => run ??= RunAsync(script);
         tick.Start();
+        var context = SynchronizationContext.Current;
         var result = blocking();
         tick.Dispose();
+        // Mono swaps the Windows Forms context for a thread-pool one when the program's own
+        // Application.Run ends; every later await would then touch windows from pool threads.
+        SynchronizationContext.SetSynchronizationContext(context);
         // The script may still be awaiting when the window closes: let it finish here.
         while (run is { IsCompleted: false })
         {
@@ -89,6 +93,10 @@ public static class UiDriver
             Thread.Sleep(10);
         }
         run?.GetAwaiter().GetResult();
+        // Windows left behind are finalized now, while no script enumerates the open windows:
+        // Mono's finalizer removes them from that list on its own thread.
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
         if (UiErrors.Count > 0)
         {
             var error = UiErrors[0];
