@@ -148,7 +148,7 @@ public sealed class DictManageDialog : Form
         foreach (var t in targets) combo.Items.Add($"{t.Code} · {t.Name}");
         combo.SelectedIndex = 0;
         pick.Controls.Add(layout);
-        PartEditDialog.AddButtons(pick, "合并").DialogResult = DialogResult.OK;
+        DialogFrame.WithCancel(pick, new PrimaryButton { Text = "合并", DialogResult = DialogResult.OK });
         if (pick.ShowDialog(this) != DialogResult.OK) return;
         var target = targets[combo.SelectedIndex];
         var r = await _api.Api.MergeDictsAsync(DictType, new DictMergeRequest(source.Code, target.Code));
@@ -193,14 +193,12 @@ public sealed class DictManageDialog : Form
                 PartEditDialog.AddField(layout, 0, 6, "状态", _active);
             }
             Controls.Add(layout);
-            var save = PartEditDialog.AddButtons(this, "保存");
-            save.Click += (_, _) =>
+            DialogFrame.OkCancel(this, new PrimaryButton { Text = "保存" }, () =>
             {
-                if (Code.Length == 0 || ItemName.Length == 0)
-                    MessageBox.Show(this, "编码和名称必填", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                else
-                    DialogResult = DialogResult.OK;
-            };
+                if (Code.Length > 0 && ItemName.Length > 0) return true;
+                MessageBox.Show(this, "编码和名称必填", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return false;
+            });
         }
     }
 }

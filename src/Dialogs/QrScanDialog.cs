@@ -36,15 +36,12 @@ public sealed class QrScanDialog : Form
             Font = UiTheme.FontSmall, ForeColor = UiTheme.TextSecondary, BackColor = UiTheme.BgCard, Dock = DockStyle.Top
         };
 
-        var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 56 };
         var closeBtn = new SecondaryButton { Text = "关闭", Size = new Size(100, 34), DialogResult = DialogResult.Cancel };
-        btnPanel.Controls.Add(closeBtn);
-        btnPanel.Resize += (_, _) => closeBtn.Location = new Point(btnPanel.Width - 24 - closeBtn.Width, 11);
 
         Controls.Add(urlBox);
         Controls.Add(hintLabel);
         Controls.Add(picture);
-        Controls.Add(btnPanel);
+        DialogFrame.Add(this, closeBtn);
         CancelButton = closeBtn;
     }
 }

@@ -54,20 +54,7 @@ public sealed class StockImportModeDialog : Form
         layout.Controls.Add(addRadio, 0, 3);
         layout.Controls.Add(_overwriteRadio, 0, 4);
 
-        var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = UiTheme.BgApp };
-        var cancelBtn = new SecondaryButton { Text = "取消", Size = new Size(100, 34), DialogResult = DialogResult.Cancel };
-        var okBtn = new PrimaryButton { Text = "开始导入", Size = new Size(100, 34), DialogResult = DialogResult.OK };
-        btnPanel.Controls.Add(okBtn);
-        btnPanel.Controls.Add(cancelBtn);
-        btnPanel.Resize += (_, _) =>
-        {
-            okBtn.Location = new Point(btnPanel.Width - 24 - okBtn.Width, 11);
-            cancelBtn.Location = new Point(btnPanel.Width - 24 - okBtn.Width - 8 - cancelBtn.Width, 11);
-        };
-
         Controls.Add(layout);
-        Controls.Add(btnPanel);
-        AcceptButton = okBtn;
-        CancelButton = cancelBtn;
+        DialogFrame.WithCancel(this, new PrimaryButton { Text = "开始导入", DialogResult = DialogResult.OK });
     }
 }

@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
+using BOMInventoryClient.Dialogs;
 using BOMInventoryClient.Services;
 using BOMInventoryClient.Ui;
 
@@ -37,7 +38,7 @@ public class BomCreateDialog : Form
         if (!forImport) _descBox = PartEditDialog.AddField(layout, 0, 8, "描述", UiTheme.MakeLineInput("可留空"));
         Controls.Add(layout);
 
-        _saveBtn = PartEditDialog.AddButtons(this, forImport ? "下一步" : "创建");
+        _saveBtn = DialogFrame.WithCancel(this, new PrimaryButton { Text = forImport ? "下一步" : "创建" });
         _saveBtn.Click += async (_, _) =>
         {
             if (BomProductName.Length == 0)
@@ -45,7 +46,18 @@ public class BomCreateDialog : Form
                 MessageBox.Show("产品名称必填", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            if (forImport || await CreateAsync()) DialogResult = DialogResult.OK;
+            if (forImport)
+            {
+                DialogResult = DialogResult.OK;
+                return;
+            }
+            await DialogFrame.SaveAsync(this, _saveBtn, () => _api.Api.CreateBomAsync(new
+            {
+                ProductName = BomProductName,
+                ProductPn = BomProductPn,
+                CategoryCode = BomCategoryCode,
+                Description = string.IsNullOrWhiteSpace(_descBox!.Text) ? null : _descBox.Text.Trim()
+            }));
         };
         Load += async (_, _) =>
         {
@@ -57,33 +69,5 @@ public class BomCreateDialog : Form
             }
             catch { }
         };
-    }
-
-    private async Task<bool> CreateAsync()
-    {
-        try
-        {
-            _saveBtn.Enabled = false;
-            _saveBtn.Text = "创建中...";
-            var resp = await _api.Api.CreateBomAsync(new
-            {
-                ProductName = BomProductName,
-                ProductPn = BomProductPn,
-                CategoryCode = BomCategoryCode,
-                Description = string.IsNullOrWhiteSpace(_descBox!.Text) ? null : _descBox.Text.Trim()
-            });
-            if (resp.Code == 0 && resp.Data != null) return true;
-            MessageBox.Show(resp.Msg, "创建失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
-        }
-        catch (Exception ex)
-        {
-            MessageBox.Show("创建失败：" + ApiErrors.Friendly(ex), "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
-        }
-        finally
-        {
-            _saveBtn.Enabled = true;
-            _saveBtn.Text = "创建";
-        }
-        return false;
     }
 }

@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
+using BOMInventoryClient.Dialogs;
 using BOMInventoryClient.Documents;
 using BOMInventoryClient.Services;
 using BOMInventoryClient.Session;
@@ -397,7 +398,7 @@ public sealed class BomEditorDialog : Form
                 _remarkBox.Text = item.Remark;
             }
             Controls.Add(layout);
-            _saveBtn = PartEditDialog.AddButtons(this, "保存");
+            _saveBtn = DialogFrame.WithCancel(this, new PrimaryButton { Text = "保存" });
             _saveBtn.Click += async (_, _) => await OnSaveAsync();
             Load += async (_, _) => await LoadPartsAsync();
         }

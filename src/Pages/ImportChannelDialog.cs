@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
+using BOMInventoryClient.Dialogs;
 using BOMInventoryClient.Ui;
 
 namespace BOMInventoryClient.Pages;
@@ -29,15 +30,11 @@ public sealed class ImportChannelDialog : Form
         }, 0, 3);
         Controls.Add(layout);
 
-        var nextBtn = PartEditDialog.AddButtons(this, "下一步");
-        nextBtn.Click += (_, _) =>
+        DialogFrame.OkCancel(this, new PrimaryButton { Text = "下一步" }, () =>
         {
-            if (Supplier.Length == 0)
-            {
-                MessageBox.Show("请选择或输入导入渠道", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
-            }
-            DialogResult = DialogResult.OK;
-        };
+            if (Supplier.Length > 0) return true;
+            MessageBox.Show("请选择或输入导入渠道", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return false;
+        });
     }
 }

@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
+using BOMInventoryClient.Dialogs;
 using BOMInventoryClient.Services;
 using BOMInventoryClient.Ui;
 
@@ -51,7 +52,7 @@ public sealed class PartEditDialog : Form
         _typeCombo.SelectedIndex = 0;
 
         Controls.Add(layout);
-        _saveBtn = AddButtons(this, isEdit ? "保存" : "创建");
+        _saveBtn = DialogFrame.WithCancel(this, new PrimaryButton { Text = isEdit ? "保存" : "创建" });
         _saveBtn.Click += OnSave;
         Load += async (_, _) => await LoadOptionsAsync();
 
@@ -128,29 +129,6 @@ public sealed class PartEditDialog : Form
         layout.Controls.Add(lbl, col, row - 1);
         layout.Controls.Add(wrap, col, row);
         return input;
-    }
-
-    /// <summary>底部「取消 / 保存」按钮栏，须在内容之后加入；Enter 保存，Esc 取消。</summary>
-    internal static PrimaryButton AddButtons(Form form, string saveText)
-    {
-        var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = UiTheme.BgApp };
-        var cancelBtn = new SecondaryButton
-        {
-            Text = "取消", Size = new Size(100, 34),
-            Anchor = AnchorStyles.Right, DialogResult = DialogResult.Cancel
-        };
-        var saveBtn = new PrimaryButton { Text = saveText, Size = new Size(100, 34), Anchor = AnchorStyles.Right };
-        btnPanel.Controls.Add(saveBtn);
-        btnPanel.Controls.Add(cancelBtn);
-        btnPanel.Resize += (_, _) =>
-        {
-            saveBtn.Location = new Point(btnPanel.Width - 24 - saveBtn.Width, 11);
-            cancelBtn.Location = new Point(btnPanel.Width - 24 - saveBtn.Width - 8 - cancelBtn.Width, 11);
-        };
-        form.Controls.Add(btnPanel);
-        form.AcceptButton = saveBtn;
-        form.CancelButton = cancelBtn;
-        return saveBtn;
     }
 
     /// <summary>
@@ -234,35 +212,13 @@ public sealed class PartEditDialog : Form
             category = v;
         }
 
-        var actionText = _part != null ? "保存" : "创建";
-        try
-        {
-            _saveBtn.Enabled = false;
-            _saveBtn.Text = actionText + "中...";
-            static string? Opt(string text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
-            var req = new PartCreateRequest(
-                _codeBox.Text.Trim(), Opt(_pnBox.Text), Opt(_mfrCombo.Text), Opt(_packageCombo.Text), Opt(_descBox.Text),
-                Opt(_unitCombo.Text) ?? "个", safety, category, price,
-                _typeCodes[Math.Max(0, _typeCombo.SelectedIndex)]);
-            var resp = _part != null
-                ? await _api.Api.UpdatePartAsync(_part.Id, req)
-                : await _api.Api.CreatePartAsync(req);
-            if (resp.Code != 0 || resp.Data == null)
-            {
-                MessageBox.Show(resp.Msg, actionText + "失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                return;
-            }
-            DialogResult = DialogResult.OK;
-            Close();
-        }
-        catch (Exception ex)
-        {
-            MessageBox.Show(actionText + "失败：" + ApiErrors.Friendly(ex), "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
-        }
-        finally
-        {
-            _saveBtn.Enabled = true;
-            _saveBtn.Text = actionText;
-        }
+        static string? Opt(string text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
+        var req = new PartCreateRequest(
+            _codeBox.Text.Trim(), Opt(_pnBox.Text), Opt(_mfrCombo.Text), Opt(_packageCombo.Text), Opt(_descBox.Text),
+            Opt(_unitCombo.Text) ?? "个", safety, category, price,
+            _typeCodes[Math.Max(0, _typeCombo.SelectedIndex)]);
+        await DialogFrame.SaveAsync(this, _saveBtn, () => _part != null
+            ? _api.Api.UpdatePartAsync(_part.Id, req)
+            : _api.Api.CreatePartAsync(req));
     }
 }

@@ -1,3 +1,4 @@
+using BOMInventoryClient.Dialogs;
 using BOMInventoryClient.Forms;
 using BOMInventoryClient.Services;
 using BOMInventoryClient.Ui;
@@ -47,7 +48,7 @@ public sealed class SupplierCodeEditDialog : Form
         }
 
         Controls.Add(body);
-        _saveBtn = SupplierEditDialog.AddButtonBar(this, existing != null ? "保存" : "创建");
+        _saveBtn = DialogFrame.WithCancel(this, new PrimaryButton { Text = existing != null ? "保存" : "创建" });
         _saveBtn.Click += OnSave;
     }
 
@@ -78,7 +79,7 @@ public sealed class SupplierCodeEditDialog : Form
             MessageBox.Show("请填写供应商编码", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
-        await SupplierEditDialog.SaveAsync(this, _saveBtn, () => _existing != null
+        await DialogFrame.SaveAsync(this, _saveBtn, () => _existing != null
             ? _api.Api.UpdatePartSupplierCodeAsync(_existing.Id, new PartSupplierCodeUpdateRequest(code))
             : _api.Api.CreatePartSupplierCodeAsync(part!.Id, new PartSupplierCodeCreateRequest(part.Id, _suppliers[_supplierCombo.SelectedIndex].Id, code)));
     }

@@ -1,3 +1,4 @@
+using BOMInventoryClient.Dialogs;
 using BOMInventoryClient.Forms;
 using BOMInventoryClient.Services;
 using BOMInventoryClient.Ui;
@@ -53,7 +54,7 @@ public sealed class SupplierEditDialog : Form
 
         Controls.Add(right);
         Controls.Add(left);
-        _saveBtn = AddButtonBar(this, supplier != null ? "保存" : "创建");
+        _saveBtn = DialogFrame.WithCancel(this, new PrimaryButton { Text = supplier != null ? "保存" : "创建" });
         _saveBtn.Click += OnSave;
     }
 
@@ -66,56 +67,8 @@ public sealed class SupplierEditDialog : Form
             return;
         }
         var req = new SupplierCreateRequest(v[0], v[1], v[2], v[3], v[4], v[5], v[6], v[7], v[8], v[9], _activeCheck?.Checked ?? true);
-        await SaveAsync(this, _saveBtn, () => _supplier != null
+        await DialogFrame.SaveAsync(this, _saveBtn, () => _supplier != null
             ? _api.Api.UpdateSupplierAsync(_supplier.Id, req)
             : _api.Api.CreateSupplierAsync(req));
-    }
-
-    /// <summary>底部「取消 / 保存」按钮条（右对齐），返回保存按钮；Enter 保存，Esc 取消。</summary>
-    internal static PrimaryButton AddButtonBar(Form dlg, string saveText)
-    {
-        var bar = new FlowLayoutPanel
-        {
-            Dock = DockStyle.Bottom, Height = 56, FlowDirection = FlowDirection.RightToLeft,
-            Padding = new Padding(0, 11, 16, 0), BackColor = UiTheme.BgApp
-        };
-        var save = new PrimaryButton { Text = saveText, Size = new Size(100, 34) };
-        var cancel = new SecondaryButton { Text = "取消", Size = new Size(100, 34), DialogResult = DialogResult.Cancel };
-        bar.Controls.Add(save);
-        bar.Controls.Add(cancel);
-        dlg.Controls.Add(bar);
-        dlg.AcceptButton = save;
-        dlg.CancelButton = cancel;
-        return save;
-    }
-
-    /// <summary>
-    /// 调用保存接口：期间禁用按钮防止重复提交；成功关闭对话框并返回 OK，失败提示原因并保持打开。
-    /// </summary>
-    internal static async Task SaveAsync<T>(Form dlg, Button saveBtn, Func<Task<ApiResponse<T>>> call)
-    {
-        var actionText = saveBtn.Text;
-        try
-        {
-            saveBtn.Enabled = false;
-            saveBtn.Text = actionText + "中...";
-            var resp = await call();
-            if (resp.Code != 0 || resp.Data == null)
-            {
-                MessageBox.Show(resp.Msg, actionText + "失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                return;
-            }
-            dlg.DialogResult = DialogResult.OK;
-            dlg.Close();
-        }
-        catch (Exception ex)
-        {
-            MessageBox.Show(actionText + "失败：" + ApiErrors.Friendly(ex), "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
-        }
-        finally
-        {
-            saveBtn.Enabled = true;
-            saveBtn.Text = actionText;
-        }
     }
 }

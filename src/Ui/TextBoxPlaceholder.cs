@@ -19,7 +19,7 @@ public static class TextBoxPlaceholder
             {
                 if (!Hints.TryGetValue(box, out var hint))
                 {
-                    hint = new HintLabel { Box = box, ForeColor = UiTheme.TextSecondary, Cursor = Cursors.IBeam };
+                    hint = new HintLabel { ForeColor = UiTheme.TextSecondary, Cursor = Cursors.IBeam };
                     Hints.Add(box, hint);
                     void Sync()
                     {
@@ -51,11 +51,9 @@ public static class TextBoxPlaceholder
     /// </summary>
     private sealed class HintLabel : Label
     {
-        public TextBox Box { get; init; } = null!;
-
         protected override void OnPaint(PaintEventArgs e) =>
             TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, ForeColor,
-                (Box.Multiline ? TextFormatFlags.WordBreak : TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter)
+                (Parent is TextBox { Multiline: true } ? TextFormatFlags.WordBreak : TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter)
                 | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
     }
 }
