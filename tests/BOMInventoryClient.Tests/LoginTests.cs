@@ -60,8 +60,7 @@ public class LoginTests
         var result = UiDriver.ShowDialog(login, async () =>
         {
             login.BeginInvoke(new Action(() => UiDriver.Find<Button>(login, "register").PerformClick()));
-            await UiDriver.Until(() => UiDriver.OpenForm<RegisterForm>() != null);
-            var reg = UiDriver.OpenForm<RegisterForm>()!;
+            var reg = await UiDriver.Opened<RegisterForm>();
             UiDriver.Find<TextBox>(reg, "姓名").Text = "孙七";
             UiDriver.Find<TextBox>(reg, "邮箱").Text = email;
             UiDriver.Find<TextBox>(reg, "密码").Text = "secret123";

@@ -29,12 +29,6 @@ public class MainWindowTests
         return 0;
     }, script);
 
-    private static async Task<T> Window<T>() where T : Form
-    {
-        await UiDriver.Until(() => UiDriver.OpenForm<T>() != null);
-        return UiDriver.OpenForm<T>()!;
-    }
-
     private static string StatusText(MainForm main) =>
         string.Join("|", UiDriver.All(main).OfType<StatusStrip>().Single().Items.Cast<ToolStripItem>().Select(i => i.Text));
 
@@ -50,14 +44,14 @@ public class MainWindowTests
         var email = TestClient.NewEmail();
         Launch(async () =>
         {
-            var login = await Window<LoginForm>();
+            var login = await UiDriver.Opened<LoginForm>();
             Post(login, UiDriver.Find<Button>(login, "register").PerformClick);
-            var reg = await Window<RegisterForm>();
+            var reg = await UiDriver.Opened<RegisterForm>();
             UiDriver.Find<TextBox>(reg, "姓名").Text = "周八";
             UiDriver.Find<TextBox>(reg, "邮箱").Text = email;
             UiDriver.Find<TextBox>(reg, "密码").Text = UiDriver.Find<TextBox>(reg, "确认密码").Text = "secret123";
             reg.AcceptButton.PerformClick();
-            var main = await Window<MainForm>();
+            var main = await UiDriver.Opened<MainForm>();
             await UiDriver.Until(() => StatusText(main).Contains("周八 的组织"));
             Assert.Contains("周八", StatusText(main));
 
@@ -71,7 +65,7 @@ public class MainWindowTests
 
         Launch(async () =>
         {
-            var main = await Window<MainForm>();
+            var main = await UiDriver.Opened<MainForm>();
             Assert.Null(UiDriver.OpenForm<LoginForm>());
             await UiDriver.Until(() => StatusText(main).Contains("周八"));
         });
@@ -161,7 +155,7 @@ public class MainWindowTests
         ShowMain(main, async () =>
         {
             Post(main, Menu(main, "加入组织").PerformClick);
-            var join = await Window<JoinOrgDialog>();
+            var join = await UiDriver.Opened<JoinOrgDialog>();
             UiDriver.Find<TextBox>(join, "邀请码").Text = "no-such-code";
             join.AcceptButton.PerformClick();
             await UiDriver.Until(() => UiDriver.Find<Label>(join, "error").Text == "邀请码无效或已过期");
@@ -187,7 +181,7 @@ public class MainWindowTests
         ShowMain(main, async () =>
         {
             Post(main, Menu(main, "注销并重新登录").PerformClick);
-            var login = await Window<LoginForm>();
+            var login = await UiDriver.Opened<LoginForm>();
             Assert.False(main.Visible);
             Assert.False(session.IsAuthenticated);
             UiDriver.Find<TextBox>(login, "邮箱").Text = me.User.Email;
@@ -198,7 +192,7 @@ public class MainWindowTests
             // The keep-alive finds the access token expired and the refresh refused: login again.
             session.UpdateTokens(TestClient.ExpiredToken(session.CurrentOrgId!.Value), "revoked");
             typeof(MainForm).GetMethod("OnHeartbeatTick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(main, new object?[] { null, EventArgs.Empty });
-            login = await Window<LoginForm>();
+            login = await UiDriver.Opened<LoginForm>();
             Assert.False(main.Visible);
             // Cancelling the login closes the main window.
             login.DialogResult = DialogResult.Cancel;

@@ -42,15 +42,6 @@ public class MembersLogsTests
     private static string? Cell(DataGridView grid, string email, string column) =>
         grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (string)r.Cells["邮箱"].Value == email)?.Cells[column].Value?.ToString();
 
-    private static void Select(DataGridView grid, string column, string value) =>
-        grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => r.Cells[column].Value?.ToString() == value).Cells[column];
-
-    private static async Task<T> Dialog<T>() where T : Form
-    {
-        await UiDriver.Until(() => UiDriver.OpenForm<T>() != null);
-        return UiDriver.OpenForm<T>()!;
-    }
-
     private static async Task<string> ThrowsStatus(int status, Func<Task> call)
     {
         var ex = await Assert.ThrowsAsync<ApiException>(call);
@@ -71,24 +62,24 @@ public class MembersLogsTests
             Assert.False(UiDriver.All(page).Any(c => c is Button { Text: "离开组织", Visible: true }));
 
             UiDriver.Click(UiDriver.Button(page, "添加成员"));
-            var add = await Dialog<MemberEditDialog>();
+            var add = await UiDriver.Opened<MemberEditDialog>();
             Assert.Equal(new[] { "管理员", "采购员", "仓管员", "工程师" }, UiDriver.Find<ComboBox>(add, "角色").Items.Cast<string>());
             UiDriver.Find<TextBox>(add, "账号").Text = user.User.Email;
             add.AcceptButton.PerformClick();
             Assert.Equal($"已将 {user.User.Email} 添加为工程师", await UiDriver.AnswerMessageBox());
             await UiDriver.Until(() => Cell(grid, user.User.Email, "角色") == "工程师");
 
-            Select(grid, "邮箱", user.User.Email);
+            UiDriver.Select(grid, "邮箱", user.User.Email);
             UiDriver.Click(UiDriver.Button(page, "修改角色"));
-            var edit = await Dialog<MemberEditDialog>();
+            var edit = await UiDriver.Opened<MemberEditDialog>();
             Assert.Equal("工程师", UiDriver.Find<ComboBox>(edit, "角色").Text);
             UiDriver.Find<ComboBox>(edit, "角色").SelectedIndex = 1;
             edit.AcceptButton.PerformClick();
             await UiDriver.Until(() => Cell(grid, user.User.Email, "角色") == "采购员");
 
-            Select(grid, "邮箱", user.User.Email);
+            UiDriver.Select(grid, "邮箱", user.User.Email);
             UiDriver.Click(UiDriver.Button(page, "功能授权"));
-            var perms = await Dialog<MemberPermissionsDialog>();
+            var perms = await UiDriver.Opened<MemberPermissionsDialog>();
             Assert.False(UiDriver.Find<CheckBox>(perms, "inventory.export").Checked);
             UiDriver.Find<CheckBox>(perms, "inventory.export").Checked = true;
             var bound = grid.DataSource;
@@ -98,7 +89,7 @@ public class MembersLogsTests
             // What the member's own pages read (the inventory page shows its export button by it).
             Assert.Equal(new[] { "inventory.export" }, (await Api(other).GetMyPermissionsAsync()).Data!.Keys);
 
-            Select(grid, "邮箱", user.User.Email);
+            UiDriver.Select(grid, "邮箱", user.User.Email);
             UiDriver.Click(UiDriver.Button(page, "移除成员"));
             Assert.Contains("移出组织", await UiDriver.AnswerMessageBox("OK"));
             await UiDriver.Until(() => grid.Rows.Count == 1);
@@ -125,7 +116,7 @@ public class MembersLogsTests
             })
             {
                 UiDriver.Click(UiDriver.Button(page, "添加成员"));
-                var add = await Dialog<MemberEditDialog>();
+                var add = await UiDriver.Opened<MemberEditDialog>();
                 UiDriver.Find<TextBox>(add, "账号").Text = account;
                 UiDriver.Click((Button)add.AcceptButton);
                 Assert.Equal(error, await UiDriver.AnswerMessageBox());
@@ -173,7 +164,7 @@ public class MembersLogsTests
 
             UiDriver.Click(UiDriver.Button(page, "清空业务数据"));
             Assert.Contains("数据删除后不可恢复", await UiDriver.AnswerMessageBox("Yes"));
-            var confirm = await Dialog<ConfirmClearDialog>();
+            var confirm = await UiDriver.Opened<ConfirmClearDialog>();
             var ok = (Button)confirm.AcceptButton;
             UiDriver.Find<TextBox>(confirm, "确认口令").Text = "确认清除";
             Assert.False(ok.Enabled);
@@ -202,7 +193,7 @@ public class MembersLogsTests
         UiDriver.ShowPage(page, async () =>
         {
             await UiDriver.Until(() => Grid(page).Rows.Count == 3);
-            Select(Grid(page), "邮箱", other.User.Email);
+            UiDriver.Select(Grid(page), "邮箱", other.User.Email);
             UiDriver.Click(UiDriver.Button(page, "修改角色"));
             Assert.Equal("仅组织所有者可以修改其他管理员的角色。", await UiDriver.AnswerMessageBox());
             var otherId = (await Api(admin).ListMembersAsync()).Data!.Items.Single(m => m.UserId == other.User.Id).Id;
@@ -212,7 +203,7 @@ public class MembersLogsTests
             // The page offers clearing to admins; the server keeps it for the owner.
             UiDriver.Click(UiDriver.Button(page, "清空业务数据"));
             await UiDriver.AnswerMessageBox("Yes");
-            var confirm = await Dialog<ConfirmClearDialog>();
+            var confirm = await UiDriver.Opened<ConfirmClearDialog>();
             UiDriver.Find<TextBox>(confirm, "确认口令").Text = "确认清空";
             confirm.AcceptButton.PerformClick();
             Assert.Equal("清空失败：仅组织所有者可清空业务数据", await UiDriver.AnswerMessageBox());
@@ -230,7 +221,7 @@ public class MembersLogsTests
             UiDriver.All(page).OfType<TabControl>().Single().SelectedIndex = 1;
             UiDriver.All(page).OfType<TextBox>().Single(t => t.PlaceholderText == "被邀请人邮箱").Text = email;
             UiDriver.Click(UiDriver.Button(page, "创建邀请"));
-            var created = await Dialog<InvitationCreatedDialog>();
+            var created = await UiDriver.Opened<InvitationCreatedDialog>();
             var token = UiDriver.Find<TextBox>(created, "邀请码").Text;
             Assert.Matches("^[0-9A-F]{32}$", token);
             var info = UiDriver.All(created).OfType<Label>().Single(l => l.Text.StartsWith("邀请对象")).Text;
@@ -245,7 +236,7 @@ public class MembersLogsTests
 
             var grid = Grid(page, 1);
             await UiDriver.Until(() => Cell(grid, email, "状态") == "待接受");
-            Select(grid, "邮箱", email);
+            UiDriver.Select(grid, "邮箱", email);
             UiDriver.Click(UiDriver.Button(page, "复制邀请码"));
             Assert.Equal("邀请码已复制到剪贴板", await UiDriver.AnswerMessageBox());
             Assert.Equal("该邮箱已有待接受的邀请", await ThrowsStatus(409, () => Api(sp).CreateInvitationAsync(new InvitationCreateRequest(email, "engineer"))));
@@ -253,7 +244,7 @@ public class MembersLogsTests
             UiDriver.Click(UiDriver.Button(page, "撤销邀请"));
             Assert.Contains(email, await UiDriver.AnswerMessageBox("OK"));
             await UiDriver.Until(() => Cell(grid, email, "状态") == "已撤销");
-            Select(grid, "邮箱", email);
+            UiDriver.Select(grid, "邮箱", email);
             Assert.False(UiDriver.Button(page, "撤销邀请").Enabled);
             Assert.Empty((await Api(sp).ListInvitationsAsync("pending")).Data!.Items);
             var id = (await Api(sp).ListInvitationsAsync(null)).Data!.Items.Single().Id;
@@ -304,9 +295,9 @@ public class MembersLogsTests
             UiDriver.Button(page, "查询").PerformClick();
             await UiDriver.Until(() => grid.Rows.Count == 1);
 
-            Select(grid, "对象编号", wh.Id.ToString());
+            UiDriver.Select(grid, "对象编号", wh.Id.ToString());
             UiDriver.Click(UiDriver.Button(page, "详情"));
-            var detail = await Dialog<LogDetailDialog>();
+            var detail = await UiDriver.Opened<LogDetailDialog>();
             Assert.Equal("新增仓库（warehouse.create）", UiDriver.Find<TextBox>(detail, "动作").Text);
             Assert.Equal("仓库 #" + wh.Id, UiDriver.Find<TextBox>(detail, "对象").Text);
             Assert.Equal("（无）", UiDriver.Find<TextBox>(detail, "变更前").Text);

@@ -36,12 +36,6 @@ public class PartsBomTests
 
     private static DataGridView Grid(Control root) => UiDriver.All(root).OfType<DataGridView>().First();
 
-    private static List<string> Column(DataGridView grid, string name) =>
-        grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[name].Value?.ToString() ?? "").ToList();
-
-    private static void Select(DataGridView grid, string column, string value) =>
-        grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => r.Cells[column].Value?.ToString() == value).Cells[column];
-
     /// <summary>Waits for the visible window with that title.</summary>
     private static async Task<Form> Window(string title)
     {
@@ -81,12 +75,12 @@ public class PartsBomTests
             await UiDriver.Until(() => grid.Rows.Count == 20);
             UiDriver.All(page).OfType<GlyphButton>().First(b => b.Icon == AppIcon.ChevronRight).PerformClick();
             await UiDriver.Until(() => grid.Rows.Count == 3);
-            Assert.Equal(new[] { "R21", "R22", "R23" }, Column(grid, "内部编码"));
+            Assert.Equal(new[] { "R21", "R22", "R23" }, UiDriver.Column(grid, "内部编码"));
 
             UiDriver.All(page).OfType<TextBox>().First().Text = "钽电容";
             UiDriver.Button(page, "搜索").PerformClick();
             await UiDriver.Until(() => grid.Rows.Count == 2);
-            Assert.Equal(new[] { "R10", "R20" }, Column(grid, "内部编码"));
+            Assert.Equal(new[] { "R10", "R20" }, UiDriver.Column(grid, "内部编码"));
         });
     }
 
@@ -107,9 +101,9 @@ public class PartsBomTests
             UiDriver.Find<TextBox>(dlg, "描述").Text = "100nF 50V X7R";
             await Save(dlg);
             await UiDriver.Until(() => grid.Rows.Count == 1);
-            Assert.Equal("0.012", Column(grid, "单价")[0]);
+            Assert.Equal("0.012", UiDriver.Column(grid, "单价")[0]);
 
-            Select(grid, "内部编码", "C-100N");
+            UiDriver.Select(grid, "内部编码", "C-100N");
             UiDriver.Click(UiDriver.Button(page, "编辑"));
             dlg = await Window("编辑器件");
             var mfr = UiDriver.Find<ComboBox>(dlg, "制造商");
@@ -117,9 +111,9 @@ public class PartsBomTests
             Assert.Equal("Samsung", mfr.Text);
             UiDriver.Find<TextBox>(dlg, "描述").Text = "100nF 25V X7R";
             await Save(dlg);
-            await UiDriver.Until(() => Column(grid, "描述").FirstOrDefault() == "100nF 25V X7R");
+            await UiDriver.Until(() => UiDriver.Column(grid, "描述").FirstOrDefault() == "100nF 25V X7R");
 
-            Select(grid, "内部编码", "C-100N");
+            UiDriver.Select(grid, "内部编码", "C-100N");
             UiDriver.Click(UiDriver.Button(page, "删除"));
             Assert.Contains("C-100N", await UiDriver.AnswerMessageBox("Yes"));
             await UiDriver.Until(() => grid.Rows.Count == 0);
@@ -174,7 +168,7 @@ public class PartsBomTests
             Assert.Contains("第 4 行：单价不是有效数字：一块", msg);
             Assert.Contains("第 5 行：内部编码、型号与供应商编号均为空", msg);
             await UiDriver.Until(() => grid.Rows.Count == 2);
-            Assert.Equal(new[] { "C98220", "C8734" }, Column(grid, "供应商编号"));
+            Assert.Equal(new[] { "C98220", "C8734" }, UiDriver.Column(grid, "供应商编号"));
         });
         var parts = Ok(() => _api.Api.ListPartsAsync(null, null, null)).Items;
         var known = parts.Single(p => p.InternalCode == "R-10K");
@@ -199,7 +193,7 @@ public class PartsBomTests
             UiDriver.All(page).OfType<TextBox>().First().Text = "主控";
             UiDriver.Button(page, "搜索").PerformClick();
             await UiDriver.Until(() => grid.Rows.Count == 2);
-            Assert.Equal(new[] { "主控板 Pro", "主控板" }, Column(grid, "产品名称"));
+            Assert.Equal(new[] { "主控板 Pro", "主控板" }, UiDriver.Column(grid, "产品名称"));
         });
     }
 
@@ -221,8 +215,8 @@ public class PartsBomTests
             UiDriver.Find<TextBox>(dlg, "产品型号").Text = "BT-01";
             await Save(dlg);
             await UiDriver.Until(() => grid.Rows.Count == 1);
-            Assert.Equal(("蓝牙模块", "BT-01", "v1.0"), (Column(grid, "产品名称")[0], Column(grid, "产品型号")[0], Column(grid, "版本")[0]));
-            Assert.StartsWith("MODULE-", Column(grid, "BOM编码")[0]);
+            Assert.Equal(("蓝牙模块", "BT-01", "v1.0"), (UiDriver.Column(grid, "产品名称")[0], UiDriver.Column(grid, "产品型号")[0], UiDriver.Column(grid, "版本")[0]));
+            Assert.StartsWith("MODULE-", UiDriver.Column(grid, "BOM编码")[0]);
         });
     }
 
@@ -233,11 +227,10 @@ public class PartsBomTests
         UiDriver.ShowPage(page, async () =>
         {
             var grid = Grid(page);
-            await UiDriver.Until(() => Column(grid, "产品名称").Contains(productName));
-            Select(grid, "产品名称", productName);
+            await UiDriver.Until(() => UiDriver.Column(grid, "产品名称").Contains(productName));
+            UiDriver.Select(grid, "产品名称", productName);
             UiDriver.Click(UiDriver.Button(page, "查看"));
-            await UiDriver.Until(() => UiDriver.OpenForm<BomEditorDialog>() != null);
-            var editor = UiDriver.OpenForm<BomEditorDialog>()!;
+            var editor = await UiDriver.Opened<BomEditorDialog>();
             await UiDriver.Until(() => editor.Text.StartsWith("BOM · "));
             await script(editor, Grid(editor));
             await UiDriver.Close(editor);
@@ -270,14 +263,14 @@ public class PartsBomTests
             Assert.Equal("添加失败：位号重复：R2", await UiDriver.AnswerMessageBox());
             await UiDriver.Close(await Window("添加物料"));
 
-            Select(items, "内部编码", "R-10K");
+            UiDriver.Select(items, "内部编码", "R-10K");
             await FillItem(editor, "编辑物料", "编辑物料", "C-100N", "3", "C1,C2,C3");
-            await UiDriver.Until(() => Column(items, "内部编码").SequenceEqual(new[] { "C-100N" }));
-            Assert.Equal(("3", "C1,C2,C3"), (Column(items, "数量")[0], Column(items, "位号")[0]));
+            await UiDriver.Until(() => UiDriver.Column(items, "内部编码").SequenceEqual(new[] { "C-100N" }));
+            Assert.Equal(("3", "C1,C2,C3"), (UiDriver.Column(items, "数量")[0], UiDriver.Column(items, "位号")[0]));
 
             await FillItem(editor, "添加物料", "添加物料", "R-10K", "1", "R9");
             await UiDriver.Until(() => items.Rows.Count == 2);
-            Select(items, "内部编码", "R-10K");
+            UiDriver.Select(items, "内部编码", "R-10K");
             UiDriver.Click(UiDriver.Button(editor, "删除物料"));
             await UiDriver.AnswerMessageBox("Yes");
             await UiDriver.Until(() => items.Rows.Count == 1);
@@ -311,7 +304,7 @@ public class PartsBomTests
             UiDriver.Click(UiDriver.Button(editor, "克隆新版本"));
             Assert.Contains("v1.1（草稿）", await UiDriver.AnswerMessageBox());
             Assert.True(UiDriver.Button(editor, "添加物料").Enabled);
-            Assert.Equal(new[] { "R-10K" }, Column(items, "内部编码"));
+            Assert.Equal(new[] { "R-10K" }, UiDriver.Column(items, "内部编码"));
         });
         var versions = Ok(() => _api.Api.ListBomsAsync(null, null, null)).Items;
         Assert.Equal(new[] { ("draft", 1), ("in_use", 0) }, versions.Select(b => (b.Status, b.VersionMinor)));
@@ -454,7 +447,7 @@ public class PartsBomTests
         {
             var grid = Grid(page);
             await UiDriver.Until(() => grid.Rows.Count == 1);
-            Select(grid, "内部编码", "R-10K");
+            UiDriver.Select(grid, "内部编码", "R-10K");
             UiDriver.Click(UiDriver.Button(page, "删除"));
             await UiDriver.AnswerMessageBox("Yes");
             Assert.Contains("删除失败", await UiDriver.AnswerMessageBox());

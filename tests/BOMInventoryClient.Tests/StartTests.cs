@@ -162,8 +162,7 @@ public class StartTests
                     await Task.Delay(300);
                 }
                 var startup = Task.Run(() => UpdateService.CheckAndUpdateAsync(newer, "bom-inventory-client"));
-                await UiDriver.Until(() => UiDriver.OpenForm<UpdatePromptDialog>() != null);
-                var prompt = UiDriver.OpenForm<UpdatePromptDialog>()!;
+                var prompt = await UiDriver.Opened<UpdatePromptDialog>();
                 Assert.Contains("9.9.0", string.Join("|", UiDriver.All(prompt).Select(c => c.Text)));
                 UiDriver.Button(prompt, "忽略此版本").PerformClick();
                 await startup;

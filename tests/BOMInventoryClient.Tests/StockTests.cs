@@ -123,8 +123,7 @@ public class StockTests
         UiDriver.ShowPage(page, async () =>
         {
             UiDriver.Click(UiDriver.Button(page, "手机扫码"));
-            await UiDriver.Until(() => UiDriver.OpenForm<QrScanDialog>() != null);
-            var dlg = UiDriver.OpenForm<QrScanDialog>()!;
+            var dlg = await UiDriver.Opened<QrScanDialog>();
             var image = UiDriver.All(dlg).OfType<PictureBox>().Single().Image!;
             Assert.True(image.Width >= 200 && image.Width == image.Height, $"{image.Width}x{image.Height}");
             // The code, not the access token, goes into the link.
@@ -299,8 +298,7 @@ public class StockTests
                 F<ComboBox>(page, "_whCombo").SelectedIndex = 1;
                 UiDriver.Click(UiDriver.Button(page, "导入库存"));
                 await UiDriver.AnswerFileDialog(file);
-                await UiDriver.Until(() => UiDriver.OpenForm<StockImportModeDialog>() != null);
-                var dlg = UiDriver.OpenForm<StockImportModeDialog>()!;
+                var dlg = await UiDriver.Opened<StockImportModeDialog>();
                 UiDriver.All(dlg).OfType<RadioButton>().Last().Checked = overwrite;
                 Assert.Equal(overwrite ? "overwrite" : "add", dlg.Mode);
                 dlg.AcceptButton.PerformClick();

@@ -35,18 +35,6 @@ public class SuppliersStocktakingTests
     private static PartDto Part(ApiClient api, string code) =>
         Sync(Ok(api.Api.CreatePartAsync(new PartCreateRequest(code, "PN-" + code, null, null, "器件 " + code))));
 
-    private static async Task<T> Opened<T>() where T : Form
-    {
-        await UiDriver.Until(() => UiDriver.OpenForm<T>() != null);
-        return UiDriver.OpenForm<T>()!;
-    }
-
-    private static string[] Column(DataGridView grid, string name) =>
-        grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[name].Value)).ToArray();
-
-    private static void Select(DataGridView grid, string column, string value) =>
-        grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells[column].Value) == value).Cells[column];
-
     private static TextBox Box(Control root, string placeholder) =>
         UiDriver.All(root).OfType<TextBox>().First(t => t.PlaceholderText == placeholder);
 
@@ -68,7 +56,7 @@ public class SuppliersStocktakingTests
         {
             var grid = UiDriver.All(page).OfType<DataGridView>().Single();
             UiDriver.Click(UiDriver.Button(page, "新建仓库"));
-            var dlg = await Opened<WarehouseCreateDialog>();
+            var dlg = await UiDriver.Opened<WarehouseCreateDialog>();
             var boxes = UiDriver.All(dlg).OfType<TextBox>().ToArray();
             boxes[1].Text = "上海主仓";
             await Save(dlg);
@@ -80,17 +68,17 @@ public class SuppliersStocktakingTests
             Assert.Equal(new[] { "WH-01", "上海主仓", "浦东", "启用" }, new[] { "编码", "名称", "位置", "状态" }.Select(c => Convert.ToString(grid.Rows[0].Cells[c].Value)));
 
             UiDriver.Click(UiDriver.Button(page, "编辑"));
-            var edit = await Opened<WarehouseCreateDialog>();
+            var edit = await UiDriver.Opened<WarehouseCreateDialog>();
             Assert.Equal("上海主仓", UiDriver.All(edit).OfType<TextBox>().ElementAt(1).Text);
             UiDriver.All(edit).OfType<TextBox>().ElementAt(1).Text = "上海中心仓";
             UiDriver.All(edit).OfType<CheckBox>().Single().Checked = false;
             await Save(edit);
-            await UiDriver.Until(() => Column(grid, "状态")[0] == "停用");
-            Assert.Equal("上海中心仓", Column(grid, "名称")[0]);
+            await UiDriver.Until(() => UiDriver.Column(grid, "状态")[0] == "停用");
+            Assert.Equal("上海中心仓", UiDriver.Column(grid, "名称")[0]);
 
             // The code is unique (whatever its case): the dialog says why and stays open.
             UiDriver.Click(UiDriver.Button(page, "新建仓库"));
-            var dup = await Opened<WarehouseCreateDialog>();
+            var dup = await UiDriver.Opened<WarehouseCreateDialog>();
             boxes = UiDriver.All(dup).OfType<TextBox>().ToArray();
             boxes[0].Text = "wh-01";
             boxes[1].Text = "北京仓";
@@ -115,13 +103,13 @@ public class SuppliersStocktakingTests
             Assert.Equal("共 21 条 · 第 1 / 2 页", info.Text);
             pager.Controls.OfType<GlyphButton>().Single(b => b.Icon == AppIcon.ChevronRight).PerformClick();
             await UiDriver.Until(() => grid.Rows.Count == 1);
-            Assert.Equal("SUP-21", Column(grid, "编码")[0]);
+            Assert.Equal("SUP-21", UiDriver.Column(grid, "编码")[0]);
 
             // A search starts again from page 1.
             Box(page, "按编码 / 名称搜索").Text = "sup-2";
             UiDriver.Click(UiDriver.Button(page, "搜索"));
             await UiDriver.Until(() => info.Text == "共 2 条 · 第 1 / 1 页");
-            Assert.Equal(new[] { "SUP-20", "SUP-21" }, Column(grid, "编码"));
+            Assert.Equal(new[] { "SUP-20", "SUP-21" }, UiDriver.Column(grid, "编码"));
         });
     }
 
@@ -136,7 +124,7 @@ public class SuppliersStocktakingTests
             var grid = UiDriver.All(page).OfType<DataGridView>().First();
             await UiDriver.Until(() => grid.Rows.Count == 1);
             UiDriver.Click(UiDriver.Button(page, "新增"));
-            var dlg = await Opened<SupplierEditDialog>();
+            var dlg = await UiDriver.Opened<SupplierEditDialog>();
             UiDriver.Find<TextBox>(dlg, "编码（必填）").Text = "sup-01";
             UiDriver.Find<TextBox>(dlg, "名称（必填）").Text = "华强电子";
             UiDriver.Find<TextBox>(dlg, "地址").Text = "深圳福田";
@@ -146,19 +134,19 @@ public class SuppliersStocktakingTests
             await Save(dlg);
             await UiDriver.Until(() => grid.Rows.Count == 2);
 
-            Select(grid, "编码", "SUP-02");
+            UiDriver.Select(grid, "编码", "SUP-02");
             UiDriver.Click(UiDriver.Button(page, "编辑"));
-            var edit = await Opened<SupplierEditDialog>();
+            var edit = await UiDriver.Opened<SupplierEditDialog>();
             Assert.Equal("深圳福田", UiDriver.Find<TextBox>(edit, "地址").Text);
             UiDriver.Find<TextBox>(edit, "联系电话").Text = "0755-1234";
             UiDriver.All(edit).OfType<CheckBox>().Single().Checked = false;
             await Save(edit);
-            await UiDriver.Until(() => Column(grid, "电话").Contains("0755-1234"));
+            await UiDriver.Until(() => UiDriver.Column(grid, "电话").Contains("0755-1234"));
             var saved = (await Ok(api.Api.ListSuppliersAsync("SUP-02"))).Items.Single();
             Assert.Equal(("华强电子", "深圳福田", false), (saved.Name, saved.Address, saved.IsActive));
 
             // Cancelling the confirmation keeps the supplier; OK deletes it.
-            Select(grid, "编码", "SUP-02");
+            UiDriver.Select(grid, "编码", "SUP-02");
             UiDriver.Click(UiDriver.Button(page, "删除"));
             Assert.Contains("华强电子", await UiDriver.AnswerMessageBox("Cancel"));
             UiDriver.Click(UiDriver.Button(page, "删除"));
@@ -196,7 +184,7 @@ public class SuppliersStocktakingTests
             async Task Add(int supplier, string part, string code, string? refused = null)
             {
                 UiDriver.Click(UiDriver.Button(codes, "新增编码"));
-                var dlg = await Opened<SupplierCodeEditDialog>();
+                var dlg = await UiDriver.Opened<SupplierCodeEditDialog>();
                 var combos = UiDriver.All(dlg).OfType<ComboBox>().ToArray();
                 combos[0].SelectedIndex = supplier;
                 combos[1].Text = part;
@@ -212,25 +200,25 @@ public class SuppliersStocktakingTests
             await Add(0, "", "C100", "请选择供应商和器件");
             await Add(0, "r-0001", "C100");
             await UiDriver.Until(() => grid.Rows.Count == 1);
-            Assert.Equal(new[] { "R-0001", "供应商 SUP-A", "C100" }, new[] { "内部编码", "供应商", "供应商编码" }.Select(c => Column(grid, c)[0]));
+            Assert.Equal(new[] { "R-0001", "供应商 SUP-A", "C100" }, new[] { "内部编码", "供应商", "供应商编码" }.Select(c => UiDriver.Column(grid, c)[0]));
             // A supplier maps a code once (whatever its case); another supplier may use it too.
             await Add(0, "R-0002", "c100", "该供应商下已有此编码");
             await Add(1, "R-0002", "c100");
             await UiDriver.Until(() => grid.Rows.Count == 2);
 
             // Edit changes only the code: supplier and part are fixed.
-            Select(grid, "供应商编码", "C100");
+            UiDriver.Select(grid, "供应商编码", "C100");
             UiDriver.Click(UiDriver.Button(codes, "编辑"));
-            var edit = await Opened<SupplierCodeEditDialog>();
+            var edit = await UiDriver.Opened<SupplierCodeEditDialog>();
             Assert.All(UiDriver.All(edit).OfType<ComboBox>(), c => Assert.False(c.Enabled));
             Assert.Equal("C100", UiDriver.Find<TextBox>(edit, "供应商编码").Text);
             UiDriver.Find<TextBox>(edit, "供应商编码").Text = "C101";
             await Save(edit);
-            await UiDriver.Until(() => Column(grid, "供应商编码").Contains("C101"));
+            await UiDriver.Until(() => UiDriver.Column(grid, "供应商编码").Contains("C101"));
             var mapped = (await Ok(api.Api.ListSupplierCodesAsync(a.Id))).Items.Single();
             Assert.Equal("C101", mapped.SupplierCode);
 
-            Select(grid, "供应商编码", "C101");
+            UiDriver.Select(grid, "供应商编码", "C101");
             UiDriver.Click(UiDriver.Button(codes, "删除"));
             await UiDriver.AnswerMessageBox("OK");
             await UiDriver.Until(() => grid.Rows.Count == 1);
@@ -260,7 +248,7 @@ public class SuppliersStocktakingTests
             Assert.Contains("第 4 行：缺少内部编码", result);
             Assert.Contains("第 5 行：缺少供应商编码", result);
             await UiDriver.Until(() => grid.Rows.Count == 2);
-            Assert.Equal(new[] { "C100", "C200" }, Column(grid, "供应商编码"));
+            Assert.Equal(new[] { "C100", "C200" }, UiDriver.Column(grid, "供应商编码"));
             // An unknown internal code becomes a new part.
             Assert.Contains((await Ok(api.Api.ListPartsAsync(null, null, null, 1, 50))).Items, p => p.InternalCode == "NEW-9");
 
@@ -321,9 +309,9 @@ public class SuppliersStocktakingTests
             Box(page, "盘点备注（可选）").Text = "月末盘点";
             await Press(page, "开始盘点");
             await UiDriver.Until(() => lines.Rows.Count == 2);
-            Assert.Equal(new[] { "B1", "B2" }, Column(lines, "批次"));
-            Assert.Equal(new[] { "100", "50" }, Column(lines, "系统数量"));
-            Assert.Equal(new[] { "", "" }, Column(lines, "实盘数量"));
+            Assert.Equal(new[] { "B1", "B2" }, UiDriver.Column(lines, "批次"));
+            Assert.Equal(new[] { "100", "50" }, UiDriver.Column(lines, "系统数量"));
+            Assert.Equal(new[] { "", "" }, UiDriver.Column(lines, "实盘数量"));
             var list = UiDriver.All(page).OfType<DataGridView>().First();
             await UiDriver.Until(() => list.Rows.Count == 1);
             var id = GridHelper.GetRowValue<long>(list, 0, "ID");
@@ -344,11 +332,11 @@ public class SuppliersStocktakingTests
             // The next stocktaking of that warehouse starts from the changed stock; it is cancelled.
             whCombo.SelectedIndex = 0;
             await Press(page, "开始盘点");
-            await UiDriver.Until(() => Column(lines, "系统数量").SequenceEqual(new[] { "97", "50" }));
+            await UiDriver.Until(() => UiDriver.Column(lines, "系统数量").SequenceEqual(new[] { "97", "50" }));
             await Press(page, "取消盘点", "OK");
             await UiDriver.Until(() => detail.Text.Contains("已取消"));
             await UiDriver.Until(() => list.Rows.Count == 2);
-            Assert.Equal(new[] { "已取消", "已完成" }, Column(list, "状态"));
+            Assert.Equal(new[] { "已取消", "已完成" }, UiDriver.Column(list, "状态"));
         });
     }
 
@@ -380,7 +368,7 @@ public class SuppliersStocktakingTests
             await UiDriver.Until(() => detail.Text.Contains("已盘 1/2"));
             var saved = await Ok(api.Api.GetStocktakingAsync(id));
             Assert.Equal((52.0, 2.0), (saved.Items[1].ActualQty, saved.Items[1].Diff));
-            Assert.Equal("2", Column(lines, "差异")[1]);
+            Assert.Equal("2", UiDriver.Column(lines, "差异")[1]);
 
             // One open stocktaking per warehouse.
             await Press(page, "开始盘点");

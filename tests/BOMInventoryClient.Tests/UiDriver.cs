@@ -188,6 +188,21 @@ public static class UiDriver
     public static T Find<T>(Control root, string name) where T : Control =>
         (T)root.Controls.Find(name, true).Single();
 
+    /// <summary>Waits for a visible window of that type and returns the topmost.</summary>
+    public static async Task<T> Opened<T>() where T : Form
+    {
+        await Until(() => OpenForm<T>() != null);
+        return OpenForm<T>()!;
+    }
+
+    /// <summary>The cells of a grid column as text, top row first.</summary>
+    public static string[] Column(DataGridView grid, string name) =>
+        grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[name].Value)).ToArray();
+
+    /// <summary>Makes the row whose cell in that column shows the value the current one.</summary>
+    public static void Select(DataGridView grid, string column, string value) =>
+        grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells[column].Value) == value).Cells[column];
+
     /// <summary>The topmost visible window of that type.</summary>
     public static T? OpenForm<T>() where T : Form => Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible);
 }
