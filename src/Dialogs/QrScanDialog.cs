@@ -1,4 +1,5 @@
 using QRCoder;
+using BOMInventoryClient.Forms;
 using BOMInventoryClient.Ui;
 
 namespace BOMInventoryClient.Dialogs;
@@ -8,14 +9,7 @@ public sealed class QrScanDialog : Form
 {
     public QrScanDialog(string url, string hint)
     {
-        Text = "手机扫码入库";
-        Width = 400;
-        Height = 500;
-        StartPosition = FormStartPosition.CenterParent;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false; MinimizeBox = false;
-        BackColor = UiTheme.BgCard;
-        Font = UiTheme.FontDefault;
+        LoginForm.StyleDialog(this, "手机扫码入库", new Size(384, 461));
 
         using var generator = new QRCodeGenerator();
         using var data = generator.CreateQrCode(url, QRCodeGenerator.ECCLevel.M);

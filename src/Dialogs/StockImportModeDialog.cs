@@ -1,3 +1,4 @@
+using BOMInventoryClient.Forms;
 using BOMInventoryClient.Ui;
 
 namespace BOMInventoryClient.Dialogs;
@@ -12,14 +13,8 @@ public sealed class StockImportModeDialog : Form
 
     public StockImportModeDialog(string filePath, string warehouseDisplayText)
     {
-        Text = "导入库存";
-        Width = 480;
-        Height = 300;
-        StartPosition = FormStartPosition.CenterParent;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false; MinimizeBox = false;
+        LoginForm.StyleDialog(this, "导入库存", new Size(464, 261));
         BackColor = UiTheme.BgApp;
-        Font = UiTheme.FontDefault;
 
         var layout = new TableLayoutPanel
         {
