@@ -64,7 +64,7 @@ static class Program
         var dataDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         // The configuration below reads from AppContext.BaseDirectory, so changing the working
         // directory does not move appsettings.json.
-        if (!string.IsNullOrEmpty(dataDir)) Environment.CurrentDirectory = dataDir;
+        if (!string.IsNullOrEmpty(dataDir)) Environment.CurrentDirectory = Directory.CreateDirectory(dataDir).FullName;
 
         var config = new ConfigurationBuilder()
             .SetBasePath(AppContext.BaseDirectory)

@@ -41,34 +41,42 @@ public class MainWindowTests
     public void Start_from_a_clean_profile_registers_then_starts_again_signed_in()
     {
         new UserSession().Clear();
-        var email = TestClient.NewEmail();
-        Launch(async () =>
+        // A data folder that does not exist yet (%LocalAppData% is $XDG_DATA_HOME under Mono), as on
+        // a machine where the program has never run.
+        var profile = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+        try
         {
-            var login = await UiDriver.Opened<LoginForm>();
-            Post(login, UiDriver.Find<Button>(login, "register").PerformClick);
-            var reg = await UiDriver.Opened<RegisterForm>();
-            UiDriver.Find<TextBox>(reg, "姓名").Text = "周八";
-            UiDriver.Find<TextBox>(reg, "邮箱").Text = email;
-            UiDriver.Find<TextBox>(reg, "密码").Text = UiDriver.Find<TextBox>(reg, "确认密码").Text = "secret123";
-            reg.AcceptButton.PerformClick();
-            var main = await UiDriver.Opened<MainForm>();
-            await UiDriver.Until(() => StatusText(main).Contains("周八 的组织"));
-            Assert.Contains("周八", StatusText(main));
+            var email = TestClient.NewEmail();
+            Launch(async () =>
+            {
+                var login = await UiDriver.Opened<LoginForm>();
+                Post(login, UiDriver.Find<Button>(login, "register").PerformClick);
+                var reg = await UiDriver.Opened<RegisterForm>();
+                UiDriver.Find<TextBox>(reg, "姓名").Text = "周八";
+                UiDriver.Find<TextBox>(reg, "邮箱").Text = email;
+                UiDriver.Find<TextBox>(reg, "密码").Text = UiDriver.Find<TextBox>(reg, "确认密码").Text = "secret123";
+                reg.AcceptButton.PerformClick();
+                var main = await UiDriver.Opened<MainForm>();
+                await UiDriver.Until(() => StatusText(main).Contains("周八 的组织"));
+                Assert.Contains("周八", StatusText(main));
 
-            // A second launch signals this one and exits (it leaves its own handle in the field: the first one's goes back).
-            var owned = Mutex.GetValue(null);
-            Post(main, () => Program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null));
-            Assert.Equal("BOM 库存管理系统已在运行中，请勿重复启动。", await UiDriver.AnswerMessageBox());
-            ((IDisposable)Mutex.GetValue(null)!).Dispose();
-            Mutex.SetValue(null, owned);
-        });
+                // A second launch signals this one and exits (it leaves its own handle in the field: the first one's goes back).
+                var owned = Mutex.GetValue(null);
+                Post(main, () => Program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null));
+                Assert.Equal("BOM 库存管理系统已在运行中，请勿重复启动。", await UiDriver.AnswerMessageBox());
+                ((IDisposable)Mutex.GetValue(null)!).Dispose();
+                Mutex.SetValue(null, owned);
+            });
 
-        Launch(async () =>
-        {
-            var main = await UiDriver.Opened<MainForm>();
-            Assert.Null(UiDriver.OpenForm<LoginForm>());
-            await UiDriver.Until(() => StatusText(main).Contains("周八"));
-        });
+            Launch(async () =>
+            {
+                var main = await UiDriver.Opened<MainForm>();
+                Assert.Null(UiDriver.OpenForm<LoginForm>());
+                await UiDriver.Until(() => StatusText(main).Contains("周八"));
+            });
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", profile); }
     }
 
     [Fact]
