@@ -10,7 +10,7 @@ public static class AuthEndpoints
 
     public static void Map(RouteGroupBuilder api, RouteGroupBuilder authed)
     {
-        api.MapPost("/auth/register", (RegisterRequest req, Store store) =>
+        api.MapPost("/auth/register", (RegisterRequest req, HttpContext http, Store store) =>
         {
             var email = req.Email?.Trim() ?? "";
             if (!email.Contains('@')) return Api.Fail("邮箱格式不正确");
@@ -26,11 +26,11 @@ public static class AuthEndpoints
                 store.Orgs.Add(org);
                 store.Members.Add(new Membership { Id = (int)store.NextId(), OrgId = org.Id, UserId = user.Id, Role = "owner" });
                 user.DefaultOrgId = org.Id;
-                return SignIn(store, user);
+                return SignIn(store, http, user, "auth.register");
             }
         });
 
-        api.MapPost("/auth/login", (LoginRequest req, Store store) =>
+        api.MapPost("/auth/login", (LoginRequest req, HttpContext http, Store store) =>
         {
             lock (store.Gate)
             {
@@ -40,7 +40,7 @@ public static class AuthEndpoints
                 if (user == null || user.PasswordHash != Store.Hash(req.Password ?? ""))
                     return Api.Fail("账号或密码错误");
                 user.LastLoginAt = DateTimeOffset.Now;
-                return SignIn(store, user);
+                return SignIn(store, http, user, "auth.login");
             }
         });
 
@@ -56,9 +56,11 @@ public static class AuthEndpoints
             }
         });
 
-        api.MapPost("/auth/logout", (RefreshBody req, Store store) =>
+        api.MapPost("/auth/logout", (RefreshBody req, HttpContext http, Store store) =>
         {
-            lock (store.Gate) store.TakeRefreshToken(req.RefreshToken);
+            lock (store.Gate)
+                if (store.TakeRefreshToken(req.RefreshToken) is { } entry && store.Users.FirstOrDefault(u => u.Id == entry.UserId) is { } user)
+                    LogAuth(store, http, user, entry.OrgId, "auth.logout");
             return Api.Ok(null);
         });
 
@@ -106,9 +108,15 @@ public static class AuthEndpoints
         });
     }
 
-    private static IResult SignIn(Store store, User user)
+    private static IResult SignIn(Store store, HttpContext http, User user, string action)
     {
-        var (access, refresh) = store.IssueTokens(user.Id, store.StartOrg(user));
+        var orgId = store.StartOrg(user);
+        var (access, refresh) = store.IssueTokens(user.Id, orgId);
+        LogAuth(store, http, user, orgId, action);
         return Api.Ok(new TokenDto(access, refresh, "bearer", store.AccessTokenSeconds, store.ToUserDto(user)));
     }
+
+    /// <summary>Records a sign-in, registration or logout in the organisation the user is in.</summary>
+    private static void LogAuth(Store store, HttpContext http, User user, int? orgId, string action) =>
+        store.Log(new Caller(user, store.Orgs.FirstOrDefault(o => o.Id == orgId), null), http, action, "auth", user.Id, null, null);
 }

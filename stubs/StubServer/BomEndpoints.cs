@@ -45,7 +45,7 @@ public static class BomEndpoints
             {
                 var (bom, error) = Create(store, c, req.ProductName, req.ProductPn, req.CategoryCode, req.Description);
                 if (bom == null) return Api.Fail(error!);
-                store.Log(c, http, "bom.create", "bom", bom.Id, null, ToDto(bom));
+                store.Log(c, http, "boms.create", "bom", bom.Id, null, ToDto(bom));
                 return Api.Ok(ToDto(bom));
             }
         });
@@ -79,7 +79,7 @@ public static class BomEndpoints
                     VersionMajor = req.VersionMajor ?? before.VersionMajor,
                     VersionMinor = req.VersionMinor ?? before.VersionMinor,
                 });
-                store.Log(c, http, "bom.update", "bom", id, ToDto(before), ToDto(after));
+                store.Log(c, http, "boms.update", "bom", id, ToDto(before), ToDto(after));
                 return Api.Ok(ToDto(after));
             }
         });
@@ -95,7 +95,7 @@ public static class BomEndpoints
                 c.Data.Boms.Remove(bom);
                 c.Data.BomItems.RemoveAll(x => x.BomId == id);
                 c.Data.BomEditSessions.RemoveAll(s => s.BomId == id);
-                store.Log(c, http, "bom.delete", "bom", id, ToDto(bom), null);
+                store.Log(c, http, "boms.delete", "bom", id, ToDto(bom), null);
                 return Api.Ok(null);
             }
         });
@@ -112,7 +112,7 @@ public static class BomEndpoints
                     req.IsOptional, Array.Empty<BomItemDto>());
                 if (ItemError(c, item) is { } bad) return Api.Fail(bad);
                 c.Data.BomItems.Add(item);
-                store.Log(c, http, "bom.item.create", "bom", id, null, item);
+                store.Log(c, http, "bom_item.create", "bom_item", item.Id, null, item);
                 return Api.Ok(WithPart(c, item));
             }
         });
@@ -140,7 +140,7 @@ public static class BomEndpoints
                 };
                 if (ItemError(c, after) is { } bad) return Api.Fail(bad);
                 c.Data.BomItems[i] = after;
-                store.Log(c, http, "bom.item.update", "bom", id, before, after);
+                store.Log(c, http, "bom_item.update", "bom_item", itemId, before, after);
                 return Api.Ok(WithPart(c, after));
             }
         });
@@ -157,7 +157,7 @@ public static class BomEndpoints
                 var gone = new HashSet<long> { itemId };
                 while (c.Data.BomItems.Where(x => x.ParentItemId is { } p && gone.Contains(p)).Select(x => x.Id).Where(gone.Add).Any()) { }
                 c.Data.BomItems.RemoveAll(x => gone.Contains(x.Id));
-                store.Log(c, http, "bom.item.delete", "bom", id, item, null);
+                store.Log(c, http, "bom_item.delete", "bom_item", item.Id, item, null);
                 return Api.Ok(null);
             }
         });
@@ -171,16 +171,16 @@ public static class BomEndpoints
                 if (!c.Data.BomItems.Any(x => x.BomId == id)) return Api.Fail("BOM 没有物料，不能发布");
                 var after = Save(c, before with { Status = "in_use", ReleasedAt = DateTimeOffset.Now, ReleasedBy = c.User.Id });
                 c.Data.BomEditSessions.RemoveAll(s => s.BomId == id);
-                store.Log(c, http, "bom.publish", "bom", id, ToDto(before), ToDto(after));
+                store.Log(c, http, "boms.publish", "bom", id, ToDto(before), ToDto(after));
                 return Api.Ok(ToDto(after));
             }
         });
 
         org.MapPost("/boms/{id:long}/archive", (long id, HttpContext http, Store store) =>
-            SetStatus(http, store, id, "bom.archive", b => b.Status == "archived" ? "该 BOM 已归档" : null, _ => "archived"));
+            SetStatus(http, store, id, "boms.archive", b => b.Status == "archived" ? "该 BOM 已归档" : null, _ => "archived"));
 
         org.MapPost("/boms/{id:long}/unarchive", (long id, HttpContext http, Store store) =>
-            SetStatus(http, store, id, "bom.unarchive", b => b.Status != "archived" ? "该 BOM 未归档" : null,
+            SetStatus(http, store, id, "boms.unarchive", b => b.Status != "archived" ? "该 BOM 未归档" : null,
                 b => b.ReleasedAt != null ? "in_use" : "draft"));
 
         // A new draft version of the BOM with a copy of its lines; the next minor version unless given.
@@ -207,7 +207,7 @@ public static class BomEndpoints
                 {
                     Id = ids[x.Id], BomId = copy.Id, ParentItemId = x.ParentItemId is { } p ? ids[p] : null
                 }));
-                store.Log(c, http, "bom.clone", "bom", copy.Id, ToDto(src), ToDto(copy), req.ChangeLog);
+                store.Log(c, http, "boms.clone", "bom", copy.Id, ToDto(src), ToDto(copy), req.ChangeLog);
                 return Api.Ok(ToDto(copy));
             }
         });
@@ -269,7 +269,7 @@ public static class BomEndpoints
                     if (rowError == null) imported++; else errors.Add($"第 {r + 2} 行：{rowError}");
                 }
                 if (imported == 0) c.Data.Boms.Remove(bom);
-                else store.Log(c, http, "bom.import", "bom", bom.Id, null, ToDto(bom), $"导入 {imported} 行");
+                else store.Log(c, http, "boms.create", "bom", bom.Id, null, ToDto(bom), $"导入 {imported} 行");
                 return Api.Ok(new ImportResultDto(rows.Count, imported, errors.Count, errors.ToArray(), created, newDict.ToArray()));
             }
         }).DisableAntiforgery();

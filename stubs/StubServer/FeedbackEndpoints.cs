@@ -23,6 +23,7 @@ public static class FeedbackEndpoints
                     file == null ? null : form["file_name"].FirstOrDefault() ?? file.FileName,
                     DateTimeOffset.Now, DateTimeOffset.Now);
                 store.Feedback.Add(fb);
+                store.Log(c, http, "feedback.create", "feedback", fb.Id, null, fb);
                 return Api.Ok(fb);
             }
         }).DisableAntiforgery();

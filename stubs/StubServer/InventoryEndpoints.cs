@@ -102,7 +102,7 @@ public static class InventoryEndpoints
                 if (part == null || wh == null) return Api.Fail("器件或仓库不存在", 404);
                 if (req.Quantity <= 0) return Api.Fail("入库数量必须大于 0");
                 var (batch, txn) = Inbound(store, c, part, wh, req.BatchNo, req.Quantity, req.UnitCost, req.SupplierId, req.LocationCode, req.Remark);
-                store.Log(c, http, "inventory.in", "batch", batch.Id, null, txn);
+                store.Log(c, http, "inventory.in", "inventory", batch.Id, null, txn);
                 return Api.Ok(new { batch, transaction = txn });
             }
         });
@@ -119,7 +119,7 @@ public static class InventoryEndpoints
                 var (taken, onHand) = Take(c, part.Id, wh.Id, req.BatchNo, req.Quantity);
                 if (taken == null) return Api.Fail($"库存不足：可用 {onHand}，出库 {req.Quantity}");
                 var txn = Record(store, c, "OUT", part, BatchNos(taken), req.Quantity, null, wh, null, req.Remark);
-                store.Log(c, http, "inventory.out", "transaction", txn.Id, null, txn);
+                store.Log(c, http, "inventory.out", "inventory", txn.Id, null, txn);
                 return Api.Ok(txn);
             }
         });
@@ -139,7 +139,7 @@ public static class InventoryEndpoints
                 if (taken == null) return Api.Fail($"源仓库存不足：可用 {onHand}，调拨 {req.Quantity}");
                 foreach (var (b, q) in taken) AddToBatch(store, c, part, to, b.BatchNo, q, b.UnitCost, b.SupplierId, null);
                 var txn = Record(store, c, "TRANSFER", part, BatchNos(taken), req.Quantity, null, from, to, req.Remark);
-                store.Log(c, http, "inventory.transfer", "transaction", txn.Id, null, txn);
+                store.Log(c, http, "inventory.transfer", "inventory", txn.Id, null, txn);
                 return Api.Ok(new TransferCreatedResponse(txn.Id, txn.TransactionNo, txn.TxnType, txn.Quantity, txn.CreatedAt));
             }
         });
@@ -222,7 +222,7 @@ public static class InventoryEndpoints
                     imported++;
                 }
                 var result = new ImportResultDto(rows.Count, imported, rows.Count - imported, errors.ToArray(), created);
-                store.Log(c, http, "inventory.import", "batch", null, null, result, overwrite ? "覆盖设置" : "入库累加");
+                store.Log(c, http, "inventory.in_import", "inventory", null, null, result, overwrite ? "覆盖设置" : "入库累加");
                 return Api.Ok(result);
             }
         }).DisableAntiforgery();

@@ -36,7 +36,7 @@ public static class PartsEndpoints
                     req.PartTypeCode, req.Description, string.IsNullOrWhiteSpace(req.Unit) ? "个" : req.Unit, req.SafetyStock,
                     req.CategoryId, null, Array.Empty<PartCodeDto>(), req.UnitPrice);
                 c.Data.Parts.Add(part);
-                store.Log(c, http, "part.create", "part", part.Id, null, part);
+                store.Log(c, http, "parts.create", "part", part.Id, null, part);
                 return Api.Ok(part);
             }
         });
@@ -61,7 +61,7 @@ public static class PartsEndpoints
                     CategoryId = req.CategoryId, UnitPrice = req.UnitPrice
                 };
                 c.Data.Parts[i] = after;
-                store.Log(c, http, "part.update", "part", id, before, after);
+                store.Log(c, http, "parts.update", "part", id, before, after);
                 return Api.Ok(after);
             }
         });
@@ -76,7 +76,7 @@ public static class PartsEndpoints
                 if (c.Data.BomItems.Any(b => b.PartId == id)) return Api.Fail("该器件已被 BOM 引用，不能删除", 409);
                 if (c.Data.Batches.Any(b => b.PartId == id)) return Api.Fail("该器件有库存批次，不能删除", 409);
                 c.Data.Parts.Remove(part);
-                store.Log(c, http, "part.delete", "part", id, part, null);
+                store.Log(c, http, "parts.delete", "part", id, part, null);
                 return Api.Ok(null);
             }
         });
@@ -139,7 +139,7 @@ public static class PartsEndpoints
             LastPrice = price ?? part.LastPrice
         };
         c.Data.Parts[c.Data.Parts.IndexOf(part)] = after;
-        store.Log(c, http, "part.update", "part", part.Id, part, after, "采购清单导入：" + supplier);
+        store.Log(c, http, "parts.import", "part", part.Id, part, after, "采购清单导入：" + supplier);
         return null;
     }
 
@@ -178,7 +178,7 @@ public static class PartsEndpoints
         part = new PartDto(store.NextId(), internalCode, manufacturerPn, null, null, null, description, "个", null, null, null,
             Array.Empty<PartCodeDto>());
         c.Data.Parts.Add(part);
-        store.Log(c, http, "part.create", "part", part.Id, null, part, "导入时自动创建");
+        store.Log(c, http, "parts.create", "part", part.Id, null, part, "导入时自动创建");
         created = true;
         return part;
     }

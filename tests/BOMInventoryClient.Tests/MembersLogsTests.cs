@@ -178,7 +178,7 @@ public class MembersLogsTests
             Assert.Empty((await Api(sp).ListWarehousesAsync(null)).Data!);
             // Logs are kept, the clearing among them; a wrong phrase is refused by the server too.
             var logs = (await Api(sp).ListOperationLogsAsync()).Data!.Items;
-            Assert.Equal(new[] { "admin.clear_data", "part.create", "warehouse.create" }, logs.Select(l => l.Action));
+            Assert.Equal(new[] { "admin.clear_data", "parts.create", "warehouse.create", "auth.register" }, logs.Select(l => l.Action));
             Assert.Equal("确认口令不正确", await ThrowsStatus(400, () => Api(sp).ClearDataAsync("确认")));
         });
     }
@@ -271,7 +271,7 @@ public class MembersLogsTests
             var grid = Grid(page);
             var combos = UiDriver.All(page).OfType<ComboBox>().ToList();
             var (actionCombo, resourceCombo) = (combos.Single(c => c.Items[0] is "全部动作"), combos.Single(c => c.Items[0] is "全部对象"));
-            await UiDriver.Until(() => grid.Rows.Count == 3);
+            await UiDriver.Until(() => grid.Rows.Count == 4);
             // Each step below changes the row count, so waiting for it waits for that search.
             // The server's own action names join the page's.
             actionCombo.SelectedItem = actionCombo.Items.Cast<object>().Single(i => i.ToString() == "member.add");
@@ -313,9 +313,29 @@ public class MembersLogsTests
         for (var i = 1; i <= 5; i++)
             await Api(sp).CreateWarehouseAsync(new { Code = "W" + i, Name = "仓" + i });
         var second = (await Api(sp).ListOperationLogsAsync(page: 2, pageSize: 2)).Data!;
-        Assert.Equal(5, second.Total);
+        // The owner's registration is logged too.
+        Assert.Equal(6, second.Total);
         Assert.Equal(new[] { "W3", "W2" }, second.Items.Select(l => l.AfterJson!.Value.GetProperty("code").GetString()));
-        Assert.Equal(5, (await Api(sp).ListOperationLogsAsync(keyword: "测试用户")).Data!.Total);
+        Assert.Equal(6, (await Api(sp).ListOperationLogsAsync(keyword: "测试用户")).Data!.Total);
         Assert.Equal(0, (await Api(sp).ListOperationLogsAsync(keyword: "别人")).Data!.Total);
+    }
+
+    [Fact]
+    public async Task Changes_the_page_names_are_logged_under_its_action_and_resource_names()
+    {
+        var (sp, owner) = Owner();
+        var api = Api(sp);
+        var wh = (await api.CreateWarehouseAsync(new { Code = "W1", Name = "主仓" })).Data!;
+        var part = (await api.CreatePartAsync(new PartCreateRequest("R-001", null, null, null, null))).Data!;
+        var bom = (await api.CreateBomAsync(new { ProductName = "主板", ProductPn = "PCB-1", CategoryCode = "PCBA" })).Data!;
+        await api.AddBomItemAsync(bom.Id, new BomItemCreateRequest(null, part.Id, null, 2, "R1,R2"));
+        await api.InboundAsync(new InboundRequest(part.Id, wh.Id, "B1", 2.5, null, null, null, null));
+        await api.LoginAsync(new LoginRequest(owner.User.Email, "secret123"));
+        var logs = (await api.ListOperationLogsAsync()).Data!.Items;
+        Assert.Equal(new[] { "auth.login", "inventory.in", "bom_item.create", "boms.create", "parts.create", "warehouse.create", "auth.register" },
+            logs.Select(l => l.Action));
+        // The page shows each by its label, not by the raw key.
+        Assert.Equal(new[] { "登录", "入库", "新增 BOM 物料", "新增 BOM", "新增器件", "新增仓库", "注册" }, logs.Select(l => OperationLogsPage.ActionLabel(l.Action)));
+        Assert.Equal(new[] { "认证", "库存", "BOM 物料", "BOM", "器件", "仓库", "认证" }, logs.Select(l => OperationLogsPage.ResourceLabel(l.ResourceType)));
     }
 }
