@@ -117,7 +117,7 @@ public sealed class LocationsSummaryPage : UserControl
                         库位编码 = it.TryGetProperty("location_code", out var lc) ? lc.GetString() : "",
                         批次数 = it.TryGetProperty("batch_count", out var bc) && bc.ValueKind == JsonValueKind.Number ? bc.GetInt32() : 0,
                         器件种类数 = it.TryGetProperty("part_count", out var pc) && pc.ValueKind == JsonValueKind.Number ? pc.GetInt32() : 0,
-                        在库总数量 = it.TryGetProperty("total_qty", out var tq) && tq.ValueKind == JsonValueKind.Number ? tq.GetInt32() : 0,
+                        在库总数量 = it.TryGetProperty("total_qty", out var tq) && tq.ValueKind == JsonValueKind.Number ? tq.GetDecimal() : 0,
                     });
                 }
                 GridHelper.BindSortable(_grid, list);

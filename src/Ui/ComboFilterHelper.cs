@@ -46,12 +46,12 @@ public sealed class ComboFilterHelper
             foreach (string item in filtered)
                 _combo.Items.Add(item);
             _combo.EndUpdate();
-            // Clearing the items wipes the text, so the typed text is put back and the caret is
-            // placed at its end.
-            _combo.Text = typed;
-            _combo.Select(typed.Length, 0);
+            // Opening the drop-down selects the whole text, so it opens first. Clearing the items
+            // wipes the text, so the typed text is then put back and the caret placed at its end.
             if (filtered.Count > 0 && !_combo.DroppedDown)
                 _combo.DroppedDown = true;
+            _combo.Text = typed;
+            _combo.Select(typed.Length, 0);
         }
         finally
         {

@@ -148,6 +148,8 @@ public class StockTests
             part.Text = "C-2";
             typeof(ComboBox).GetMethod("OnTextUpdate", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(part, new object[] { EventArgs.Empty });
             Assert.Single(part.Items);
+            // The caret stays at the end of the typed text, so the next key adds to it.
+            Assert.Equal(("C-2", 3, 0), (part.Text, part.SelectionStart, part.SelectionLength));
             part.SelectedIndex = 0;
             var stock = F<Label>(page, "_stockLabel");
             await UiDriver.Until(() => stock.Text.Length > 0);
@@ -346,17 +348,17 @@ public class StockTests
         using var ctx = Setup(2, "R-1", "C-2");
         ctx.Stock(0, 0, "B1", 10, "A-1");
         ctx.Stock(1, 0, "B2", 5, "A-1");
-        ctx.Stock(0, 1, "B3", 7, "B-1");
+        ctx.Stock(0, 1, "B3", 7.5, "B-1");
         var page = new LocationsSummaryPage(ctx.Client, ctx.Session);
         UiDriver.ShowPage(page, async () =>
         {
             var grid = F<DataGridView>(page, "_grid");
             string Row(int i) => $"{Cell(grid, i, "库位编码")} {Cell(grid, i, "批次数")} {Cell(grid, i, "器件种类数")} {Cell(grid, i, "在库总数量")}";
             await UiDriver.Until(() => grid.Rows.Count == 2);
-            Assert.Equal(new[] { "A-1 2 2 15", "B-1 1 1 7" }, new[] { Row(0), Row(1) });
+            Assert.Equal(new[] { "A-1 2 2 15", "B-1 1 1 7.5" }, new[] { Row(0), Row(1) });
             F<ComboBox>(page, "_whCombo").SelectedIndex = 2;
             await UiDriver.Until(() => grid.Rows.Count == 1);
-            Assert.Equal("B-1 1 1 7", Row(0));
+            Assert.Equal("B-1 1 1 7.5", Row(0));
         });
     }
 }
