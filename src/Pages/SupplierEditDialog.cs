@@ -30,8 +30,8 @@ public sealed class SupplierEditDialog : Form
         LoginForm.StyleDialog(this, supplier != null ? "编辑供应商" : "新增供应商", new Size(912, supplier != null ? 500 : 460));
 
         // Two columns of five line fields each.
-        var left = new Panel { Dock = DockStyle.Left, Width = 456, Padding = new Padding(32, 20, 16, 0) };
-        var right = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 20, 32, 0) };
+        var left = new Panel { TabIndex = 0, Dock = DockStyle.Left, Width = 456, Padding = new Padding(32, 20, 16, 0) };
+        var right = new Panel { TabIndex = 1, Dock = DockStyle.Fill, Padding = new Padding(16, 20, 32, 0) };
         left.Controls.Add(new Label
         {
             Text = supplier != null ? "编辑供应商 · " + supplier.Code : "新增供应商", Font = UiTheme.FontHeading,

@@ -125,6 +125,8 @@ public class SuppliersStocktakingTests
             await UiDriver.Until(() => grid.Rows.Count == 1);
             UiDriver.Click(UiDriver.Button(page, "新增"));
             var dlg = await UiDriver.Opened<SupplierEditDialog>();
+            // The dialog starts in its first field.
+            Assert.Same(UiDriver.Find<TextBox>(dlg, "编码（必填）"), dlg.ActiveControl);
             UiDriver.Find<TextBox>(dlg, "编码（必填）").Text = "sup-01";
             UiDriver.Find<TextBox>(dlg, "名称（必填）").Text = "华强电子";
             UiDriver.Find<TextBox>(dlg, "地址").Text = "深圳福田";
