@@ -155,6 +155,8 @@ public sealed class StocktakingPage : UserControl
 
     private static string Qty(double? q) => q?.ToString("0.##") ?? "";
 
+    private static string Progress(StocktakingDto st) => $"已盘 {st.CountedCount}/{st.ItemCount}，差异 {st.DiffCount} 行";
+
     private async Task LoadWarehousesAsync()
     {
         try
@@ -239,7 +241,7 @@ public sealed class StocktakingPage : UserControl
         // Only the count and remark cells of an open stocktaking take input.
         foreach (DataGridViewColumn c in _itemsGrid.Columns) c.ReadOnly = !open || c.Name is not ("实盘数量" or "备注");
         if (st == null) return;
-        _detailLabel.Text = $"{st.StocktakingNo} · {st.WarehouseName} · {StatusText(st.Status)} · 已盘 {st.CountedCount}/{st.ItemCount}，差异 {st.DiffCount} 行";
+        _detailLabel.Text = $"{st.StocktakingNo} · {st.WarehouseName} · {StatusText(st.Status)} · {Progress(st)}";
         _detailLabel.ForeColor = UiTheme.TextPrimary;
         foreach (var i in st.Items ?? Array.Empty<StocktakingItemDto>())
             _itemsGrid.Rows.Add(i.Id, i.PartCode, i.PartName, i.PartSpec, i.BatchNo, i.PartUnit, Qty(i.SystemQty), Qty(i.ActualQty), Qty(i.Diff), i.Remark);
@@ -324,7 +326,7 @@ public sealed class StocktakingPage : UserControl
         doc.DocNo = _current.StocktakingNo;
         doc.Meta.Insert(0, new DocMeta("仓库", $"{_current.WarehouseCode} · {_current.WarehouseName}"));
         doc.Meta.Add(new DocMeta("状态", StatusText(_current.Status)));
-        doc.Meta.Add(new DocMeta("盘点进度", $"已盘 {_current.CountedCount}/{_current.ItemCount}，差异 {_current.DiffCount} 行"));
+        doc.Meta.Add(new DocMeta("盘点进度", Progress(_current)));
         if (!string.IsNullOrWhiteSpace(_current.Remark)) doc.Meta.Add(new DocMeta("备注", _current.Remark!));
         return GridDocumentFactory.FromGrid(_itemsGrid, doc);
     }

@@ -40,7 +40,7 @@ public static class OrgEndpoints
                 var org = store.Orgs.FirstOrDefault(o => o.Data.Invitations.Any(v => v.Token == req.Token?.Trim()));
                 var list = org?.Data.Invitations;
                 var i = list?.FindIndex(v => v.Token == req.Token?.Trim()) ?? -1;
-                if (org == null || list![i].Status != "pending" || list[i].ExpiresAt <= DateTimeOffset.Now)
+                if (org == null || !IsPending(list![i]))
                     return Api.Fail("邀请码无效或已过期", 404);
                 if (store.MembershipOf(c.User.Id, org.Id) != null) return Api.Fail("您已是该组织成员", 409);
                 var m = new Membership { Id = (int)store.NextId(), OrgId = org.Id, UserId = c.User.Id, Role = list[i].Role };
@@ -163,7 +163,7 @@ public static class OrgEndpoints
                 if (!IsManager(c)) return Api.Fail("仅所有者或管理员可管理邀请", 403);
                 var list = c.Data.Invitations;
                 for (var i = 0; i < list.Count; i++)
-                    if (list[i].Status == "pending" && list[i].ExpiresAt <= DateTimeOffset.Now)
+                    if (list[i].Status == "pending" && !IsPending(list[i]))
                         list[i] = list[i] with { Status = "expired" };
                 return Api.Ok(new InvitationListResponse(list.Where(v => string.IsNullOrEmpty(status) || v.Status == status)
                     .OrderByDescending(v => v.Id).ToArray()));
@@ -181,7 +181,7 @@ public static class OrgEndpoints
                 if (!CanAssign(c, req.Role)) return Api.Fail("不能分配该角色", 403);
                 if (store.Members.Any(m => m.OrgId == c.Org!.Id && store.Users.First(u => u.Id == m.UserId).Email.Equals(email, StringComparison.OrdinalIgnoreCase)))
                     return Api.Fail("该邮箱的用户已是组织成员", 409);
-                if (c.Data.Invitations.Any(v => v.Status == "pending" && v.ExpiresAt > DateTimeOffset.Now && v.Email.Equals(email, StringComparison.OrdinalIgnoreCase)))
+                if (c.Data.Invitations.Any(v => IsPending(v) && v.Email.Equals(email, StringComparison.OrdinalIgnoreCase)))
                     return Api.Fail("该邮箱已有待接受的邀请", 409);
                 // The code is what the invitee types when accepting; it stays valid for 7 days.
                 var v = new InvitationDto(store.NextId(), c.Org!.Id, email, req.Role, Convert.ToHexString(RandomNumberGenerator.GetBytes(16)),
@@ -202,7 +202,7 @@ public static class OrgEndpoints
                 var i = c.Data.Invitations.FindIndex(v => v.Id == id);
                 if (i < 0) return Api.Fail("邀请不存在", 404);
                 var before = c.Data.Invitations[i];
-                if (before.Status != "pending" || before.ExpiresAt <= DateTimeOffset.Now) return Api.Fail("只能撤销待接受的邀请");
+                if (!IsPending(before)) return Api.Fail("只能撤销待接受的邀请");
                 var after = c.Data.Invitations[i] = before with { Status = "rejected" };
                 store.Log(c, http, "invitation.revoke", "invitation", id, before, after);
                 return Api.Ok(null);
@@ -224,6 +224,9 @@ public static class OrgEndpoints
     }
 
     private static bool IsManager(Caller c) => c.Role is "owner" or "admin";
+
+    /// <summary>Waiting to be accepted and not yet expired.</summary>
+    private static bool IsPending(InvitationDto v) => v.Status == "pending" && v.ExpiresAt > DateTimeOffset.Now;
 
     /// <summary>Only the owner gives the admin role; nobody gives owner.</summary>
     private static bool CanAssign(Caller c, string? role) =>
