@@ -871,8 +871,9 @@ public sealed class MainForm : Form
         RefreshStatusBar();
 
         HydrateSessionAsync();
-        // Pages were built for the old organisation. Clearing the cache and index makes dashboard
-        // rebuild under the newly joined one.
+        // Pages were built for the old organisation. Disposing and clearing the cache and index
+        // makes dashboard rebuild under the newly joined one.
+        foreach (var cached in _pageCache.Values) cached.Dispose();
         _pageCache.Clear();
         _currentIndex = -1;
         SelectNav(0);
@@ -923,8 +924,10 @@ public sealed class MainForm : Form
                 Show();
                 RefreshStatusBar();
                 _heartbeat.Start();
-                // Cached pages belong to the previous session. Resetting _currentIndex to -1
-                // forces SelectNav(0) to build a new page even if index 0 was already selected.
+                // Cached pages belong to the previous session and are disposed. Resetting
+                // _currentIndex to -1 forces SelectNav(0) to build a new page even if index 0 was
+                // already selected.
+                foreach (var cached in _pageCache.Values) cached.Dispose();
                 _pageCache.Clear();
                 _currentIndex = -1;
                 SelectNav(0);
@@ -1016,10 +1019,11 @@ public sealed class MainForm : Form
             // Before the split's handle exists, SplitterDistance is not meaningful, so the
             // previously saved width is kept.
             _uiSettings.SidebarWidth = _split.IsHandleCreated ? _split.SplitterDistance : _uiSettings.SidebarWidth;
-            // 保存窗口状态（非最小化时才保存位置/大小）
+            // 保存窗口状态（非最小化时才保存位置/大小）；最大化时保存还原后的位置/大小
             if (WindowState != FormWindowState.Minimized)
             {
-                _uiSettings.WindowBounds = $"{Location.X},{Location.Y},{Width},{Height}";
+                var bounds = WindowState == FormWindowState.Maximized ? RestoreBounds : Bounds;
+                _uiSettings.WindowBounds = $"{bounds.X},{bounds.Y},{bounds.Width},{bounds.Height}";
                 _uiSettings.WindowState = WindowState.ToString();
             }
             else

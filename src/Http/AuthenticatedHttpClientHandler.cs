@@ -50,7 +50,7 @@ namespace BOMInventoryClient.Http
             }
 
             // Headers are set on the request itself, so CloneRequestAsync copies the old bearer
-            // token; it is replaced below.
+            // token and X-Org-Id; both are replaced below.
             var response = await base.SendAsync(request, cancellationToken);
 
             if (response.StatusCode != HttpStatusCode.Unauthorized) return response;
@@ -74,7 +74,13 @@ namespace BOMInventoryClient.Http
 
             // 用新 token 重放
             var retry = await CloneRequestAsync(request);
+            response.Dispose();
             retry.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _session.AccessToken);
+            retry.Headers.Remove("X-Org-Id");
+            if (_session.CurrentOrgId is { } retryOrgId)
+            {
+                retry.Headers.Add("X-Org-Id", retryOrgId.ToString());
+            }
             // Sent once; a second 401 is returned as it is.
             return await base.SendAsync(retry, cancellationToken);
         }

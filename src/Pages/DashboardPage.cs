@@ -197,6 +197,7 @@ public sealed class DashboardPage : UserControl
             idx++;
         }
 
+        _recentRow.Controls.Clear();
         _recentRow.Controls.Add(entryTable);
     }
 

@@ -34,6 +34,7 @@ public sealed class InventoryQueryPage : UserControl
     private int _total;
     private int _page = 1;
     private int _pageSize = 50;
+    private int _loadVersion;
     private List<PartDto> _parts = new();
     private List<WarehouseDto> _whs = new();
 
@@ -316,11 +317,14 @@ public sealed class InventoryQueryPage : UserControl
         // example, index 3 gives _whs[2], and index 0 gives no warehouse filter.
         var whId = _whCombo.SelectedIndex > 0 ? _whs[_whCombo.SelectedIndex - 1].Id : (int?)null;
         var loc = string.IsNullOrWhiteSpace(_locationFilterBox.Text) ? null : _locationFilterBox.Text.Trim();
+        var version = ++_loadVersion;
 
         Cursor = Cursors.WaitCursor;
         try
         {
             var res = await _api.Api.ListBatchesAsync(partId, whId, loc, _page, _pageSize);
+            // A reply overtaken by a newer query (e.g. the reload after a part edit) is dropped.
+            if (version != _loadVersion) return;
             // 清掉旧的数据源/列，避免重绑时残留多余列
             _grid.DataSource = null;
             if (res.Code == 0 && res.Data != null)
@@ -535,7 +539,7 @@ public sealed class InventoryQueryPage : UserControl
         // The filter entries are inserted at positions 0 and 1, so they come before whatever meta
         // entries Create has already added. The record count is appended at the end.
         doc.Meta.Insert(0, new BOMInventoryClient.Documents.DocMeta("器件筛选",
-            _partCombo.SelectedIndex > 0 ? _partCombo.Text : "全部器件"));
+            ResolvePartId() != null ? _partCombo.Text : "全部器件"));
         doc.Meta.Insert(1, new BOMInventoryClient.Documents.DocMeta("仓库筛选",
             _whCombo.SelectedIndex > 0 ? _whCombo.Text : "全部仓库"));
         doc.Meta.Add(new BOMInventoryClient.Documents.DocMeta("记录总数", total.ToString()));

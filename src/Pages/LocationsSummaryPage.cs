@@ -12,6 +12,7 @@ public sealed class LocationsSummaryPage : UserControl
     private readonly ComboBox _whCombo;
     private readonly SecondaryButton _refreshBtn;
     private List<WarehouseDto> _whs = new();
+    private int _loadVersion;
 
     public LocationsSummaryPage(ApiClient api, UserSession? session = null)
     {
@@ -89,10 +90,13 @@ public sealed class LocationsSummaryPage : UserControl
         // SelectedIndex of -1 (empty combo) is treated the same as "all" and sends a null
         // warehouse id.
         int? whId = _whCombo.SelectedIndex <= 0 ? null : _whs[_whCombo.SelectedIndex - 1].Id;
+        var version = ++_loadVersion;
         Cursor = Cursors.WaitCursor;
         try
         {
             var r = await _api.Api.ListLocationsSummaryAsync(whId);
+            // A reply for a warehouse no longer selected (a newer load has started) is dropped.
+            if (version != _loadVersion) return;
             // The old rows are cleared before the error check, so a failed load leaves an empty
             // grid rather than stale data under the new filter.
             _grid.DataSource = null;

@@ -26,6 +26,8 @@ public sealed class OutboundPage : UserControl
     private readonly Label _resultLabel;
     private readonly Label _stockLabel;
     private double _availableQty;
+    private int _stockVersion;
+    private Task _stockRefresh = Task.CompletedTask;
 
     public OutboundPage(ApiClient api)
     {
@@ -105,7 +107,7 @@ public sealed class OutboundPage : UserControl
         _batchCombo.DropDownStyle = ComboBoxStyle.DropDown;
         // The part combo is editable, so a typed value may never raise SelectedIndexChanged;
         // refreshing on Leave covers that case.
-        _partCombo.Leave += (_, _) => _ = RefreshStockAsync();
+        _partCombo.Leave += (_, _) => _stockRefresh = RefreshStockAsync();
 
         _stockLabel = new Label
         {
@@ -150,8 +152,8 @@ public sealed class OutboundPage : UserControl
         Controls.Add(root);
 
         _submitBtn.Click += OnSubmit;
-        _partCombo.SelectedIndexChanged += (_, _) => _ = RefreshStockAsync();
-        _whCombo.SelectedIndexChanged += (_, _) => _ = RefreshStockAsync();
+        _partCombo.SelectedIndexChanged += (_, _) => _stockRefresh = RefreshStockAsync();
+        _whCombo.SelectedIndexChanged += (_, _) => _stockRefresh = RefreshStockAsync();
         Load += async (_, _) => await LoadOptionsAsync();
     }
 
@@ -201,10 +203,12 @@ public sealed class OutboundPage : UserControl
     /// <summary>
     /// Recomputes available stock and the batch list for the current part and warehouse. State is
     /// reset first so a failed or partial lookup never leaves figures from a previous selection;
-    /// any error leaves the label empty and _availableQty at 0.
+    /// any error leaves the label empty and _availableQty at 0. Only the latest call fills them: a
+    /// reply to a call that a newer one has overtaken is dropped.
     /// </summary>
     private async Task RefreshStockAsync()
     {
+        var version = ++_stockVersion;
         _stockLabel.Text = "";
         _batchCombo.Items.Clear();
         _availableQty = 0;
@@ -220,7 +224,7 @@ public sealed class OutboundPage : UserControl
         try
         {
             var resp = await _api.Api.ListBatchesAsync(partId, whId, null, 1, 200);
-            if (resp.Code != 0) return;
+            if (version != _stockVersion || resp.Code != 0) return;
 
             // Batch data is read as raw JSON, so every field is probed; a missing or non-numeric
             // quantity counts as 0 and the row is dropped below.
@@ -272,7 +276,8 @@ public sealed class OutboundPage : UserControl
 
         // The confirmation only appears when some stock was found; with zero or unknown stock (for
         // example after a failed batch load) the request goes straight to the server, which then
-        // decides.
+        // decides. A refresh still running (leaving the part box starts one) is waited for first.
+        await _stockRefresh;
         if (qty > _availableQty && _availableQty > 0)
         {
             var confirm = MessageBox.Show($"出库数量 {qty} 超过可用库存 {_availableQty:0.##}，是否继续？",

@@ -31,6 +31,7 @@ public sealed class SupplierCodesPage : UserControl
     private List<SupplierDto> _suppliers = new();
     private List<PartSupplierCodeDto>? _currentItems;
     private List<PartDto>? _allParts;
+    private int _loadVersion;
 
     public SupplierCodesPage(ApiClient api, UserSession? session = null)
     {
@@ -233,6 +234,8 @@ public sealed class SupplierCodesPage : UserControl
 
     private async Task LoadDataAsync()
     {
+        // A load that a newer one (another supplier picked) has overtaken drops its result.
+        var version = ++_loadVersion;
         Cursor = Cursors.WaitCursor;
         try
         {
@@ -250,11 +253,13 @@ public sealed class SupplierCodesPage : UserControl
                     var resp = await _api.Api.ListSupplierCodesAsync(supplier.Id);
                     if (resp.Code == 0 && resp.Data != null) all.AddRange(resp.Data.Items);
                 }
+                if (version != _loadVersion) return;
                 _currentItems = all;
             }
             else
             {
                 var resp = await _api.Api.ListSupplierCodesAsync(sid.Value);
+                if (version != _loadVersion) return;
                 _currentItems = (resp.Code == 0 && resp.Data != null) ? resp.Data.Items.ToList() : new List<PartSupplierCodeDto>();
             }
             RenderGrid(); UpdateActionButtons();

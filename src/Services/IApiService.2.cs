@@ -3,10 +3,9 @@ using Refit;
 namespace BOMInventoryClient.Services;
 
 /// <summary>
-/// Refit client for the web service; this header applies to every method, including the multipart
-/// uploads.
+/// Refit client for the web service; bodies are sent as JSON by the content serializer, and the
+/// multipart uploads keep their form-data type and boundary.
 /// </summary>
-[Headers("Content-Type: application/json")]
 public interface IApiService
 {
     /// <summary>Send SMS verification code (no auth required)</summary>

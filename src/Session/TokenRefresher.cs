@@ -54,9 +54,10 @@ public static class TokenRefresher
             session.PersistToDisk();
             return true;
         }
-        catch
+        catch when (!ct.IsCancellationRequested)
         {
-            // Every exception, including timeouts and malformed JSON, becomes false.
+            // Every exception, including timeouts and malformed JSON, becomes false; a cancelled
+            // ct reaches the caller as a cancellation, not as a rejected refresh.
             return false;
         }
         finally

@@ -396,6 +396,9 @@ public class PartsBomTests
         // Its example rows import as they are.
         var result = Task.Run(() => _api.UploadFileAsync("/api/v1/boms/import", path, "application/octet-stream", ("product_name", "示例板"))).GetAwaiter().GetResult();
         Assert.Equal((2, 2, 2), (result.Data!.Total, result.Data.Imported, result.Data.CreatedParts));
+        // The service's own multipart call sends the same form.
+        using var file = File.OpenRead(path);
+        Assert.Equal(2, Ok(() => _api.Api.ImportBomAsync(new Refit.StreamPart(file, "template.xlsx"), "示例板二", "", "")).Imported);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using BOMInventoryClient.Cache;
+using BOMInventoryClient.Http;
 using BOMInventoryClient.Services;
 using BOMInventoryClient.Session;
 using Microsoft.Extensions.DependencyInjection;
@@ -114,11 +115,36 @@ public class SessionTests
         Assert.False(session.IsTokenExpired);
         Assert.Equal(0, expired);
 
+        // The organisation changes while the refresh runs: the retry names the new one.
+        using var owner = TestClient.Build();
+        await TestClient.RegisterAndSignInAsync(owner);
+        var other = (await owner.GetRequiredService<IApiService>().AddMemberAsync(new AddMemberRequest(t.User.Email, "engineer"))).Data!.OrgId;
+        session.UpdateTokens(TestClient.ExpiredToken(orgId), session.RefreshToken);
+        var sent = new OrgSwitchOnFirstReply(session, other);
+        using (var http = new HttpClient(new AuthenticatedHttpClientHandler(session, TestClient.Config) { InnerHandler = sent }))
+            Assert.Equal(System.Net.HttpStatusCode.OK, (await http.GetAsync(TestClient.ApiBaseUrl + "/api/v1/auth/me")).StatusCode);
+        Assert.Equal(new[] { orgId.ToString(), other.ToString() }, sent.OrgHeaders);
+        session.SetCurrentOrg(orgId, "owner");
+
         // A stale token and a refused refresh: SessionExpired, and the 401 reaches the caller.
         session.UpdateTokens(TestClient.ExpiredToken(orgId), "revoked");
         var ex = await Assert.ThrowsAsync<ApiException>(() => api.GetMeAsync());
         Assert.Equal(System.Net.HttpStatusCode.Unauthorized, ex.StatusCode);
         Assert.Equal(1, expired);
+    }
+
+    /// <summary>Sends on to the server and records each X-Org-Id; after the first reply the session moves to another organisation.</summary>
+    private sealed class OrgSwitchOnFirstReply(UserSession session, int switchTo) : DelegatingHandler(new HttpClientHandler())
+    {
+        public readonly List<string?> OrgHeaders = new();
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            OrgHeaders.Add(request.Headers.TryGetValues("X-Org-Id", out var values) ? values.Single() : null);
+            var response = await base.SendAsync(request, cancellationToken);
+            if (OrgHeaders.Count == 1) session.SetCurrentOrg(switchTo, null);
+            return response;
+        }
     }
 
     [Fact]

@@ -53,6 +53,9 @@ public class StockTests
     private static T F<T>(object owner, string field) =>
         (T)owner.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
 
+    private static void Leave(Control control) =>
+        typeof(Control).GetMethod("OnLeave", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, new object[] { EventArgs.Empty });
+
     private static string Cell(DataGridView grid, int row, string column) => grid.Rows[row].Cells[column].Value?.ToString() ?? "";
 
     private static string TempXlsx() => Path.Combine(Path.GetTempPath(), $"stock-{Guid.NewGuid():N}.xlsx");
@@ -150,15 +153,20 @@ public class StockTests
             Assert.Single(part.Items);
             // The caret stays at the end of the typed text, so the next key adds to it.
             Assert.Equal(("C-2", 3, 0), (part.Text, part.SelectionStart, part.SelectionLength));
+            // Picking refreshes the stock and leaving the box refreshes it again before the first reply: counted once.
             part.SelectedIndex = 0;
+            Leave(part);
             var stock = F<Label>(page, "_stockLabel");
             await UiDriver.Until(() => stock.Text.Length > 0);
+            await Task.Delay(300);
             Assert.Equal("可用库存：50 个", stock.Text);
             Assert.Equal(2, F<ComboBox>(page, "_batchCombo").Items.Count);
 
-            // Above the stock: declined, then confirmed and refused by the server.
+            // Above the stock: declined, then confirmed and refused by the server. The click leaves
+            // the part box, and the refresh that starts is still waiting when the click lands.
             var submit = F<Button>(page, "_submitBtn");
             F<TextBox>(page, "_qtyBox").Text = "60";
+            Leave(part);
             UiDriver.Click(submit);
             Assert.Equal("出库数量 60 超过可用库存 50，是否继续？", await UiDriver.AnswerMessageBox("No"));
             var result = F<Label>(page, "_resultLabel");
@@ -238,6 +246,7 @@ public class StockTests
         for (int i = 0; i < 51; i++) ctx.Stock(0, 0, $"B{i:00}", 1, "A-1");
         ctx.Stock(1, 1, "X1", 5, "B-2");
         var report = TempXlsx();
+        var partReport = TempXlsx();
         var page = new InventoryQueryPage(ctx.Client, ctx.Session);
         UiDriver.ShowPage(page, async () =>
         {
@@ -256,6 +265,10 @@ public class StockTests
             await Search("共 1 条");
             Assert.Equal(("C-2", "C-2-PN", "仓库2", "X1", "B-2", "5"),
                 (Cell(grid, 0, "内部编码"), Cell(grid, 0, "型号"), Cell(grid, 0, "仓库"), Cell(grid, 0, "批次号"), Cell(grid, 0, "库位"), Cell(grid, 0, "在库数量")));
+            // A typed part filters the report, and its heading says so.
+            UiDriver.Click(UiDriver.Button(page, "导出报表"));
+            await UiDriver.AnswerFileDialog(partReport);
+            Assert.StartsWith("已导出", await UiDriver.AnswerMessageBox("No"));
             F<ComboBox>(page, "_partCombo").Text = "全部器件";
             F<ComboBox>(page, "_whCombo").SelectedIndex = 1;
             await Search("共 51 条");
@@ -270,6 +283,8 @@ public class StockTests
         });
         using var wb = new XLWorkbook(report);
         Assert.Equal(52, wb.Worksheet(1).CellsUsed().Count(c => c.GetString() is "R-1" or "C-2"));
+        using var partWb = new XLWorkbook(partReport);
+        Assert.Contains(partWb.Worksheet(1).CellsUsed(), c => c.GetString() == "器件筛选：C-2");
     }
 
     [Fact]

@@ -181,7 +181,7 @@ public class SuppliersStocktakingTests
         Supplier(api, "SUP-B");
         Part(api, "R-0001");
         Part(api, "R-0002");
-        ShowCodesPage(api, session, 2, async (codes, grid, _) =>
+        ShowCodesPage(api, session, 2, async (codes, grid, combo) =>
         {
             async Task Add(int supplier, string part, string code, string? refused = null)
             {
@@ -206,6 +206,17 @@ public class SuppliersStocktakingTests
             // A supplier maps a code once (whatever its case); another supplier may use it too.
             await Add(0, "R-0002", "c100", "该供应商下已有此编码");
             await Add(1, "R-0002", "c100");
+            await UiDriver.Until(() => grid.Rows.Count == 2);
+
+            // One supplier picked while the list of all suppliers still loads: only its codes stay.
+            combo.SelectedIndex = 1;
+            await UiDriver.Until(() => grid.Rows.Count == 1);
+            combo.SelectedIndex = 0;
+            combo.SelectedIndex = 2;
+            await UiDriver.Until(() => UiDriver.Column(grid, "供应商").SequenceEqual(new[] { "供应商 SUP-B" }));
+            await Task.Delay(300);
+            Assert.Equal(new[] { "供应商 SUP-B" }, UiDriver.Column(grid, "供应商"));
+            combo.SelectedIndex = 0;
             await UiDriver.Until(() => grid.Rows.Count == 2);
 
             // Edit changes only the code: supplier and part are fixed.
