@@ -517,7 +517,7 @@ public sealed class InventoryQueryPage : UserControl
                 return;
             }
 
-            var doc = BuildReportDocument(dt, total);
+            var doc = BuildReportDocument(dt, total, partId);
             if (export) DocumentActions.Export(this, doc, $"库存报表_{DateTime.Now:yyyyMMdd_HHmm}.xlsx");
             else DocumentActions.ShowPreview(this, doc);
         }
@@ -532,14 +532,14 @@ public sealed class InventoryQueryPage : UserControl
     }
 
     /// <summary>把当前库存查询（DataTable/BuildBatchTable 输出列）转为统一表格报表。</summary>
-    private BOMInventoryClient.Documents.TableDocument BuildReportDocument(DataTable dt, int total)
+    private BOMInventoryClient.Documents.TableDocument BuildReportDocument(DataTable dt, int total, long? partId)
     {
         var doc = DocumentActions.Create("库存报表", _session);
         doc.Landscape = true;
         // The filter entries are inserted at positions 0 and 1, so they come before whatever meta
         // entries Create has already added. The record count is appended at the end.
         doc.Meta.Insert(0, new BOMInventoryClient.Documents.DocMeta("器件筛选",
-            ResolvePartId() != null ? _partCombo.Text : "全部器件"));
+            partId != null ? _partCombo.Text : "全部器件"));
         doc.Meta.Insert(1, new BOMInventoryClient.Documents.DocMeta("仓库筛选",
             _whCombo.SelectedIndex > 0 ? _whCombo.Text : "全部仓库"));
         doc.Meta.Add(new BOMInventoryClient.Documents.DocMeta("记录总数", total.ToString()));
