@@ -1,7 +1,7 @@
 namespace BOMInventoryClient.Services;
 
 /// <summary>
-/// 库存流水响应 DTO（M3.3）：对应 InventoryService 返回的库存流水元组。
+/// 库存流水响应 DTO：对应 InventoryService 返回的库存流水元组。
 /// 客户端反序列化 /api/inventory/transactions 响应用，每个字段与服务端流水表列一一对应。
 /// </summary>
 /// <param name="Id">流水主键。</param>

@@ -1,7 +1,7 @@
 namespace BOMInventoryClient.Services;
 
 /// <summary>
-/// 流水分页响应 DTO（M3.3）：对应 QueryTransactionsAsync 返回的元组（Items + Total）。
+/// 流水分页响应 DTO：对应 QueryTransactionsAsync 返回的元组（Items + Total）。
 /// </summary>
 /// <param name="Items">当前页的流水记录数组。</param>
 /// <param name="Total">总记录数（不受分页参数影响）。</param>

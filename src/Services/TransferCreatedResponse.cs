@@ -1,7 +1,7 @@
 namespace BOMInventoryClient.Services;
 
 /// <summary>
-/// 调拨创建响应 DTO（M3.4）：对应 CreateTransferAsync 返回的匿名对象 new { id, transactionNo, txnType, quantity, createdAt }。
+/// 调拨创建响应 DTO：对应 CreateTransferAsync 返回的匿名对象 new { id, transactionNo, txnType, quantity, createdAt }。
 /// 不包含 operatorId/operatorName/partSnapshot，因为它们由服务端按登录员工注入或快照解析得到。
 /// </summary>
 /// <param name="Id">创建的流水记录主键。</param>

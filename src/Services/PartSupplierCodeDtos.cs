@@ -1,6 +1,4 @@
 using System;
-using System.Net.Http.Json;
-using System.Text.Json;
 
 namespace BOMInventoryClient.Services;
 
@@ -45,3 +43,14 @@ public sealed record SupplierCodeLookupResult(
     string? SupplierCode,
     string? InternalCode,
     string? ManufacturerPn);
+
+/// <summary>汇总供应商代码查询结果</summary>
+public sealed record SupplierCodeBulkLookupResult(
+    BulkLookupItem[] Items,
+    int FoundCount);
+
+/// <summary>单条查询结果</summary>
+public sealed record BulkLookupItem(
+    string SupplierCode,
+    long PartId,
+    string InternalCode);

@@ -1,6 +1,6 @@
 namespace BOMInventoryClient.Services;
 
-/// <summary>BOM 編集セッション応答 (§18.6.3 / 20-1 §7.3)。</summary>
+/// <summary>BOM 編集セッション応答。</summary>
 public sealed record EditSessionDto(
     long     SessionId,
     long     BomId,
@@ -8,7 +8,7 @@ public sealed record EditSessionDto(
     DateTimeOffset StartedAt,
     DateTimeOffset ExpiresAt);
 
-/// <summary>BOM 明細 (`bom` に `bom_item` 一覧を同梱)。41-2 §4.1。</summary>
+/// <summary>BOM 明細 (`bom` に `bom_item` 一覧を同梱)。</summary>
 public sealed record BomDetailDto(
     long   Id,
     string BomCode,

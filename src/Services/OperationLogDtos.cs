@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json;
 
 namespace BOMInventoryClient.Services;
@@ -28,17 +27,3 @@ public sealed record OperationLogDto(
 /// </summary>
 public sealed record OperationLogListResponse(OperationLogDto[] Items, int Total, int Page, int PageSize);
 public sealed record OperationLogActionsResponse(string[] Items);
-
-public sealed record FeedbackDto(
-    long Id,
-    int? OrgId,
-    long UserId,
-    string? UserName,
-    string Title,
-    string Content,
-    string? Contact,
-    string Status,
-    string? Reply,
-    string? AttachmentName,
-    DateTimeOffset CreatedAt,
-    DateTimeOffset UpdatedAt);

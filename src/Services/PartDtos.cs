@@ -1,8 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Refit;
-
 namespace BOMInventoryClient.Services;
 
 // ─── DTO ───────────────────────────────────────────────────────────────────
