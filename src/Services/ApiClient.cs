@@ -1,5 +1,4 @@
 using System.Text.Json;
-using BOMInventoryClient.Services;
 
 namespace BOMInventoryClient.Services;
 
@@ -40,23 +39,23 @@ public sealed class ApiClient
         await fs.CopyToAsync(ms);
         var bytes = ms.ToArray();
 
-        using var mc = new MultipartFormDataContent();
-        var fc = new ByteArrayContent(bytes);
-        fc.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(contentType);
-        fc.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("form-data")
+        using var form = new MultipartFormDataContent();
+        var fileContent = new ByteArrayContent(bytes);
+        fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(contentType);
+        fileContent.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("form-data")
         {
             Name = "\"file\"",
             FileName = "\"upload" + Path.GetExtension(filePath) + "\""
         };
-        mc.Add(fc);
+        form.Add(fileContent);
         // Fields with a null value are left out of the form entirely, not sent as empty strings.
         foreach (var (key, value) in formFields)
             if (value != null)
-                mc.Add(new StringContent(value), key);
+                form.Add(new StringContent(value), key);
 
         // The status code is not checked. Any body is deserialized into the response envelope, and
         // a non-JSON body throws JsonException.
-        var resp = await _http.PostAsync(url, mc);
+        var resp = await _http.PostAsync(url, form);
         var json = await resp.Content.ReadAsStringAsync();
         return JsonSerializer.Deserialize<ApiResponse<ImportResultDto>>(json, JsonOpts)!;
     }
@@ -75,30 +74,30 @@ public sealed class ApiClient
     public async Task<ApiResponse<FeedbackDto>> SubmitFeedbackAsync(
         string title, string content, string? contact, string? filePath)
     {
-        using var mc = new MultipartFormDataContent();
-        mc.Add(new StringContent(title), "title");
-        mc.Add(new StringContent(content), "content");
+        using var form = new MultipartFormDataContent();
+        form.Add(new StringContent(title), "title");
+        form.Add(new StringContent(content), "content");
         // A blank or whitespace-only contact is not sent.
         if (!string.IsNullOrWhiteSpace(contact))
-            mc.Add(new StringContent(contact), "contact");
+            form.Add(new StringContent(contact), "contact");
 
         if (!string.IsNullOrEmpty(filePath))
         {
             var bytes = await File.ReadAllBytesAsync(filePath);
-            var fc = new ByteArrayContent(bytes);
-            fc.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
-            fc.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("form-data")
+            var fileContent = new ByteArrayContent(bytes);
+            fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
+            fileContent.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("form-data")
             {
                 Name = "\"file\"",
                 FileName = "\"upload" + Path.GetExtension(filePath) + "\""
             };
-            mc.Add(fc);
+            form.Add(fileContent);
             // The disposition file name is always "upload" plus the extension, so the real name
             // travels in this separate field.
-            mc.Add(new StringContent(Path.GetFileName(filePath)), "file_name");
+            form.Add(new StringContent(Path.GetFileName(filePath)), "file_name");
         }
 
-        var resp = await _http.PostAsync("/api/v1/feedback", mc);
+        var resp = await _http.PostAsync("/api/v1/feedback", form);
         var json = await resp.Content.ReadAsStringAsync();
         return JsonSerializer.Deserialize<ApiResponse<FeedbackDto>>(json, JsonOpts)!;
     }

@@ -2,7 +2,6 @@ namespace BOMInventoryClient.Services;
 
 using Refit;
 using System.Threading.Tasks;
-using PartImportResultDto = ImportResultDto;
 
 #region Dtos
 public sealed record PartManufacturerDto(
@@ -70,5 +69,5 @@ public interface IPartApiClient
     /// </summary>
     [Multipart]
     [Post("/api/web/parts/import")]
-    Task<PartImportResultDto> ImportPartsExcelAsync([AliasAs("excelFile")] StreamPart excelFile);
+    Task<ImportResultDto> ImportPartsExcelAsync([AliasAs("excelFile")] StreamPart excelFile);
 }

@@ -233,10 +233,9 @@ public static class UpdateService
             return;
         }
 
-        var mainProc = Process.GetCurrentProcess();
         // TargetExe is the path of the running host executable and MainProcessId is this process's
         // id, which gives the updater enough to identify what it replaces.
-        var currentExe = mainProc.MainModule!.FileName!;
+        var currentExe = Process.GetCurrentProcess().MainModule!.FileName!;
 
         var task = new UpdateTaskFile
         {
