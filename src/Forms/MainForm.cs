@@ -12,7 +12,7 @@ namespace BOMInventoryClient.Forms;
 
 /// <summary>
 /// 主界面：左侧一级菜单 + 右侧工作区 + 底部状态栏。
-/// P1-8 响应式布局：侧边栏可拖拽调宽 + 持久化、MinimumSize。
+/// 响应式布局：侧边栏可拖拽调宽 + 持久化、MinimumSize。
 /// </summary>
 public sealed class MainForm : Form
 {
@@ -454,7 +454,7 @@ public sealed class MainForm : Form
         status.Items.Add(new ToolStripStatusLabel("  |  ") { ForeColor = UiTheme.BorderStrong });
         status.Items.Add(_timeLabel);
 
-        // P1-8 响应式布局：sidebar 和 content 用 SplitContainer，可拖拽调宽
+        // 响应式布局：sidebar 和 content 用 SplitContainer，可拖拽调宽
         _split = new SplitContainer
         {
             Dock = DockStyle.Fill,
@@ -958,7 +958,7 @@ public sealed class MainForm : Form
         return assembly.GetName().Version is { } v ? $"{v.Major}.{v.Minor}.{v.Build}" : "0.0.0";
     }
 
-    // P1-8 响应式布局：侧边栏宽度拖拽调整 + 持久化。
+    // 响应式布局：侧边栏宽度拖拽调整 + 持久化。
     private readonly SplitContainer _split;
 
     // ----------------------------------------------------------- sidebar paint
