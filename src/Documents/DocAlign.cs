@@ -1,8 +1,4 @@
-using ClosedXML.Excel;
-using QRCoder;
-
 namespace BOMInventoryClient.Documents;
-
 
 /// <summary>
 /// Horizontal alignment choices with three values: Left, Center and Right.

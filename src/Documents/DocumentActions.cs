@@ -70,7 +70,7 @@ namespace BOMInventoryClient.Documents
                 // When the owner is a Control, the wait cursor is set on that control; otherwise
                 // the thread-wide cursor is used. The finally block below restores the same target
                 // even if building or writing throws.
-                if (owner is Control oc) oc.Cursor = Cursors.WaitCursor; else Cursor.Current = Cursors.WaitCursor;
+                if (owner is Control waitControl) waitControl.Cursor = Cursors.WaitCursor; else Cursor.Current = Cursors.WaitCursor;
                 try
                 {
                     // The whole workbook is built in memory first, so a failure during build
@@ -80,7 +80,7 @@ namespace BOMInventoryClient.Documents
                 }
                 finally
                 {
-                    if (owner is Control oc2) oc2.Cursor = Cursors.Default; else Cursor.Current = Cursors.Default;
+                    if (owner is Control restoreControl) restoreControl.Cursor = Cursors.Default; else Cursor.Current = Cursors.Default;
                 }
 
                 if (MessageBox.Show(

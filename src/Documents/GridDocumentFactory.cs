@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
+using BOMInventoryClient.Ui;
 
 namespace BOMInventoryClient.Documents
 {
@@ -38,7 +39,7 @@ namespace BOMInventoryClient.Documents
             {
                 // The "_seq" column is skipped by name; it is centred and refilled with row
                 // numbers further down.
-                if (columns[i].Name == "_seq") { numeric[i] = false; continue; }
+                if (columns[i].Name == GridHelper.SequenceColumnName) { numeric[i] = false; continue; }
                 bool any = false, allNum = true;
                 foreach (var row in sampleRows)
                 {
@@ -59,7 +60,7 @@ namespace BOMInventoryClient.Documents
                 var c = columns[i];
                 // winform 列的 Width 是像素，按 1:7.2 粗换算成"无量纲字符数"
                 double widthChars = System.Math.Max(6, System.Math.Min(42, System.Math.Round(c.Width / 7.2, 1)));
-                var align = c.Name == "_seq" ? DocAlign.Center : (numeric[i] ? DocAlign.Right : DocAlign.Left);
+                var align = c.Name == GridHelper.SequenceColumnName ? DocAlign.Center : (numeric[i] ? DocAlign.Right : DocAlign.Left);
                 doc.Columns.Add(new DocColumn(c.HeaderText, widthChars, c.Width, align));
             }
             // Only ever switches to landscape; a document preset to landscape stays that way with
@@ -72,7 +73,7 @@ namespace BOMInventoryClient.Documents
                 var cells = new List<string>(columns.Count);
                 for (int i = 0; i < columns.Count; i++)
                 {
-                    if (columns[i].Name == "_seq")
+                    if (columns[i].Name == GridHelper.SequenceColumnName)
                     {
                         // The number comes from the grid row index, so it follows the current sort
                         // order and includes no gaps.

@@ -29,8 +29,7 @@ namespace BOMInventoryClient.Documents
             foreach (var (text, size) in new[] { (doc.CompanyName, 12), (doc.Title, 16) })
             {
                 if (string.IsNullOrEmpty(text)) continue;
-                var style = Line(text).Style;
-                style.Font.SetBold().Font.SetFontSize(size).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
+                Line(text).Style.Font.SetBold().Font.SetFontSize(size).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
             }
             foreach (var m in TablePrintDocument.HeadMeta(doc)) Line($"{m.Label}：{m.Value}");
 
@@ -51,8 +50,8 @@ namespace BOMInventoryClient.Documents
                 if (row.IsSummary)
                     ws.Range(r, 1, r, n).Style.Font.SetBold().Fill.SetBackgroundColor(XLColor.FromColor(TablePrintDocument.SummaryFill));
             }
-            var table = ws.Range(headerRow, 1, r, n).Style.Border;
-            table.OutsideBorder = table.InsideBorder = XLBorderStyleValues.Thin;
+            var tableBorder = ws.Range(headerRow, 1, r, n).Style.Border;
+            tableBorder.OutsideBorder = tableBorder.InsideBorder = XLBorderStyleValues.Thin;
 
             r += 2;
             if (!string.IsNullOrEmpty(doc.FooterNote)) Line(doc.FooterNote!);

@@ -53,11 +53,11 @@ public class GlyphBadge : Control
         // The icon fills 0.58 of the shorter side, so a 40x40 badge holds an icon of about 23
         // pixels.
         float size = Math.Min(Width, Height) * 0.58f;
-        RectangleF icon = new RectangleF(
+        RectangleF iconRect = new RectangleF(
             (Width - size) / 2f,
             (Height - size) / 2f,
             size,
             size);
-        AppIcons.Draw(g, _icon, icon, _accent);
+        AppIcons.Draw(g, _icon, iconRect, _accent);
     }
 }

@@ -50,10 +50,10 @@ public class GlyphButton : Button
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
 
-        var parent = UiTheme.ResolveEffectiveBackColor(Parent);
+        var backColor = UiTheme.ResolveEffectiveBackColor(Parent);
         // Clear every pixel first, because the rounded highlight leaves the corners and the 2px
         // margin undrawn.
-        g.Clear(parent);
+        g.Clear(backColor);
 
         if (_hover || _pressed)
         {

@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
 namespace BOMInventoryClient.Ui;
@@ -13,7 +12,7 @@ public static class GridHelper
 
     /// <summary>
     /// 放在 <see cref="DataGridView.DataSource"/> 之前调用（本项目约定）：创建「序号」列、禁止空白新行并开启列标题排序。
-    /// 若此前在 gv 上订阅过 <see cref="DataGridView.DataBindingComplete"/>，避免重复逻辑；本方法内会先取消订阅再订阅一次。
+    /// 若此前在 grid 上订阅过 <see cref="DataGridView.DataBindingComplete"/>，避免重复逻辑；本方法内会先取消订阅再订阅一次。
     /// </summary>
     public static void EnableSequenceAndSorting(this DataGridView grid, params string[] hiddenColumns)
     {

@@ -71,14 +71,14 @@ public class NavButton : Button
         // Disabled rows use one muted colour for both the label and the icon.
         var fg = !Enabled ? Color.FromArgb(71, 85, 105) :
                  _selected ? UiTheme.TextOnSidebarActive : UiTheme.TextOnSidebar;
-        var ic = !Enabled ? Color.FromArgb(71, 85, 105) :
+        var iconColor = !Enabled ? Color.FromArgb(71, 85, 105) :
                  _selected ? UiTheme.Primary : Color.FromArgb(148, 163, 184);
 
         if (Icon != AppIcon.None)
         {
             const float size = 20f;
             // The icon is centred vertically: at height 44 it spans y=12 to y=32.
-            AppIcons.Draw(g, Icon, new RectangleF(20, (Height - size) / 2f, size, size), ic, 2.0f);
+            AppIcons.Draw(g, Icon, new RectangleF(20, (Height - size) / 2f, size, size), iconColor, 2.0f);
         }
 
         var textRect = new Rectangle(Padding.Left, 0, Width - Padding.Left - Padding.Right, Height);
