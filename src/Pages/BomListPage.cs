@@ -82,7 +82,7 @@ public sealed class BomListPage : UserControl
         root.Controls.Add(new Panel(), 0, 1);
 
         var toolbar = new Panel { Dock = DockStyle.Fill };
-        var box = new TextBox
+        _searchBox = new TextBox
         {
             Font = UiTheme.FontInput,
             BorderStyle = BorderStyle.FixedSingle,
@@ -91,7 +91,6 @@ public sealed class BomListPage : UserControl
             PlaceholderText = "按 BOM 编码 / 产品名搜索",
             Location = new System.Drawing.Point(0, 6)
         };
-        _searchBox = box;
 
         _searchBtn = new SecondaryButton { Text = "搜索", Icon = AppIcon.Search, Width = 92, Height = 32, Location = new System.Drawing.Point(268, 6) };
         _viewBtn   = new SecondaryButton { Text = "查看", Icon = AppIcon.Eye, Width = 88, Height = 32, Location = new System.Drawing.Point(368, 6) };
@@ -124,12 +123,11 @@ public sealed class BomListPage : UserControl
         wrap.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         wrap.RowStyles.Add(new RowStyle(SizeType.Absolute, 40));
 
-        var grid = new DataGridView
+        _grid = new DataGridView
         {
             Dock = DockStyle.Fill,
             BorderStyle = BorderStyle.None
         };
-        _grid = grid;
         UiTheme.StyleDataGridView(_grid);
         GridHelper.EnableSequenceAndSorting(_grid, "ID");
         GridColumnsPersistence.Attach(_grid, "bomlist");
@@ -375,13 +373,13 @@ public sealed class BomListPage : UserControl
                 string newParts = d.CreatedParts > 0
                     ? $"\n（新建器件 {d.CreatedParts} 个，库存 0、单价 0）" : "";
                 string dictNote = "";
-                if (d.NewDictItems is { Length: > 0 } dnew)
+                if (d.NewDictItems is { Length: > 0 } newDictItems)
                 {
                     // Prefixed keys become readable labels, for example "package:0603" becomes
                     // 封装「0603」; unprefixed entries are shown unchanged.
-                    var distinct = dnew.Select(x => x.StartsWith("part_type:") ? "类型「" + x.Substring("part_type:".Length) + "」"
-                                                  : x.StartsWith("package:") ? "封装「" + x.Substring("package:".Length) + "」" : x)
-                                      .Distinct();
+                    var distinct = newDictItems.Select(x => x.StartsWith("part_type:") ? "类型「" + x.Substring("part_type:".Length) + "」"
+                                                          : x.StartsWith("package:") ? "封装「" + x.Substring("package:".Length) + "」" : x)
+                                              .Distinct();
                     // The distinct sequence is re-enumerated for each count and take; at most 15
                     // names are listed and " 等" marks that more exist.
                     dictNote = $"\n自动新增字典项 {distinct.Count()} 个：{string.Join("、", distinct.Take(15))}{(distinct.Count() > 15 ? " 等" : "")}" +

@@ -20,7 +20,7 @@ public sealed class DashboardPage : UserControl
     private readonly ApiClient _api;
     private readonly UserSession _session;
     private readonly Panel _cardsRow;
-    private readonly Panel _recentRow;
+    private readonly Panel _entryRow;
     private readonly Label _loadingLabel;
 
     public DashboardPage(ApiClient api, UserSession session)
@@ -84,8 +84,8 @@ public sealed class DashboardPage : UserControl
         root.Controls.Add(entryTitle, 0, 2);
 
         // ============ 快捷入口项 ============
-        _recentRow = new Panel { Dock = DockStyle.Fill };
-        root.Controls.Add(_recentRow, 0, 3);
+        _entryRow = new Panel { Dock = DockStyle.Fill };
+        root.Controls.Add(_entryRow, 0, 3);
 
         Controls.Add(root);
 
@@ -197,8 +197,8 @@ public sealed class DashboardPage : UserControl
             idx++;
         }
 
-        _recentRow.Controls.Clear();
-        _recentRow.Controls.Add(entryTable);
+        _entryRow.Controls.Clear();
+        _entryRow.Controls.Add(entryTable);
     }
 
     private void SwitchToNav(int navIndex, string label)
@@ -246,9 +246,9 @@ public sealed class DashboardPage : UserControl
             using var pen = new Pen(hover ? accent : UiTheme.Border, hover ? 2 : 1);
             g.DrawPath(pen, rr);
             // 左侧色条
-            using var b2 = new SolidBrush(accent);
-            using var rr2 = UiTheme.RoundRect(new Rectangle(0, 0, 4, card.Height), 2);
-            g.FillPath(b2, rr2);
+            using var accentBrush = new SolidBrush(accent);
+            using var stripPath = UiTheme.RoundRect(new Rectangle(0, 0, 4, card.Height), 2);
+            g.FillPath(accentBrush, stripPath);
             // hover 背景提亮
             if (hover)
             {
@@ -322,8 +322,8 @@ public sealed class DashboardPage : UserControl
             {
                 // Fixed semi-transparent blue tint (alpha 12), kept separate from the accent
                 // colour used for the stat cards.
-                using var b = new SolidBrush(Color.FromArgb(12, 37, 99, 235));
-                g.FillPath(b, rr);
+                using var tint = new SolidBrush(Color.FromArgb(12, UiTheme.Primary));
+                g.FillPath(tint, rr);
             }
         };
         card.MouseEnter += (_, _) => { hover = true; card.Invalidate(); };

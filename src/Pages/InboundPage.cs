@@ -196,10 +196,10 @@ public sealed class InboundPage : UserControl
                 _parts = partsResp.Data.Items.ToList();
             }
 
-            var warehouses = await _api.Api.ListWarehousesAsync(null);
-            if (warehouses.Code == 0 && warehouses.Data is not null)
+            var whResp = await _api.Api.ListWarehousesAsync(null);
+            if (whResp.Code == 0 && whResp.Data is not null)
             {
-                _whs = warehouses.Data.ToList();
+                _whs = whResp.Data.ToList();
             }
 
             // Combo items are rebuilt from _parts and _whs in list order. Index-based lookups
@@ -398,8 +398,8 @@ public sealed class InboundPage : UserControl
         for (var i = 0; i < _parts.Count; i++)
         {
             var p = _parts[i];
-            var core = $"{p.InternalCode} · {PartDisplay.Label(p)}";
-            if (string.Equals(core, trimmed, StringComparison.OrdinalIgnoreCase)
+            var display = $"{p.InternalCode} · {PartDisplay.Label(p)}";
+            if (string.Equals(display, trimmed, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(p.InternalCode, trimmed, StringComparison.OrdinalIgnoreCase))
                 return i;
         }

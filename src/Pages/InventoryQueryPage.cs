@@ -166,8 +166,7 @@ public sealed class InventoryQueryPage : UserControl
         gridFrame.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         gridFrame.RowStyles.Add(new RowStyle(SizeType.Absolute, 40));
 
-        var grid = new DataGridView { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None };
-        _grid = grid;
+        _grid = new DataGridView { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None };
         UiTheme.StyleDataGridView(_grid);
         GridHelper.EnableSequenceAndSorting(_grid, "批次ID");
         GridColumnsPersistence.Attach(_grid, "invquery");
@@ -287,8 +286,8 @@ public sealed class InventoryQueryPage : UserControl
         for (var i = 0; i < _parts.Count; i++)
         {
             var p = _parts[i];
-            var combo = p.InternalCode + " · " + PartDisplay.Label(p);
-            if (string.Equals(combo, t, StringComparison.OrdinalIgnoreCase)) return i;
+            var itemText = p.InternalCode + " · " + PartDisplay.Label(p);
+            if (string.Equals(itemText, t, StringComparison.OrdinalIgnoreCase)) return i;
             if (string.Equals(p.InternalCode, t, StringComparison.OrdinalIgnoreCase)) return i;
         }
         for (var i = 0; i < _parts.Count; i++)
@@ -369,9 +368,9 @@ public sealed class InventoryQueryPage : UserControl
         DataTable? dt = null;
         var total = 0;
         const int pageSize = 200;
-        for (var p = 1;; p++)
+        for (var page = 1;; page++)
         {
-            var res = await _api.Api.ListBatchesAsync(partId, whId, null, p, pageSize);
+            var res = await _api.Api.ListBatchesAsync(partId, whId, null, page, pageSize);
             // Any non-zero code or unexpected shape aborts the whole fetch with the server
             // message, so a report is never built from only some of the pages.
             if (res.Code != 0 || res.Data is not JsonElement el ||

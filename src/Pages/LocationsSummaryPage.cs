@@ -65,10 +65,10 @@ public sealed class LocationsSummaryPage : UserControl
         Cursor = Cursors.WaitCursor;
         try
         {
-            var w = await _api.Api.ListWarehousesAsync(null);
+            var whResp = await _api.Api.ListWarehousesAsync(null);
             // A nonzero code or null data leaves only the "all warehouses" entry, so the page can
             // still show the summary across every warehouse.
-            _whs = w.Code == 0 && w.Data != null ? w.Data.ToList() : new List<WarehouseDto>();
+            _whs = whResp.Code == 0 && whResp.Data != null ? whResp.Data.ToList() : new List<WarehouseDto>();
             _whCombo.Items.Clear();
             _whCombo.Items.Add("全部仓库");
             foreach (var x in _whs) _whCombo.Items.Add(x.Name ?? "");

@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Text.Json;
 using System.Windows.Forms;
 using BOMInventoryClient.Documents;
 using BOMInventoryClient.Services;

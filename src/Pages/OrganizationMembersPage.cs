@@ -4,7 +4,6 @@ using BOMInventoryClient.Services;
 using BOMInventoryClient.Session;
 using BOMInventoryClient.Ui;
 using Serilog;
-using System.ComponentModel;
 
 namespace BOMInventoryClient.Pages;
 
@@ -128,8 +127,8 @@ public sealed class OrganizationMembersPage : UserControl
         _clearBtn.Click += OnClearDataClick;
 
         root.Controls.Add(titleRow, 0, 0);
-        var lead = new Panel();
-        root.Controls.Add(lead, 0, 1);
+        var spacer = new Panel();
+        root.Controls.Add(spacer, 0, 1);
 
         // 主内容区：Tab 切换成员管理 / 邀请管理
         var tabs = new TabControl
@@ -256,8 +255,8 @@ public sealed class OrganizationMembersPage : UserControl
             Font = UiTheme.FontInput,
             Width = 110, Height = 30, Location = new(312, 8),
         };
-        foreach (var vr in AssignableRoles())
-            _inviteRoleCombo.Items.Add(new RoleItem(RoleLabel(vr), vr));
+        foreach (var role in AssignableRoles())
+            _inviteRoleCombo.Items.Add(new RoleItem(RoleLabel(role), role));
         // This selects the last assignable role, engineer, for both owner and admin, because the
         // list always has at least three entries.
         _inviteRoleCombo.SelectedIndex = _inviteRoleCombo.Items.Count - 1; // 默认选最后一项
@@ -289,7 +288,7 @@ public sealed class OrganizationMembersPage : UserControl
         GridColumnsPersistence.Attach(_inviteGrid, "orginvites");
         _inviteGrid.HandleCreated += (_, _) => RenderInvitations();
 
-        var invitePager = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.BgCard };
+        var inviteButtonBar = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.BgCard };
         _copyTokenBtn = new SecondaryButton
         {
             Text = "复制邀请码", Width = 120, Height = 30, Location = new(8, 7), Enabled = false,
@@ -307,18 +306,18 @@ public sealed class OrganizationMembersPage : UserControl
         var (printBtnInv, exportBtnInv) = BOMInventoryClient.Documents.DocumentActions.CreateButtons(BuildInvitesDoc);
         printBtnInv.Height = exportBtnInv.Height = 30;
         printBtnInv.Anchor = exportBtnInv.Anchor = AnchorStyles.Right;
-        invitePager.Resize += (_, _) =>
+        inviteButtonBar.Resize += (_, _) =>
         {
-            _refreshInviteBtn.Location = new(invitePager.Width - 104, 7);
-            _revokeBtn.Location = new(invitePager.Width - 204, 7);
-            exportBtnInv.Location = new(invitePager.Width - 320, 7);
-            printBtnInv.Location = new(invitePager.Width - 436, 7);
+            _refreshInviteBtn.Location = new(inviteButtonBar.Width - 104, 7);
+            _revokeBtn.Location = new(inviteButtonBar.Width - 204, 7);
+            exportBtnInv.Location = new(inviteButtonBar.Width - 320, 7);
+            printBtnInv.Location = new(inviteButtonBar.Width - 436, 7);
         };
-        invitePager.Controls.Add(_copyTokenBtn);
-        invitePager.Controls.Add(printBtnInv);
-        invitePager.Controls.Add(exportBtnInv);
-        invitePager.Controls.Add(_revokeBtn);
-        invitePager.Controls.Add(_refreshInviteBtn);
+        inviteButtonBar.Controls.Add(_copyTokenBtn);
+        inviteButtonBar.Controls.Add(printBtnInv);
+        inviteButtonBar.Controls.Add(exportBtnInv);
+        inviteButtonBar.Controls.Add(_revokeBtn);
+        inviteButtonBar.Controls.Add(_refreshInviteBtn);
 
         var inviteGridCard = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.BgCard };
         // 表格、按钮栏用 TableLayout 拆分：表格占满剩余高度，按钮栏固定高度。
@@ -329,7 +328,7 @@ public sealed class OrganizationMembersPage : UserControl
         inviteStack.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); // 表格可见区
         inviteStack.RowStyles.Add(new RowStyle(SizeType.Absolute, 44));  // 按钮栏
         inviteStack.Controls.Add(_inviteGrid, 0, 0);
-        inviteStack.Controls.Add(invitePager, 0, 1);
+        inviteStack.Controls.Add(inviteButtonBar, 0, 1);
         inviteGridCard.Controls.Add(inviteStack);
 
         inviteLayout.Controls.Add(inviteGridCard, 0, 2);

@@ -57,7 +57,7 @@ public sealed class OutboundPage : UserControl
             AutoSize = false,
             Width = 200
         };
-        var subRow = new Label
+        var subtitle = new Label
         {
             Text = "领用 / 发料",
             Font = UiTheme.FontBody,
@@ -67,7 +67,7 @@ public sealed class OutboundPage : UserControl
         };
         // The Fill-docked label is added before the Left-docked title so that docking gives the
         // title its fixed width first and the subtitle fills what is left.
-        titleRow.Controls.Add(subRow);
+        titleRow.Controls.Add(subtitle);
         titleRow.Controls.Add(title);
         root.Controls.Add(titleRow, 0, 0);
         root.Controls.Add(new Panel(), 0, 1);

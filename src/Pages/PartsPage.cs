@@ -179,7 +179,7 @@ public sealed class PartsPage : UserControl
             _ = LoadDataAsync();
         };
         _addBtn.Click += (_, _) => OnAdd();
-        _importBtn.Click += (_, _) => OnImportLcsc();
+        _importBtn.Click += (_, _) => OnImportParts();
         _editBtn.Click += (_, _) => OnEdit();
         _deleteBtn.Click += (_, _) => OnDelete();
         // The pager already holds the new page number when it raises these events; the page copies
@@ -357,7 +357,7 @@ public sealed class PartsPage : UserControl
     /// async void because it is an event handler; every exception must be caught here or it would
     /// reach the UI thread unhandled.
     /// </summary>
-    private async void OnImportLcsc()
+    private async void OnImportParts()
     {
         // 先确认导入渠道（供应商）
         using var channelDlg = new ImportChannelDialog();
@@ -423,7 +423,7 @@ public sealed class PartsPage : UserControl
         }
     }
 
-    private PartDto? CurrentRow
+    private PartDto? CurrentPart
     {
         get
         {
@@ -438,7 +438,7 @@ public sealed class PartsPage : UserControl
 
     private void OnEdit()
     {
-        var current = CurrentRow;
+        var current = CurrentPart;
         if (current is null)
         {
             MessageBox.Show("请先选择一行", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -454,7 +454,7 @@ public sealed class PartsPage : UserControl
 
     private async void OnDelete()
     {
-        var current = CurrentRow;
+        var current = CurrentPart;
         if (current is null)
         {
             MessageBox.Show("请先选择一行", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -27,7 +27,7 @@ public sealed class StocktakingPage : UserControl
     private readonly Button[] _openOnly;
 
     private List<WarehouseDto> _whs = new();
-    private List<StocktakingDto> _list = new();
+    private List<StocktakingDto> _stocktakings = new();
     private int _page = 1;
     private int _total;
     /// <summary>The stocktaking shown below, with its lines; null until one is opened.</summary>
@@ -181,18 +181,18 @@ public sealed class StocktakingPage : UserControl
             if (resp.Code != 0 || resp.Data == null)
             {
                 MessageBox.Show(resp.Msg, "加载失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                _list = new List<StocktakingDto>();
+                _stocktakings = new List<StocktakingDto>();
             }
             else
             {
-                _list = resp.Data.Items.ToList();
+                _stocktakings = resp.Data.Items.ToList();
                 _total = resp.Data.Total;
             }
             _grid.DataSource = null;
-            if (_list.Count == 0) _grid.Columns.Clear();
+            if (_stocktakings.Count == 0) _grid.Columns.Clear();
             else
             {
-                GridHelper.BindSortable(_grid, _list.Select(s => new
+                GridHelper.BindSortable(_grid, _stocktakings.Select(s => new
                 {
                     ID = s.Id, 盘点单号 = s.StocktakingNo, 仓库 = s.WarehouseName, 状态 = StatusText(s.Status),
                     明细数 = s.ItemCount, 已盘 = s.CountedCount, 差异数 = s.DiffCount, 创建人 = s.CreatedByName,

@@ -168,14 +168,14 @@ public sealed class SupplierCodesPage : UserControl
                 MessageBox.Show(resp?.Msg ?? "导入失败", "导入失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-            var r = resp.Data;
+            var result = resp.Data;
             // At most 20 skip reasons are listed so that the message box stays a readable size;
             // the counts still cover every row.
-            var errMsg = r.Errors != null && r.Errors.Length > 0
-                ? "\n跳过原因：\n  - " + string.Join("\n  - ", r.Errors.Take(20))
+            var errMsg = result.Errors != null && result.Errors.Length > 0
+                ? "\n跳过原因：\n  - " + string.Join("\n  - ", result.Errors.Take(20))
                 : "";
             MessageBox.Show(
-                $"导入完成：共 {r.Total} 条，成功 {r.Imported} 条，跳过 {r.Skipped} 条。{errMsg}",
+                $"导入完成：共 {result.Total} 条，成功 {result.Imported} 条，跳过 {result.Skipped} 条。{errMsg}",
                 "导入结果", MessageBoxButtons.OK, MessageBoxIcon.Information);
             // Only the current supplier's mappings are reloaded; the supplier and part lists are
             // kept.

@@ -149,7 +149,7 @@ public sealed class SuppliersPage : UserControl
         _grid = new DataGridView { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None };
         UiTheme.StyleDataGridView(_grid);
         GridHelper.EnableSequenceAndSorting(_grid, "ID");
-        BOMInventoryClient.Services.GridColumnsPersistence.Attach(_grid, "suppliers");
+        GridColumnsPersistence.Attach(_grid, "suppliers");
         gridLayout.Controls.Add(_grid, 0, 0);
 
         _pager = new PagerBar { Dock = DockStyle.Fill };
@@ -264,12 +264,12 @@ public sealed class SuppliersPage : UserControl
     private TableDocument? BuildDoc()
     {
         if (_grid.Rows.Count == 0) { MessageBox.Show("当前没有可导出/打印的数据", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information); return null; }
-        var meta = DocumentActions.Create("供应商列表", _session);
+        var doc = DocumentActions.Create("供应商列表", _session);
         // Inserted at index 0 so the data scope appears before the metadata that Create adds.
-        meta.Meta.Insert(0, new DocMeta("数据范围", string.IsNullOrEmpty(_keyword) ? "全部" : $"关键字：{_keyword}"));
-        meta.Meta.Add(new DocMeta("本页记录数", _grid.Rows.Count.ToString()));
-        meta.Meta.Add(new DocMeta("总记录数", _total.ToString()));
-        return GridDocumentFactory.FromGrid(_grid, meta);
+        doc.Meta.Insert(0, new DocMeta("数据范围", string.IsNullOrEmpty(_keyword) ? "全部" : $"关键字：{_keyword}"));
+        doc.Meta.Add(new DocMeta("本页记录数", _grid.Rows.Count.ToString()));
+        doc.Meta.Add(new DocMeta("总记录数", _total.ToString()));
+        return GridDocumentFactory.FromGrid(_grid, doc);
     }
 
     private void RenderPager()

@@ -228,17 +228,17 @@ public sealed class TransferPage : UserControl
         {
             // Only the first 200 parts are loaded. A part beyond that cannot be found by
             // FindPartIndex.
-            var p = await _api.Api.ListPartsAsync(null, null, null, 1, 200);
-            if (p.Code == 0 && p.Data != null)
-                _parts = p.Data.Items.ToList();
+            var partsResp = await _api.Api.ListPartsAsync(null, null, null, 1, 200);
+            if (partsResp.Code == 0 && partsResp.Data != null)
+                _parts = partsResp.Data.Items.ToList();
 
-            var w = await _api.Api.ListWarehousesAsync(null);
-            if (w.Code == 0 && w.Data != null)
-                _whs = w.Data.ToList();
+            var whResp = await _api.Api.ListWarehousesAsync(null);
+            if (whResp.Code == 0 && whResp.Data != null)
+                _whs = whResp.Data.ToList();
 
             _partCombo.Items.Clear();
-            foreach (var pt in _parts)
-                _partCombo.Items.Add($"{pt.InternalCode} · {pt.Description}");
+            foreach (var part in _parts)
+                _partCombo.Items.Add($"{part.InternalCode} · {part.Description}");
             // 输入编码/名称关键字即可筛选；源/目标仓库下拉框只保留选择
             new ComboFilterHelper(_partCombo, () => _parts.Select(p => $"{p.InternalCode} · {p.Description}").ToList());
 

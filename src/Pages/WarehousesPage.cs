@@ -172,12 +172,12 @@ namespace BOMInventoryClient.Pages
                 {
                     // The anonymous property names become the grid column headers, and the three
                     // width rules below depend on them.
-                    var anonList = _currentItems.Select(w => new
+                    var rows = _currentItems.Select(w => new
                     {
                         ID = w.Id, 编码 = w.Code, 名称 = w.Name, 位置 = w.Location,
                         状态 = w.IsActive ? "启用" : "停用"
                     }).ToList();
-                    GridHelper.BindSortable(_grid, anonList);
+                    GridHelper.BindSortable(_grid, rows);
                     // The callback supplies default widths, presumably used only when no saved
                     // layout exists.
                     GridColumnsPersistence.Apply(_grid, "warehouses", () =>
